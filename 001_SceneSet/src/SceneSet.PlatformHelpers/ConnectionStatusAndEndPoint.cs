@@ -1,0 +1,9 @@
+namespace SceneSet.PlatformHelpers
+{
+    public class ConnectionStatusAndEndPoint
+    {
+        public ConnectionStatus status;
+        public string endPoint;
+        public ulong snumber;
+    }
+}

@@ -1,0 +1,8 @@
+namespace SceneSet.PlatformHelpers
+{
+    public class GroupInfo
+    {
+        public string Name { get; set; }
+        public int Number { get; set; }
+    }
+}

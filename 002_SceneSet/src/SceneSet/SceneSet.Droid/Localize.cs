@@ -1,0 +1,26 @@
+using System;
+using System.Globalization;
+using Java.Util;
+using SceneSet.PlatformHelpers;
+
+namespace SceneSet.Droid
+{
+	public class Localize : ILocalize
+	{
+		public CultureInfo GetCurrentCultureInfo()
+		{
+			var netLanguage = Locale.Default.ToString().Replace("_", "-");
+
+			try
+			{
+				return new CultureInfo(netLanguage);
+			}
+			catch (Exception)
+			{
+				// default
+			}
+
+			return new CultureInfo("en-GB"); // default
+		}      
+	}
+}
