@@ -1,12 +1,15 @@
+using Acr.UserDialogs;
 using Newtonsoft.Json;
 using SceneSet.PlatformHelpers;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xamarin.Forms;
 namespace SceneSet
 {
@@ -206,23 +209,23 @@ namespace SceneSet
             return tempPage;
         }
 
-        public static void CreateDefault(ref GroupPage groupPage, ulong gtin)
+        public static void CreateDefault(ref GroupPage groupPage, ulong gtin = 0)
         {
             switch (Settings.Connection)
             {
                 case Settings.ConnectionType.Pelredex:
-                    groupPage.ConnType = (int)Connections.ConnectionType.Pelredex;
+                    groupPage.ConnType = (int)Settings.ConnectionType.Pelredex;
                     groupPage.Destination = AppData.isRouterMode() ? 0xffffffff : 127u;
                     groupPage.OrbitDestination = AppData.isRouterMode() ? 0xffffffff : 127u;
                     break;
                 case Settings.ConnectionType.ObdaLio:
-                    groupPage.ConnType = (int)Connections.ConnectionType.Obdalio;
+                    groupPage.ConnType = (int)Settings.ConnectionType.ObdaLio;
                     groupPage.Destination = 1;
                     groupPage.OrbitDestination = 1;
                     break;
                 case Settings.ConnectionType.Demo:
                     {
-                        groupPage.ConnType = (int)Connections.ConnectionType.Demo;
+                        groupPage.ConnType = (int)Settings.ConnectionType.Demo;
                         groupPage.Destination = 1;
                         groupPage.OrbitDestination = 1;
                         break;
@@ -459,6 +462,326 @@ namespace SceneSet
             }
 
             return panels;
+        }
+    }
+
+    /// <summary>
+    /// The app's state: the group pages of the current connection, security, login and the bundled firmware.
+    /// </summary>
+    public static class AppData
+    {
+        // an admin login expires when no button or orbit has been used for this many minutes
+        private const int LoginTimeoutMinutes = 10;
+
+        // the default pages use button ids 0-7
+        public const int MaxButtonsPerPage = 8;
+
+        // firmware at or above 4.00 is generation 1.5
+        public const ushort StmFirmVersion_GenOnePointFive_Base = 0x0400;
+
+        public static GroupPage CurrentGroup;
+        public static ObservableCollection<GroupPage> GroupPages = new ObservableCollection<GroupPage>();
+        public static AppSecurity Security = new AppSecurity();
+        public static bool SettingsNeedSave = false;
+
+        /// <summary>
+        /// The panels connected to so far, by serial number.
+        /// </summary>
+        public static Dictionary<ulong, PelredexPanelSettings> dict_KnownPanels = new Dictionary<ulong, PelredexPanelSettings>();
+
+        public static Settings.ConnectionType connectionFromChooseConnectionPage = Settings.ConnectionType.NotSet;
+        public static bool is_pelredex_direct_connect = false;
+
+        public static DateTime LoginDateTime;
+
+        public static Color ButtonColor = new Color(1, 1, 1, 0.25);
+        public static Color ButtonColorHiLite = new Color(1, 1, 1, 0.75);
+
+        /// <summary>
+        /// Picker index to DigiDim destination: DALI groups 0-15 are 64-79, 127 is broadcast.
+        /// </summary>
+        public static Dictionary<int, uint> DigiDimDestinationConversion = new Dictionary<int, uint>
+        {
+            { 0, 64 }, { 1, 65 }, { 2, 66 }, { 3, 67 }, { 4, 68 }, { 5, 69 }, { 6, 70 }, { 7, 71 },
+            { 8, 72 }, { 9, 73 }, { 10, 74 }, { 11, 75 }, { 12, 76 }, { 13, 77 }, { 14, 78 }, { 15, 79 },
+            { 16, 127 }
+        };
+
+        /// <summary>
+        /// Picker index to the text of its DigiDim destination.
+        /// </summary>
+        public static Dictionary<int, string> DigiDimLightingDestinations
+        {
+            get
+            {
+                Dictionary<int, string> destinations = new Dictionary<int, string>();
+                foreach (KeyValuePair<int, uint> entry in DigiDimDestinationConversion)
+                {
+                    destinations.Add(entry.Key, entry.Value == 127 ? Resx.AppResources.GroupBroadcastTxt : Resx.AppResources.GroupTxt + " " + (entry.Value - 63));
+                }
+                return destinations;
+            }
+        }
+
+        /* bundled firmware versions, major << 8 | minor */
+        public static ushort BleFirmVersion = 0;
+        public static ushort StmFirmVersion = 0;
+        public static ushort StmFirmVersion_GenOnePointFive = 0;
+
+        /// <summary>
+        /// Reads the group pages, security and known panels of the current connection.
+        /// </summary>
+        /// <returns>true if there is at least one page.</returns>
+        public static bool ReadGroupPages()
+        {
+            GroupPages.Clear();
+            Security = new AppSecurity();
+            dict_KnownPanels = new Dictionary<ulong, PelredexPanelSettings>();
+
+            string fileName = GetSettingsFileName();
+            string json = fileName != null ? DependencyService.Get<IFileService>().LoadText(fileName) : null;
+            if (!string.IsNullOrWhiteSpace(json))
+            {
+                try
+                {
+                    var jss = new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Ignore };
+                    AppObject appObject = JsonConvert.DeserializeObject<AppObject>(json, jss);
+                    if (appObject.AppObjectGroupPages != null)
+                    {
+                        foreach (GroupPage groupPage in appObject.AppObjectGroupPages)
+                        {
+                            GroupPages.Add(groupPage);
+                        }
+                    }
+                    if (appObject.AppObjectSecurity != null)
+                    {
+                        Security = appObject.AppObjectSecurity;
+                    }
+                    if (appObject.AppObjectKnownPanels != null)
+                    {
+                        dict_KnownPanels = appObject.AppObjectKnownPanels;
+                    }
+                }
+                catch (Exception) //a broken file reads as no pages
+                {
+                }
+            }
+
+            // keep the current page if it is still there
+            CurrentGroup = GroupPages.FirstOrDefault(groupPage => CurrentGroup != null && groupPage.ID == CurrentGroup.ID) ?? GroupPages.FirstOrDefault();
+            return GroupPages.Count > 0;
+        }
+
+        /// <summary>
+        /// Writes the group pages, security and known panels of the current connection.
+        /// </summary>
+        public static void WriteGroupPages()
+        {
+            string fileName = GetSettingsFileName();
+            if (fileName == null)
+                return;
+
+            AppObject appObject = new AppObject
+            {
+                AppObjectGroupPages = GroupPages.ToList(),
+                AppObjectSecurity = Security,
+                AppObjectKnownPanels = dict_KnownPanels
+            };
+            DependencyService.Get<IFileService>().SaveText(fileName, JsonConvert.SerializeObject(appObject));
+            SettingsNeedSave = false;
+        }
+
+        // settings file names as Settings.MigrateSettings knows them
+        private static string GetSettingsFileName()
+        {
+            switch (Settings.Connection)
+            {
+                case Settings.ConnectionType.ObdaLio:
+                    return "SceneSetSettings.json";
+                case Settings.ConnectionType.Pelredex:
+                    return "SceneSetSettingsIll.json";
+                case Settings.ConnectionType.Demo:
+                    return "SceneSetSettingsDemo.json";
+                default:
+                    return null;
+            }
+        }
+
+        public static void CreateGroupAndSetCurrent(ulong gtin = 0)
+        {
+            GroupPage groupPage = GroupPage.CreateEmpty();
+            GroupPage.CreateDefault(ref groupPage, gtin);
+            GroupPages.Add(groupPage);
+            CurrentGroup = groupPage;
+            SettingsNeedSave = true;
+        }
+
+        /// <summary>
+        /// Removes the current page and its images, the page before it becomes current.
+        /// </summary>
+        public static void DeleteCurrentGroupPage()
+        {
+            IFileService fileService = DependencyService.Get<IFileService>();
+            foreach (string suffix in new string[] { ".jpg", "_thumb.jpg", "_grad.jpg" })
+            {
+                string imgName = CurrentGroup.ID.ToString() + suffix;
+                if (fileService.ImgExists(imgName))
+                {
+                    fileService.DeleteImg(imgName);
+                }
+            }
+
+            int index = GroupPages.IndexOf(CurrentGroup);
+            GroupPages.Remove(CurrentGroup);
+            CurrentGroup = GroupPages.Count > 0 ? GroupPages[Math.Max(index - 1, 0)] : null;
+            SettingsNeedSave = true;
+        }
+
+        /// <summary>
+        /// Start, mid and end background colours of the current page.
+        /// </summary>
+        public static Color[] GetCurrentColours()
+        {
+            if (CurrentGroup == null)
+            {
+                return new Color[] { Color.Black, Color.Black, Color.Black };
+            }
+            return new Color[] { CurrentGroup.StartColor.ToFormsColor(), CurrentGroup.MidColor.ToFormsColor(), CurrentGroup.EndColor.ToFormsColor() };
+        }
+
+        public static bool IsLoginExpired()
+        {
+            return LoginDateTime == default(DateTime) || DateTime.Now - LoginDateTime > TimeSpan.FromMinutes(LoginTimeoutMinutes);
+        }
+
+        // every action while logged in restarts the timeout
+        public static void CheckRollingLogin()
+        {
+            if (!IsLoginExpired())
+            {
+                LoginDateTime = DateTime.Now;
+            }
+        }
+
+        /// <summary>
+        /// Asks for the panel password after a wrong one.
+        /// </summary>
+        /// <returns>the password, null when cancelled.</returns>
+        public static async Task<string> LoginPrompt()
+        {
+            await Task.Delay(500);
+
+            PromptResult pr = await UserDialogs.Instance.PromptAsync(new PromptConfig
+            {
+                Title = Resx.AppResources.RequestPanelPasswordTxt,
+                Text = "",
+                IsCancellable = true,
+                InputType = InputType.NumericPassword
+            });
+
+            if (pr.Ok == true && !string.IsNullOrWhiteSpace(pr.Text))
+            {
+                return pr.Text;
+            }
+            return null;
+        }
+
+        public static bool isRouterMode()
+        {
+            return Settings.Connection == Settings.ConnectionType.Pelredex &&
+                (App.commsController?.GetSelectedPanel()?.PanelSettings.IsRouterMode ?? false);
+        }
+
+        /// <summary>
+        /// A long press stores a scene: Pelredex admin, not router mode, scene store not locked.
+        /// </summary>
+        public static bool isLongPressEnabled()
+        {
+            if (Settings.Connection != Settings.ConnectionType.Pelredex || App.commsController == null)
+                return false;
+
+            PelredexPanel panel = App.commsController.GetSelectedPanel();
+            return App.commsController.GetConnectionStatus() == ConnectionStatus.ConnectedAsAdmin &&
+                !isRouterMode() && panel != null && !panel.PanelData.sceneStoreLocked;
+        }
+
+        /// <summary>
+        /// IP address and subnet mask of the phone.
+        /// </summary>
+        public static string[] GetIPAddressAndSubnet()
+        {
+            return App.lifecycleHelper.GetIPAddress();
+        }
+
+        /// <summary>
+        /// Bytes start to end (inclusive) of data.
+        /// </summary>
+        public static byte[] get_part_bytearray_from_bytearray(int start, int end, byte[] data)
+        {
+            byte[] part = new byte[end - start + 1];
+            Array.Copy(data, start, part, 0, part.Length);
+            return part;
+        }
+
+        public static ushort getBLEFirmVersion()
+        {
+            CypressWrapper cypress = ReadFirmware<CypressWrapper>("ble_firmware.json");
+            return cypress != null ? VersionFromString(cypress.version) : (ushort)0;
+        }
+
+        public static ushort getSTMFirmVersion(string ext)
+        {
+            bootloader_Update update = createStmbootList(ext);
+            return update != null ? VersionFromString(update.version) : (ushort)0;
+        }
+
+        /// <summary>
+        /// The lines of the bundled BLE (Cypress .cyacd) image.
+        /// </summary>
+        public static List<string> createBlebootList()
+        {
+            CypressWrapper cypress = ReadFirmware<CypressWrapper>("ble_firmware.json");
+            if (cypress == null)
+                return null;
+            return cypress.firmware.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
+        }
+
+        /// <summary>
+        /// The bundled STM32 update for the generation ext ("" or "_GenOnePointFive").
+        /// </summary>
+        public static bootloader_Update createStmbootList(string ext)
+        {
+            bootloader_AllJson all = ReadFirmware<bootloader_AllJson>("stm32_firmware" + ext + ".json");
+            if (all == null || all.Updates == null || all.Updates.Count == 0)
+                return null;
+            return all.Updates[0];
+        }
+
+        // reads an embedded firmware file of this assembly, null if missing
+        private static T ReadFirmware<T>(string fileName) where T : class
+        {
+            try
+            {
+                var assembly = typeof(AppData).GetTypeInfo().Assembly;
+                using (Stream input = assembly.GetManifestResourceStream("SceneSet.Texts." + fileName))
+                {
+                    using (StreamReader reader = new StreamReader(input))
+                    {
+                        return JsonConvert.DeserializeObject<T>(reader.ReadToEnd());
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        // "3.10" -> 0x030A
+        private static ushort VersionFromString(string version)
+        {
+            string[] parts = version.Split('.');
+            return (ushort)((byte.Parse(parts[0]) << 8) | byte.Parse(parts[1]));
         }
     }
 }

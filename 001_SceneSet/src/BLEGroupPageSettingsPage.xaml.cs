@@ -21,7 +21,7 @@ namespace SceneSet
 			int num = 0;
 			foreach (var button in AppData.CurrentGroup.Buttons)
 			{
-				if (button.Type == AppButtonType.Scene)
+				if (button.Type == AppButton.ButtonType.SceneRecall)
 				{
 					num++;
 

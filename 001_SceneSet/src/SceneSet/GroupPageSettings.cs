@@ -1,6 +1,5 @@
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;
-using SceneSet.Connections;
 using SceneSet.PlatformHelpers;
 using SceneSet.Resx;
 using Xamarin.Forms;

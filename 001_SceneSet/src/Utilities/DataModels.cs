@@ -21,6 +21,7 @@ namespace SceneSet
     {
         public List<GroupPage> AppObjectGroupPages;
         public AppSecurity AppObjectSecurity;
+        public Dictionary<ulong, PelredexPanelSettings> AppObjectKnownPanels;
     }
     public class AppSecurity
     {

@@ -248,4 +248,16 @@ namespace SceneSet
     {
         public List<bootloader_Updates> Updates;
     }
+
+    /* one STM32 firmware image: its version ("major.minor") and its data blocks as hex strings, in order */
+    public class bootloader_Update
+    {
+        public string version;
+        public List<string> blocks;
+    }
+
+    /* the same image under the name bootloader_AllJson uses */
+    public class bootloader_Updates : bootloader_Update
+    {
+    }
 }

@@ -1,4 +1,3 @@
-using ObdaLioSharp;
 using System;
 
 namespace ObdaLio

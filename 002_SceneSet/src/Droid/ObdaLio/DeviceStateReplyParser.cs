@@ -1,6 +1,6 @@
 using System;
 
-namespace SceneSet.Droid.ObdaLio
+namespace ObdaLio
 {
 	public class DeviceStateReplyParser : ObdaLioReplyParser
 	{

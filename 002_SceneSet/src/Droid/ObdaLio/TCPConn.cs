@@ -6,10 +6,8 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Linq;
 
-namespace SceneSet.Droid.ObdaLio
+namespace ObdaLio
 {
-	public delegate void TCPReplyDelegate(TargetedMessage TargetedMessage, string Reply, TargetedMessage.MessageError Success);
-
 	internal class Reply
 	{
 		public TargetedMessage targetedMessage;

@@ -1,6 +1,6 @@
 using System;
 
-namespace SceneSet.Shared.RouterDiscovery
+namespace SceneSet.PlatformHelpers
 {
     /// <summary>
     /// Class to represents a workgroup: its name, how many routers belong to it

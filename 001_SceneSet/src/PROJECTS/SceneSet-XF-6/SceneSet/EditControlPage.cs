@@ -581,7 +581,7 @@ namespace SceneSet
                 Spacing = 10,
             };
 
-            if (appButton.Type == AppButton.ButtonType.DefaultScreenButtonType || appButton.Type == AppButton.ButtonType.Off)
+            if (appButton.Type == AppButton.ButtonType.SceneRecall || appButton.Type == AppButton.ButtonType.Off)
             {
                 editSL.Children.Add(sceneSLreenameID);
             }
@@ -591,7 +591,7 @@ namespace SceneSet
                 editSL.Children.Add(groupSL);
             }
 
-            if ((appButton.Type == AppButton.ButtonType.DefaultScreenButtonType))
+            if ((appButton.Type == AppButton.ButtonType.SceneRecall))
             {
                 if (Settings.Connection == Settings.ConnectionType.Demo || Settings.Connection == Settings.ConnectionType.ObdaLio)
                 {

@@ -47,7 +47,7 @@ namespace SceneSet.Shared
             private set { name = value; }
         }
 
-        private ObdaLio obdaLio;
+        private ObdaLio.ObdaLio obdaLio;
         private IPAddress ipAddress;
         private DateTime queryTime;
 
@@ -56,7 +56,7 @@ namespace SceneSet.Shared
 
         public event EventHandler<GroupDiscoveredEventArgs> GroupDiscovered;
 
-        public ObdaLioGroup(ObdaLio obdaLio, IPAddress ipAddress, int groupNumber)
+        public ObdaLioGroup(ObdaLio.ObdaLio obdaLio, IPAddress ipAddress, int groupNumber)
         {
             this.obdaLio = obdaLio;
             this.ipAddress = ipAddress;
@@ -114,7 +114,7 @@ namespace SceneSet.Shared
         public void ObdaLioReply(IPAddress ipAddress, ObdaLioCommand obdaLioCommand, ObdaLioReplyParser ReplyParser)
         {
             if (ReplyParser != null) {
-                if (ReplyParser.MessageError == TargetedMessage.MessageError.NoError && ReplyParser != null && ReplyParser.ReplyText != null) {
+                if (ReplyParser.MessageError == TargetedMessage.MessageError.Success && ReplyParser != null && ReplyParser.ReplyText != null) {
                     Name = ReplyParser.ReplyText;
                     state = States.Discovered;
                     if (GroupDiscovered != null) {

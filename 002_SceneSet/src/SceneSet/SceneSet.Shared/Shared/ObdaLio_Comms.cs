@@ -10,7 +10,7 @@ namespace SceneSet.Shared
     class ObdaLioComms : ObdaLio.IObdaLioReceiver
     {
         private readonly Mutex obdaLioMutex = new Mutex();
-        private ObdaLio obdaLio;
+        private ObdaLio.ObdaLio obdaLio;
         private enum TimerType
         {
             Stopped,
@@ -91,7 +91,7 @@ namespace SceneSet.Shared
 
                 if (IPAddress.TryParse(ipAddress, out IPAddress firstIpAddress)) {
                     ObdaLioReplyDelegate hnrd = new ObdaLioReplyDelegate(ObdaLioReply);
-                    obdaLio = new ObdaLio(firstIpAddress, hnrd, false);
+                    obdaLio = new ObdaLio.ObdaLio(firstIpAddress, hnrd, false);
                     foreach (string ip in routerIPs) {
                         AddIP(ip);
                     }
@@ -302,7 +302,7 @@ namespace SceneSet.Shared
                     this,
                     ObdaLioCommand.ObdaLioCommandIndex.QueryGroups,
                     "",
-                    false);
+                    false, null);
             }
         }
 
@@ -344,7 +344,7 @@ namespace SceneSet.Shared
             // message is being investigated by Elvotra with a view to a full explanation and fix in a later firmware update. For the
             // time being we also treat a "0: Undefined error" ObdaLio "Reply message text" malformed result as an Ack.
             if (
-                ReplyParser.MessageError == TargetedMessage.MessageError.NoError ||
+                ReplyParser.MessageError == TargetedMessage.MessageError.Success ||
                 (ReplyParser.MessageError == TargetedMessage.MessageError.ObdaLioError && ReplyParser.MessageErrorNumber == 0)
                 )
             {
@@ -367,7 +367,7 @@ namespace SceneSet.Shared
 
         private void HandleReplyToQuerySceneNames(IPAddress ipAddress, ObdaLioReplyParser ReplyParser)
         {
-            if (ReplyParser.MessageError == TargetedMessage.MessageError.NoError) {
+            if (ReplyParser.MessageError == TargetedMessage.MessageError.Success) {
                 ObdaLio.SceneNamesReplyParser sceneNamesReplyParser = (ObdaLio.SceneNamesReplyParser)ReplyParser;
 
                 foreach (RouterSceneName rsn in sceneNamesReplyParser.SceneNames) {
@@ -385,7 +385,7 @@ namespace SceneSet.Shared
 
         private void HandleReplyToQueryGroups(IPAddress ipAddress, ObdaLioReplyParser ReplyParser)
         {
-            if (ReplyParser.MessageError == TargetedMessage.MessageError.NoError) {
+            if (ReplyParser.MessageError == TargetedMessage.MessageError.Success) {
                 groupsState = ObdaLioGroup.States.Discovering;
                 HashSet<int> groupNumbers = ((GroupsReplyParser)ReplyParser).Groups;
                 expectedNumberOfGroups = groupNumbers.Count;
@@ -466,22 +466,22 @@ namespace SceneSet.Shared
         {
             if (groupPage != null) {
                 switch (button.Type) {
-                    case AppButton.ButtonType.Preset:
-                    case AppButton.ButtonType.Scene:
+                    case AppButton.ButtonType.SceneRecall:
                         // ObdaLio press-and-hold mode is in use for setting levels with the fade-channel operation.
                         // This command just recalls a scene which is intended to be normal level 100.
                         uint[] blockScene = MainPage.GetBlockSceneNums(button.Action);
                         SceneRecall(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockScene[0], blockScene[1]);
                         break;
                     case AppButton.ButtonType.Off:
+                    case AppButton.ButtonType.ToggleOnOff:
                         uint[] blockSceneNums = MainPage.GetBlockSceneNums(button.Action);
                         ToggleOnOff(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockSceneNums[0]);
                         break;
-                    case AppButton.ButtonType.Up:
-                    case AppButton.ButtonType.Down:
+                    case AppButton.ButtonType.RaiseLevel:
+                    case AppButton.ButtonType.LowerLevel:
                         var cmd = LumoCommand.GroupRaiseLevel;
                         int levelIncrement = 1;
-                        if (button.Type == AppButton.ButtonType.Down) {
+                        if (button.Type == AppButton.ButtonType.LowerLevel) {
                             cmd = LumoCommand.GroupLowerLevel;
                             levelIncrement = -1;
                         }
@@ -517,17 +517,17 @@ namespace SceneSet.Shared
         public void ButtonUp(AppButton button, GroupPage groupPage)
         {
             switch (button.Type) {
-                case AppButton.ButtonType.Preset:
-                case AppButton.ButtonType.Scene:
+                case AppButton.ButtonType.SceneRecall:
                     uint[] blockScene = MainPage.GetBlockSceneNums(button.Action);
                     SceneRecall(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockScene[0], blockScene[1]);
                     break;
                 case AppButton.ButtonType.Off:
+                case AppButton.ButtonType.ToggleOnOff:
                     uint[] blockSceneNums = MainPage.GetBlockSceneNums(button.Action);
                     ToggleOnOff(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockSceneNums[0]);
                     break;
-                case AppButton.ButtonType.Up:
-                case AppButton.ButtonType.Down:
+                case AppButton.ButtonType.RaiseLevel:
+                case AppButton.ButtonType.LowerLevel:
                     timerMutex.WaitOne();
                     timerType = TimerType.Stopped;  // Stop the repeat timer
                     timerMutex.ReleaseMutex();

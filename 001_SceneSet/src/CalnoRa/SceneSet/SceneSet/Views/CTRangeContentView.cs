@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
 
 using SceneSet.Resx;
-using SceneSet.Controls;
 
 namespace SceneSet
 {

@@ -788,7 +788,7 @@ namespace SceneSet
             {
                 LoLiteButtons();
 
-                if (orbitsControl.ActiveOrbitType == OrbitsControlView.OrbitType.Brill) // Brill
+                if (orbitsControl.ActiveOrbitType == OrbitsControlView.OrbitType.level) // Brill
                 {
                     if (prevOrbitVals.level != orbitsControl.Level)
                     {

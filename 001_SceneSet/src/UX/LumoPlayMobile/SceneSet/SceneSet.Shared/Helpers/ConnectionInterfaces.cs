@@ -77,9 +77,9 @@ namespace SceneSet.PlatformHelpers
 
         void ListenForAllWorkgroups(int listenPeriod);
 
-        void ListenForWorkgroup(string workgroup, int listenPeriod);
+        void ListenForWorkgroup(string workgroup, int listenPeriod = 10);
 
-        string GetLastHeardRouterIP(string workgroup, bool includeNonRealRouters);
+        string GetLastHeardRouterIP(string workgroup, bool includeNonRealRouters = true);
         
         List<string> GetRouterIPAddressesInWorkgroup(string workgroup);
 

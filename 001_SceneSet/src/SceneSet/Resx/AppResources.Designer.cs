@@ -12,14 +12,14 @@ namespace SceneSet.Resx {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class AppResources_fr {
+    internal class AppResources {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
         private static global::System.Globalization.CultureInfo resourceCulture;
 
         [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        internal AppResources_fr() {
+        internal AppResources() {
         }
         
         /// <summary>
@@ -29,7 +29,7 @@ namespace SceneSet.Resx {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SceneSet.Resx.AppResources.fr", global::System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(AppResources_fr)).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SceneSet.Resx.AppResources", global::System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(AppResources)).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
@@ -474,6 +474,15 @@ namespace SceneSet.Resx {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Groupe de démonstration.
+        /// </summary>
+        internal static string DemoWorkgroup {
+            get {
+                return ResourceManager.GetString("DemoWorkgroup", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to SceneSet a été developpé au département de génie biomédical pour Pelredex Designs.
         /// </summary>
         internal static string DevelopedByMsgTxt {
@@ -672,6 +681,15 @@ namespace SceneSet.Resx {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to 40 minutes.
+        /// </summary>
+        internal static string FortyMinutesTxt {
+            get {
+                return ResourceManager.GetString("FortyMinutesTxt", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Groupe trouvé: .
         /// </summary>
         internal static string FoundWorkgroupTxt {
@@ -830,6 +848,15 @@ namespace SceneSet.Resx {
         internal static string LevelTxt {
             get {
                 return ResourceManager.GetString("LevelTxt", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Licences open source.
+        /// </summary>
+        internal static string Licences {
+            get {
+                return ResourceManager.GetString("Licences", resourceCulture);
             }
         }
         
@@ -1059,6 +1086,15 @@ namespace SceneSet.Resx {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Nouveau système détecté. Entrer le mot de passe administrateur:.
+        /// </summary>
+        internal static string Newsystem {
+            get {
+                return ResourceManager.GetString("Newsystem", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to <aucune connexion>.
         /// </summary>
         internal static string NoConnectionTxt {
@@ -1158,6 +1194,15 @@ namespace SceneSet.Resx {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Échec de la configuration des boutons du panneau.
+        /// </summary>
+        internal static string PanelButtonConfigFailure {
+            get {
+                return ResourceManager.GetString("PanelButtonConfigFailure", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Nom du panneau:.
         /// </summary>
         internal static string PanelNameTxt {
@@ -1172,6 +1217,15 @@ namespace SceneSet.Resx {
         internal static string PanelSettingsPageTxt {
             get {
                 return ResourceManager.GetString("PanelSettingsPageTxt", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Panneau à jour.
+        /// </summary>
+        internal static string PanelUpToDate {
+            get {
+                return ResourceManager.GetString("PanelUpToDate", resourceCulture);
             }
         }
         
@@ -1397,6 +1451,15 @@ namespace SceneSet.Resx {
         internal static string SceneRecallTxt {
             get {
                 return ResourceManager.GetString("SceneRecallTxt", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to SceneSet.
+        /// </summary>
+        internal static string SceneSetTxt {
+            get {
+                return ResourceManager.GetString("SceneSetTxt", resourceCulture);
             }
         }
         
@@ -1680,6 +1743,15 @@ namespace SceneSet.Resx {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to 20 minutes.
+        /// </summary>
+        internal static string TwentyMinutesTxt {
+            get {
+                return ResourceManager.GetString("TwentyMinutesTxt", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to 2 minutes.
         /// </summary>
         internal static string TwoMinutesTxt {
@@ -1757,6 +1829,15 @@ namespace SceneSet.Resx {
         internal static string UsingFixedIPAddressTxt {
             get {
                 return ResourceManager.GetString("UsingFixedIPAddressTxt", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Historique des versions.
+        /// </summary>
+        internal static string Versions {
+            get {
+                return ResourceManager.GetString("Versions", resourceCulture);
             }
         }
         

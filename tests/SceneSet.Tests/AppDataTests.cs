@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace SceneSet.Tests
+{
+    public class AppDataDigiDimTests
+    {
+        // picker index 0-15 is DALI group 0x40 + n, 16 is broadcast 127: the mapping IndexToSceneConverter encodes
+        [Fact]
+        public void DestinationConversionBothWays()
+        {
+            IndexToSceneConverter converter = new IndexToSceneConverter();
+
+            Assert.Equal(17, AppData.DigiDimDestinationConversion.Count);
+            for (int index = 0; index <= 16; index++)
+            {
+                uint destination = index == 16 ? 127u : (uint)(0x40 + index);
+
+                // as EditControlPage reads it: index -> destination, destination -> index
+                Assert.Equal(destination, (uint)AppData.DigiDimDestinationConversion.Where(entry => entry.Key == index).FirstOrDefault().Value);
+                Assert.Equal(index, AppData.DigiDimDestinationConversion.Where(entry => entry.Value == destination).FirstOrDefault().Key);
+
+                Assert.Equal((int)destination, converter.ConvertBack(index, typeof(int), null, null));
+                Assert.Equal(index, converter.Convert((int)destination, typeof(int), null, null));
+            }
+
+            Assert.Equal(AppData.DigiDimDestinationConversion.Keys, AppData.DigiDimLightingDestinations.Keys);
+        }
+    }
+
+    public class AppDataLoginTests
+    {
+        [Fact]
+        public void LoginExpiry()
+        {
+            AppData.LoginDateTime = default(DateTime);
+            Assert.True(AppData.IsLoginExpired());
+
+            AppData.LoginDateTime = DateTime.Now;
+            Assert.False(AppData.IsLoginExpired());
+
+            AppData.LoginDateTime = DateTime.Now.AddHours(-1);
+            Assert.True(AppData.IsLoginExpired());
+        }
+
+        [Fact]
+        public void RollingLoginExtendsOnlyLiveLogin()
+        {
+            DateTime live = DateTime.Now.AddMinutes(-1);
+            AppData.LoginDateTime = live;
+            AppData.CheckRollingLogin();
+            Assert.True(AppData.LoginDateTime > live);
+            Assert.False(AppData.IsLoginExpired());
+
+            DateTime expired = DateTime.Now.AddHours(-1);
+            AppData.LoginDateTime = expired;
+            AppData.CheckRollingLogin();
+            Assert.Equal(expired, AppData.LoginDateTime);
+            Assert.True(AppData.IsLoginExpired());
+
+            AppData.LoginDateTime = default(DateTime);
+            AppData.CheckRollingLogin();
+            Assert.True(AppData.IsLoginExpired());
+        }
+    }
+
+    public class AppDataFirmwareTests
+    {
+        // versions of the bundled files in src/Texts, major << 8 | minor
+        [Fact]
+        public void VersionsFromEmbeddedFiles()
+        {
+            Assert.Equal(0x030A, AppData.getSTMFirmVersion(""));
+            Assert.Equal(0x040A, AppData.getSTMFirmVersion("_GenOnePointFive"));
+            Assert.Equal(0x020A, AppData.getBLEFirmVersion());
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("_GenOnePointFive")]
+        public void StmImageMatchesItsGeneration(string ext)
+        {
+            bootloader_Update update = AppData.createStmbootList(ext);
+            Assert.NotEmpty(update.blocks);
+
+            // a panel running this image is of the generation whose file it came from
+            PelredexPanel panel = new PelredexPanel();
+            panel.setGeneration(AppData.getSTMFirmVersion(ext));
+            Assert.Equal(ext, panel.getPelredexGenerationUpdateFileExt());
+
+            string[] parts = update.version.Split('.');
+            Assert.Equal(AppData.getSTMFirmVersion(ext), (ushort)((int.Parse(parts[0]) << 8) | int.Parse(parts[1])));
+        }
+
+        // header line, then rows ":" arrayId rowNum length data checksum with a valid checksum
+        [Fact]
+        public void BleImageIsCyacd()
+        {
+            List<string> lines = AppData.createBlebootList();
+
+            Assert.True(lines.Count > 1);
+            Assert.DoesNotContain(":", lines[0]);
+            foreach (string row in lines.Skip(1))
+            {
+                Assert.StartsWith(":", row);
+                byte[] bytes = Convert.FromHexString(row.Substring(1));
+                Assert.Equal(bytes[3] << 8 | bytes[4], bytes.Length - 6);
+                Assert.Equal(0, bytes.Sum(b => b) & 0xFF);
+            }
+        }
+    }
+}

@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using ObdaLio;
+using SceneSet.Discovery;
+using Xunit;
+
+namespace SceneSet.Tests
+{
+    [CollectionDefinition("Sockets", DisableParallelization = true)]
+    public class SocketsCollection
+    {
+    }
+
+    public class ObdaLioCommandTests
+    {
+        // Arguments as ObdaLioComms passes them for group 7; texts from notes/protocols.md appendix
+        [Theory]
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.RecallSceneGroup, 1, 3, 0, 0, 0, 200, "V:2,C:11,A:1,K:0,G:7,B:1,S:3,F:200")]
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.RecallSceneGroup, 2, 1, 1, 0, 0, 200, "V:2,C:11,A:1,K:1,G:7,B:2,S:1,F:200")]
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.DirectLevelGroup, 0, 0, 0, 0, 200, 15, "V:2,C:13,A:1,G:7,L:200,F:15")]
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.DirectLevelGroup, 0, 0, 0, 0, 255, 15, "V:2,C:13,A:1,G:7,F:15")]
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.DirectLevelGroup, 0, 0, 250, 0, 254, 15, "V:2,C:13,A:1,G:7,M:250,L:254,F:15")]
+        // x,y = 0.3127,0.3290 packed as ObdaLioComms.GroupXY packs them
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.DirectLevelGroup, 0, 0, 0, (20493 << 16) + 21561, 254, 15, "V:2,C:13,A:1,G:7,CX:0.31;CY:0.33,L:254,F:15")]
+        // lower level; raise is the same with P:1
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.ModifyProportionGroup, 0, 0, 0, -1, 0, 15, "V:2,C:17,A:1,P:-1,G:7,F:15")]
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.QueryGroups, 0, 0, 0, 0, 0, 0, "V:2,C:165,A:1")]
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.QueryDescriptionGroup, 0, 0, 0, 0, 0, 0, "V:2,C:105,A:1,G:7")]
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.QuerySceneNames, 0, 0, 0, 0, 0, 0, "V:2,C:166,A:1")]
+        public void CommandText(ObdaLioCommand.ObdaLioCommandIndex index, int block, int scene, int konstantLight, int proportion, int level, int fade, string expected)
+        {
+            ObdaLioCommand command = ObdaLioCommand.CommandFromIndex(index, 7, block, scene, 0, konstantLight, proportion, level, fade, 0, "");
+
+            Assert.Equal(expected, command.ToAscii());
+        }
+
+        [Fact]
+        public void GroupsReply_KeepsNonZeroNumbersUpTo16383()
+        {
+            var parser = (GroupsReplyParser)Parse(ObdaLioCommand.ObdaLioCommandIndex.QueryGroups, "1,2, 7 -3 0 16384");
+
+            Assert.Equal(new[] { -3, 1, 2, 7 }, parser.Groups.OrderBy(g => g));
+        }
+
+        [Fact]
+        public void SceneNamesReply_NumbersScenesPerBlockOf16AndDropsMalformedItems()
+        {
+            var parser = (SceneNamesReplyParser)Parse(ObdaLioCommand.ObdaLioCommandIndex.QuerySceneNames, "7.1.1@Bright,7.1.2:Dim,7.2.1@Evening,7.1.3@Rm: A,bad");
+
+            Assert.Equal(new[] { "7/1/Bright", "7/2/Dim", "7/17/Evening" }, parser.SceneNames.Select(s => s.Group + "/" + s.Scene + "/" + s.Name));
+        }
+
+        static ObdaLioReplyParser Parse(ObdaLioCommand.ObdaLioCommandIndex index, string payload)
+        {
+            return ObdaLioCommand.CommandFromIndex(index, 0, 0, 0, 0, 0, 0, 0, 0, 0, "").ParseReply(payload, TargetedMessage.MessageError.Success);
+        }
+    }
+
+    [Collection("Sockets")]
+    public class ObdaLioSocketTests : IObdaLioReceiver
+    {
+        readonly BlockingCollection<(ObdaLioCommand Command, ObdaLioReplyParser Parser)> replies = new BlockingCollection<(ObdaLioCommand, ObdaLioReplyParser)>();
+
+        void IObdaLioReceiver.ObdaLioReply(IPAddress ipAddress, ObdaLioCommand obdaLioCommand, ObdaLioReplyParser ReplyParser)
+        {
+            replies.Add((obdaLioCommand, ReplyParser));
+        }
+
+        [Fact]
+        public void TCPConn_SplitsRouterRepliesIntoSuccessPayloadAndErrorNumber()
+        {
+            var router = new TcpListener(IPAddress.Loopback, 50000);
+            router.Start();
+            var clients = new List<TcpClient>();
+            Task.Run(() => PlayRouter(router, clients));
+
+            var obdaLio = new ObdaLio.ObdaLio(IPAddress.Loopback, ((IObdaLioReceiver)this).ObdaLioReply, false);
+            try
+            {
+                obdaLio.SendCommand(this, ObdaLioCommand.CommandFromIndex(ObdaLioCommand.ObdaLioCommandIndex.QueryDescriptionGroup, 7, 0, 0, 0, 0, 0, 0, 0, 0, ""), false, IPAddress.Loopback);
+                obdaLio.SendCommand(this, ObdaLioCommand.CommandFromIndex(ObdaLioCommand.ObdaLioCommandIndex.RecallSceneGroup, 7, 1, 3, 0, 0, 0, 0, 200, 0, ""), true, IPAddress.Loopback);
+
+                var byCommand = new Dictionary<ObdaLioCommand.ObdaLioCommandIndex, ObdaLioReplyParser>();
+                while (byCommand.Count < 2 && replies.TryTake(out var reply, TimeSpan.FromSeconds(15)))
+                {
+                    byCommand[reply.Command.obdaLioCommandIndex] = reply.Parser;
+                }
+
+                Assert.Equal(2, byCommand.Count);
+                var name = byCommand[ObdaLioCommand.ObdaLioCommandIndex.QueryDescriptionGroup];
+                var recall = byCommand[ObdaLioCommand.ObdaLioCommandIndex.RecallSceneGroup];
+                Assert.Equal(TargetedMessage.MessageError.Success, name.MessageError);
+                Assert.Equal("Kitchen", name.ReplyText);
+                Assert.Equal(TargetedMessage.MessageError.ObdaLioError, recall.MessageError);
+                Assert.Equal(3, recall.MessageErrorNumber);
+            }
+            finally
+            {
+                obdaLio.Dispose();
+                router.Stop();
+                lock (clients)
+                {
+                    clients.ForEach(c => c.Close());
+                }
+            }
+        }
+
+        // Answers each ">cmd#" frame: a group name for 105, error 3 for anything else
+        static void PlayRouter(TcpListener router, List<TcpClient> clients)
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = router.AcceptTcpClient();
+                    lock (clients)
+                    {
+                        clients.Add(client);
+                    }
+                    Task.Run(() =>
+                    {
+                        try
+                        {
+                            NetworkStream stream = client.GetStream();
+                            var buffer = new byte[4096];
+                            string pending = "";
+                            int count;
+                            while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+                            {
+                                pending += Encoding.ASCII.GetString(buffer, 0, count);
+                                int end;
+                                while ((end = pending.IndexOf('#')) >= 0)
+                                {
+                                    string frame = pending.Substring(1, end - 1);
+                                    pending = pending.Substring(end + 1);
+                                    string answer = frame.Contains(",C:105,") ? "?" + frame + "=Kitchen#" : "!" + frame + "=3#";
+                                    byte[] bytes = Encoding.ASCII.GetBytes(answer);
+                                    stream.Write(bytes, 0, bytes.Length);
+                                }
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    });
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+
+    [Collection("Sockets")]
+    public class DiscoListenerTests
+    {
+        [Theory]
+        [InlineData(DiscoVersion.Disco_v4, 4250, 88, 39, 12, 44)]
+        [InlineData(DiscoVersion.Disco_v5, 60000, 384, 11, 32, 320)]
+        public void Datagram_GivesSourceIPWorkgroupAndSerial_AndBusyOnesAreIgnored(DiscoVersion version, int port, int length, int flagsAt, int serialAt, int workgroupAt)
+        {
+            var heard = new BlockingCollection<string>();
+            var listener = new DiscoListener((ip, workgroup, serial) => heard.Add(ip + "/" + workgroup + "/" + serial), version);
+            try
+            {
+                using (var router = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                {
+                    var target = new IPEndPoint(IPAddress.Loopback, port);
+                    byte[] packet = Datagram(length, flagsAt, false, serialAt, 111111, workgroupAt, "MyWorkgroup");
+                    string first = null;
+                    // the listener binds on its own task: repeat until it hears
+                    for (int i = 0; i < 50 && first == null; i++)
+                    {
+                        router.Send(packet, packet.Length, target);
+                        heard.TryTake(out first, 100);
+                    }
+                    Assert.Equal("127.0.0.1/MyWorkgroup/111111", first);
+
+                    byte[] busy = Datagram(length, flagsAt, true, serialAt, 222222, workgroupAt, "Busy");
+                    byte[] last = Datagram(length, flagsAt, false, serialAt, 0x12345678, workgroupAt, "Last");
+                    router.Send(busy, busy.Length, target);
+                    router.Send(last, last.Length, target);
+
+                    string next;
+                    do
+                    {
+                        Assert.True(heard.TryTake(out next, 5000));
+                        Assert.DoesNotContain("Busy", next);
+                    }
+                    while (next != "127.0.0.1/Last/305419896");
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        static byte[] Datagram(int length, int flagsAt, bool busy, int serialAt, int serial, int workgroupAt, string workgroup)
+        {
+            var packet = new byte[length];
+            packet[flagsAt] = (byte)(busy ? 0x02 : 0x00);
+            packet[serialAt] = (byte)(serial >> 24);
+            packet[serialAt + 1] = (byte)(serial >> 16);
+            packet[serialAt + 2] = (byte)(serial >> 8);
+            packet[serialAt + 3] = (byte)serial;
+            Encoding.UTF8.GetBytes(workgroup).CopyTo(packet, workgroupAt);
+            return packet;
+        }
+    }
+}
