@@ -109,8 +109,10 @@ namespace Xamarin.Forms
         public static readonly BindableProperty OpacityProperty = BindableProperty.Create(nameof(Opacity), typeof(double), typeof(VisualElement), 1.0);
         public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(nameof(BackgroundColor), typeof(Color), typeof(VisualElement), Color.Default);
         public static readonly BindableProperty BackgroundProperty = BindableProperty.Create(nameof(Background), typeof(Brush), typeof(VisualElement), null);
-        public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(nameof(WidthRequest), typeof(double), typeof(VisualElement), -1.0);
-        public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(nameof(HeightRequest), typeof(double), typeof(VisualElement), -1.0);
+        public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(nameof(WidthRequest), typeof(double), typeof(VisualElement), -1.0,
+            propertyChanged: (b, o, n) => ((VisualElement)b).RequestChanged());
+        public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(nameof(HeightRequest), typeof(double), typeof(VisualElement), -1.0,
+            propertyChanged: (b, o, n) => ((VisualElement)b).RequestChanged());
         public static readonly BindableProperty MinimumWidthRequestProperty = BindableProperty.Create(nameof(MinimumWidthRequest), typeof(double), typeof(VisualElement), -1.0);
         public static readonly BindableProperty MinimumHeightRequestProperty = BindableProperty.Create(nameof(MinimumHeightRequest), typeof(double), typeof(VisualElement), -1.0);
         public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(nameof(TranslationX), typeof(double), typeof(VisualElement), 0.0);
@@ -172,6 +174,12 @@ namespace Xamarin.Forms
 
         protected virtual void OnSizeAllocated(double width, double height)
         {
+        }
+
+        void RequestChanged()
+        {
+            if (Parent is Layout layout && layout.Width >= 0)
+                layout.ForceLayout();
         }
 
         public SizeRequest Measure(double widthConstraint, double heightConstraint, MeasureFlags flags = MeasureFlags.None)
@@ -331,6 +339,14 @@ namespace Xamarin.Forms
         {
             base.OnSizeAllocated(width, height);
             LayoutChildren(0, 0, width, height);
+        }
+
+        /* a child added to a layout that already has its size gets its place at once */
+        protected override void OnChildAdded(Element child)
+        {
+            base.OnChildAdded(child);
+            if (Width >= 0)
+                LayoutChildren(0, 0, Width, Height);
         }
 
         public void RaiseChild(View view)

@@ -139,7 +139,14 @@ namespace Xamarin.Forms
     public class ContentPage : Page
     {
         public static readonly BindableProperty ContentProperty = BindableProperty.Create(nameof(Content), typeof(View), typeof(ContentPage), null,
-            propertyChanged: (b, o, n) => { ((Element)b).ReleaseChild((Element)o); ((Element)b).AdoptChild((Element)n); });
+            propertyChanged: (b, o, n) =>
+            {
+                var page = (ContentPage)b;
+                page.ReleaseChild((Element)o);
+                page.AdoptChild((Element)n);
+                if (page.Width >= 0)
+                    ((View)n)?.Layout(new Rectangle(0, 0, page.Width, page.Height));
+            });
 
         public View Content { get => (View)GetValue(ContentProperty); set => SetValue(ContentProperty, value); }
 

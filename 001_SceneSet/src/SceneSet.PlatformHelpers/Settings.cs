@@ -11,7 +11,7 @@ namespace SceneSet.PlatformHelpers
 {
     public static class Settings
     {
-        public enum ConnectionType { NotSet, ObdaLio, Pelredex, Demo } // 0, 1, 2, 3
+        public enum ConnectionType { NotSet, ObdaLio, Pelredex, Demo, Wyze } // 0, 1, 2, 3
 		public enum ConnectionMethod { ConnectToLast, ConnectToAnyKnown, ConnectToNearestKnown } // 0, 1, 2
 
         private const string ConnectionKey = "ConnectionKey";

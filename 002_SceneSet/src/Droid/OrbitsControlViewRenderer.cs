@@ -6,7 +6,11 @@ using SceneSet.PlatformHelpers;
 using Android.Graphics;
 using System.Drawing;
 using Xamarin.Forms.Platform.Android;
+using System.Collections.Generic;
+using Android.Content;
+using Android.Views;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(SceneSet.OrbitsControlView), typeof(SceneSet.Droid.OrbitsControlViewRenderer))]
 namespace SceneSet.Droid
 {
 	public class Orbit
@@ -345,7 +349,7 @@ namespace SceneSet.Droid
 					gradientMatrix2.PostTranslate(center.X, center.Y);
 					levelGradient.SetLocalMatrix(gradientMatrix2);
 				}
-				else if(orbitType == OrbitsControlView.OrbitType.ct)
+				else if(orbitType == OrbitsControlView.OrbitType.CT)
 				{
 					float[] positions = new float[OrbitsControlViewRenderer.defaultTemperatures.Count];
 					int[] colours = new int[OrbitsControlViewRenderer.defaultTemperatures.Count];
@@ -560,7 +564,7 @@ namespace SceneSet.Droid
 				paint.Color = blobColour;
 				returnVal = level;
 			}
-			else if (orbitType == OrbitsControlView.OrbitType.ct)
+			else if (orbitType == OrbitsControlView.OrbitType.CT)
 			{
 				Android.Graphics.Color bCol = OrbitsControlViewRenderer.defaultTemperatures.ElementAt(0).color.ToAndroid();
 
@@ -674,6 +678,633 @@ namespace SceneSet.Droid
 			mireds = m;
 			kelvin = k;
 			color = c;
+		}
+	}
+
+	public class OrbitsControlViewRenderer : ViewRenderer
+	{
+		//orbits run clockwise from bottom left to bottom right, the cut-out is at the bottom
+		public static double orbitStartAngle = 135;
+		public static double orbitEndAngle = 45;
+		public static double orbitCenterOfCutout = 90;
+		public static double orbitSweepAngle = 270;
+		public static double degreeInRadians = Math.PI / 180;
+
+		//hue and level (0-1) for each degree along an orbit
+		public static double gradientStep = 360 / orbitSweepAngle;
+		public static double levelStep = 1 / orbitSweepAngle;
+
+		//warm to cool over the CT slider's mired range, one colour for each quarter of the circle
+		public static List<CTDefault> defaultTemperatures = new List<CTDefault>
+		{
+			new CTDefault(400, 2500, new Xamarin.Forms.Color(1, 170 / 255.0, 18 / 255.0)),
+			new CTDefault(300, 3330, new Xamarin.Forms.Color(1, 209 / 255.0, 123 / 255.0)),
+			new CTDefault(200, 5000, new Xamarin.Forms.Color(189 / 255.0, 228 / 255.0, 249 / 255.0)),
+			new CTDefault(100, 10000, new Xamarin.Forms.Color(127 / 255.0, 210 / 255.0, 1.0))
+		};
+
+		public static int animationInterval = 10;
+		const int InvalidPointerId = -1;
+
+		OrbitsControlView orbitsControlView;
+		List<Orbit> orbits = new List<Orbit>();
+		Orbit levelOrbit;
+		Orbit ctOrbit;
+		Orbit hueOrbit;
+		Orbit saturationOrbit;
+		Orbit selectedOrbit;
+
+		Paint paint = new Paint();
+		OrbitTimerState timerState;
+		TimerCallback timerDelegate;
+		bool animating;
+
+		int activePointerId = InvalidPointerId;
+		float xTouch;
+		float yTouch;
+		float centerX;
+		float centerY;
+		float orbitSpacing;
+		float swatchRadius;
+		bool swatchTouched;
+
+		float hue = 0;
+		float saturation = 1;
+		float level = 1;
+
+		public OrbitsControlViewRenderer(Context context) : base(context)
+		{
+			SetWillNotDraw(false);
+			timerState = new OrbitTimerState();
+			timerDelegate = OnAnimationFrame;
+		}
+
+		public static double TouchPosToRadians(double xTouch, double yTouch, double centerX, double centerY)
+		{
+			double radians = Math.Atan2(yTouch - centerY, xTouch - centerX);
+
+			if (radians < 0)
+			{
+				radians = radians + 2 * Math.PI;
+			}
+
+			return radians;
+		}
+
+		public static double RadiansToDegrees(double radians)
+		{
+			return radians / degreeInRadians;
+		}
+
+		public static double DegreesToRadians(double degrees)
+		{
+			return degrees * degreeInRadians;
+		}
+
+		public static System.Drawing.PointF ConstrainTouchPosToCircle(float radians, float radius, float centerX, float centerY)
+		{
+			return new System.Drawing.PointF(centerX + radius * (float)Math.Cos(radians), centerY + radius * (float)Math.Sin(radians));
+		}
+
+		protected override void OnElementChanged(ElementChangedEventArgs<Xamarin.Forms.View> e)
+		{
+			base.OnElementChanged(e);
+
+			if (e.NewElement != null)
+			{
+				orbitsControlView = (OrbitsControlView)e.NewElement;
+				CreateOrbits();
+			}
+		}
+
+		protected override void OnElementPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+		{
+			base.OnElementPropertyChanged(sender, e);
+
+			if (e.PropertyName == OrbitsControlView.OrbitControlTypeProperty.PropertyName)
+			{
+				CreateOrbits();
+				Invalidate();
+			}
+			else if (e.PropertyName == OrbitsControlView.LevelTypeProperty.PropertyName)
+			{
+				SetLevelType();
+				Invalidate();
+			}
+			else if (e.PropertyName == OrbitsControlView.SetOrbitsProperty.PropertyName)
+			{
+				if (hueOrbit != null)
+				{
+					SetOrbitsToRGB();
+				}
+				Invalidate();
+			}
+			else if (e.PropertyName == OrbitsControlView.MinimisedProperty.PropertyName)
+			{
+				foreach (Orbit orbit in orbits)
+				{
+					if (orbitsControlView.Minimised)
+					{
+						orbit.Minimise();
+					}
+					else
+					{
+						orbit.StandardOrbit();
+					}
+				}
+				StartAnimation();
+				Invalidate();
+			}
+			else if ((e.PropertyName == OrbitsControlView.LevelOrbitDisabledProperty.PropertyName) ||
+				(e.PropertyName == OrbitsControlView.CtOrbitDisabledProperty.PropertyName) ||
+				(e.PropertyName == OrbitsControlView.RgbOrbitDisabledProperty.PropertyName) ||
+				(e.PropertyName == OrbitsControlView.SaturationOrbitDisabledProperty.PropertyName))
+			{
+				SetOrbitsDisabled();
+				Invalidate();
+			}
+			else if (e.PropertyName == OrbitsControlView.ShowBackgroundProperty.PropertyName)
+			{
+				Invalidate();
+			}
+		}
+
+		void CreateOrbits()
+		{
+			List<Orbit> newOrbits = new List<Orbit>();
+
+			ctOrbit = null;
+			hueOrbit = null;
+			saturationOrbit = null;
+			selectedOrbit = null;
+
+			if (orbitsControlView.OrbitControlType == GroupPage.OrbitControlType.CT)
+			{
+				ctOrbit = new Orbit((float)orbitStartAngle, 0, Android.Graphics.Color.White, OrbitsControlView.OrbitType.CT);
+				newOrbits.Add(ctOrbit);
+			}
+			else if ((orbitsControlView.OrbitControlType == GroupPage.OrbitControlType.RGB_APP) ||
+				(orbitsControlView.OrbitControlType == GroupPage.OrbitControlType.RGB_LIGHT))
+			{
+				hueOrbit = new Orbit((float)orbitStartAngle, 0, Android.Graphics.Color.Red, OrbitsControlView.OrbitType.hue);
+				saturationOrbit = new Orbit((float)orbitEndAngle, 100, Android.Graphics.Color.Red, OrbitsControlView.OrbitType.saturation);
+				newOrbits.Add(hueOrbit);
+				newOrbits.Add(saturationOrbit);
+			}
+
+			//every type has a level orbit, innermost
+			levelOrbit = new Orbit((float)orbitEndAngle, 100, Android.Graphics.Color.White, OrbitsControlView.OrbitType.level);
+			newOrbits.Add(levelOrbit);
+
+			orbits = newOrbits;
+			hue = 0;
+			saturation = 1;
+			level = 1;
+
+			if (ctOrbit != null)
+			{
+				SetCTLimits();
+				SetOrbitToRatio(ctOrbit, 0.5);
+			}
+
+			SetLevelType();
+
+			if (orbitsControlView.OrbitControlType == GroupPage.OrbitControlType.RGB_APP)
+			{
+				SetOrbitsToRGB();
+			}
+
+			SetOrbitsDisabled();
+			SizeOrbits(Width, Height);
+		}
+
+		void SetLevelType()
+		{
+			switch (orbitsControlView.LevelType)
+			{
+				case OrbitsControlView.LvlControlType.Proportional:
+					//-100 to 100, snapping to 0 in the middle
+					levelOrbit.lowerLimit = -100;
+					levelOrbit.upperLimit = 100;
+					levelOrbit.orbitRange = 200;
+					levelOrbit.defaultValue = 0;
+					levelOrbit.ignoreSnap = false;
+					SetOrbitToRatio(levelOrbit, 0.5);
+					break;
+				case OrbitsControlView.LvlControlType.DirectLevel:
+				case OrbitsControlView.LvlControlType.DigiDim:
+					//DALI arc level 0 to 254
+					levelOrbit.lowerLimit = 0;
+					levelOrbit.upperLimit = 254;
+					levelOrbit.orbitRange = 254;
+					levelOrbit.defaultValue = 254;
+					levelOrbit.ignoreSnap = true;
+					SetOrbitToRatio(levelOrbit, 1);
+					break;
+				default:
+					//Reset: the type set next puts the orbit back
+					break;
+			}
+		}
+
+		//the CT orbit runs over the page's mired range, warm at the start
+		void SetCTLimits()
+		{
+			ctOrbit.lowerLimit = (int)AppData.CurrentGroup.LowestMired;
+			ctOrbit.upperLimit = (int)AppData.CurrentGroup.HighestMired;
+			ctOrbit.orbitRange = ctOrbit.upperLimit - ctOrbit.lowerLimit;
+		}
+
+		uint GetMireds()
+		{
+			return (uint)(ctOrbit.upperLimit + ctOrbit.lowerLimit - ctOrbit.currentOrbitValue);
+		}
+
+		Android.Graphics.Color CTColour(uint mireds)
+		{
+			CTDefault nearest = defaultTemperatures.OrderBy(ct => Math.Abs(ct.mireds - (int)mireds)).First();
+
+			return nearest.color.ToAndroid();
+		}
+
+		//puts the blob at a ratio (0-1) along the orbit and takes the orbit's value from there
+		void SetOrbitToRatio(Orbit orbit, double ratio)
+		{
+			double degrees = orbitStartAngle + ratio * orbitSweepAngle;
+
+			if (degrees >= 360)
+			{
+				degrees = degrees - 360;
+			}
+
+			orbit.touchDegrees = degrees;
+			orbit.GetAdjustedDegrees();
+			orbit.GetCurrOrbitVal();
+		}
+
+		//sets the colour orbits from the view's RGB (SetRGB)
+		void SetOrbitsToRGB()
+		{
+			float[] hsv = new float[3];
+			Android.Graphics.Color.RGBToHSV(orbitsControlView.Red, orbitsControlView.Green, orbitsControlView.Blue, hsv);
+
+			hue = hsv[0];
+			saturation = hsv[1];
+			SetOrbitToRatio(hueOrbit, hue / 360);
+			SetOrbitToRatio(saturationOrbit, saturation);
+
+			//only an app colour takes its brightness from the level orbit
+			if (orbitsControlView.OrbitControlType == GroupPage.OrbitControlType.RGB_APP)
+			{
+				level = hsv[2];
+				SetOrbitToRatio(levelOrbit, level);
+			}
+		}
+
+		void SetOrbitsDisabled()
+		{
+			levelOrbit.OrbitDisabled = orbitsControlView.LevelOrbitDisabled;
+
+			if (ctOrbit != null)
+			{
+				ctOrbit.OrbitDisabled = orbitsControlView.CtOrbitDisabled;
+			}
+
+			if (hueOrbit != null)
+			{
+				hueOrbit.OrbitDisabled = orbitsControlView.RgbOrbitDisabled;
+				saturationOrbit.OrbitDisabled = orbitsControlView.SaturationOrbitDisabled;
+			}
+		}
+
+		Android.Graphics.Color RGBColour()
+		{
+			//a light's level is sent apart from its colour
+			float value = orbitsControlView.OrbitControlType == GroupPage.OrbitControlType.RGB_APP ? level : 1f;
+
+			return new Android.Graphics.Color((int)(Android.Graphics.Color.HSVToColor(new float[] { hue, saturation, value })));
+		}
+
+		Android.Graphics.Color SwatchColour(Android.Graphics.Color ctCol)
+		{
+			if (hueOrbit != null)
+			{
+				return RGBColour();
+			}
+			else if (ctOrbit != null)
+			{
+				return ctCol;
+			}
+
+			return new Android.Graphics.Color((int)(Android.Graphics.Color.HSVToColor(new float[] { 0, 0, level })));
+		}
+
+		void StartAnimation()
+		{
+			animating = true;
+
+			if (timerState.animationControlTimer == null)
+			{
+				timerState.animationControlTimer = new Timer(timerDelegate, timerState, animationInterval, animationInterval);
+			}
+		}
+
+		void OnAnimationFrame(Object state)
+		{
+			Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+			{
+				animating = false;
+
+				foreach (Orbit orbit in orbits)
+				{
+					orbit.UpdateMorph();
+
+					if (orbit.Morphing || orbit.currOrbitWidth != orbit.morphedOrbitWidth || orbit.currBlobRadius != orbit.morphedBlobRadius)
+					{
+						animating = true;
+					}
+				}
+
+				if (!animating && timerState.animationControlTimer != null)
+				{
+					timerState.animationControlTimer.Dispose();
+					timerState.animationControlTimer = null;
+				}
+
+				Invalidate();
+			});
+		}
+
+		protected override void OnSizeChanged(int w, int h, int oldw, int oldh)
+		{
+			base.OnSizeChanged(w, h, oldw, oldh);
+
+			SizeOrbits(w, h);
+		}
+
+		void SizeOrbits(int w, int h)
+		{
+			float radius = Math.Min(w, h) / 2f;
+
+			centerX = w / 2f;
+			centerY = h / 2f;
+			swatchRadius = radius / 4;
+
+			//whole pixels so that the morphing steps land on them
+			Orbit.baseBlobRadius = (float)Math.Round(radius / 10);
+			Orbit.blobRadiusAdjustment = (float)Math.Round(Orbit.baseBlobRadius / 4);
+
+			//room for the outer blob at the edge and for the swatch in the middle
+			float outerRadius = radius - Orbit.baseBlobRadius * 1.5f;
+			orbitSpacing = (outerRadius - swatchRadius) / orbits.Count;
+
+			Orbit.orbitRadiusAdjustment = (float)Math.Round(orbitSpacing / 4);
+			Orbit.orbitWidthAdjustment = (float)Math.Round(Orbit.orbitRadiusAdjustment / 2);
+
+			for (int i = 0; i < orbits.Count; i++)
+			{
+				orbits[i].baseOrbitRadius = outerRadius - orbitSpacing * i;
+				orbits[i].Center = new Android.Graphics.PointF(centerX, centerY);
+				orbits[i].Selected = false;
+
+				if (orbitsControlView.Minimised)
+				{
+					orbits[i].Minimise();
+				}
+				else
+				{
+					orbits[i].StandardOrbit();
+				}
+
+				orbits[i].setToMorphedValues();
+			}
+		}
+
+		protected override void OnDraw(Canvas canvas)
+		{
+			base.OnDraw(canvas);
+
+			paint.AntiAlias = true;
+			paint.SetShader(null);
+			paint.SetStyle(Paint.Style.Fill);
+
+			if (orbitsControlView.ShowBackground)
+			{
+				paint.Color = Android.Graphics.Color.Argb(100, 0, 0, 0);
+				canvas.DrawCircle(centerX, centerY, Math.Min(Width, Height) / 2f, paint);
+			}
+
+			Android.Graphics.Color ctCol = Android.Graphics.Color.White;
+
+			if (ctOrbit != null)
+			{
+				ctCol = CTColour(GetMireds());
+			}
+
+			//hue first, the saturation orbit is drawn in its hue
+			foreach (Orbit orbit in orbits)
+			{
+				float value = orbit.Draw(canvas, hue, saturation, level, ctCol);
+
+				if (orbit.orbitType == OrbitsControlView.OrbitType.hue)
+				{
+					hue = value;
+				}
+				else if (orbit.orbitType == OrbitsControlView.OrbitType.saturation)
+				{
+					saturation = value;
+				}
+				else if (orbit.orbitType == OrbitsControlView.OrbitType.level)
+				{
+					level = value;
+				}
+			}
+
+			//the swatch in the middle shows the value set
+			paint.SetShader(null);
+			paint.SetStyle(Paint.Style.Fill);
+			paint.Color = SwatchColour(ctCol);
+			canvas.DrawCircle(centerX, centerY, swatchRadius, paint);
+		}
+
+		public override bool OnTouchEvent(MotionEvent e)
+		{
+			if (orbitsControlView == null)
+			{
+				return true;
+			}
+
+			var action = e.Action & MotionEventActions.Mask;
+			int pointerIndex;
+
+			switch (action)
+			{
+				case MotionEventActions.Down:
+					if (!orbitsControlView.Minimised)
+					{
+						activePointerId = e.GetPointerId(0);
+						xTouch = e.GetX();
+						yTouch = e.GetY();
+
+						selectedOrbit = OrbitHitTest(xTouch, yTouch);
+
+						if (selectedOrbit != null)
+						{
+							if (selectedOrbit == ctOrbit)
+							{
+								SetCTLimits();
+							}
+
+							SelectOrbit(selectedOrbit);
+							MoveOrbit();
+						}
+						else
+						{
+							swatchTouched = SwatchHitTest(xTouch, yTouch);
+						}
+						Invalidate();
+					}
+					break;
+				case MotionEventActions.Move:
+					pointerIndex = e.FindPointerIndex(activePointerId);
+
+					if ((pointerIndex != -1) && (selectedOrbit != null))
+					{
+						xTouch = e.GetX(pointerIndex);
+						yTouch = e.GetY(pointerIndex);
+
+						MoveOrbit();
+						Invalidate();
+					}
+					break;
+				case MotionEventActions.Up:
+				case MotionEventActions.Cancel:
+					if (selectedOrbit != null)
+					{
+						ReleaseOrbits();
+					}
+					else if (swatchTouched && action == MotionEventActions.Up)
+					{
+						orbitsControlView.SwatchTap();
+					}
+
+					swatchTouched = false;
+					activePointerId = InvalidPointerId;
+					Invalidate();
+					break;
+				default:
+					break;
+			}
+
+			return true;
+		}
+
+		//the orbit whose path is nearest the touch, within half the spacing between orbits
+		Orbit OrbitHitTest(float x, float y)
+		{
+			double touchRadius = Math.Sqrt((x - centerX) * (x - centerX) + (y - centerY) * (y - centerY));
+			double nearestDistance = orbitSpacing / 2;
+			Orbit nearest = null;
+
+			foreach (Orbit orbit in orbits)
+			{
+				double distance = Math.Abs(touchRadius - orbit.currOrbitRadius);
+
+				if (!orbit.OrbitDisabled && distance <= nearestDistance)
+				{
+					nearest = orbit;
+					nearestDistance = distance;
+				}
+			}
+
+			return nearest;
+		}
+
+		bool SwatchHitTest(float x, float y)
+		{
+			return Math.Sqrt((x - centerX) * (x - centerX) + (y - centerY) * (y - centerY)) <= swatchRadius;
+		}
+
+		//the selected orbit widens, the orbits outside it rise and those inside it lower
+		void SelectOrbit(Orbit selected)
+		{
+			bool outside = true;
+
+			foreach (Orbit orbit in orbits)
+			{
+				if (orbit == selected)
+				{
+					orbit.Selected = true;
+					orbit.StandardOrbit();
+					outside = false;
+				}
+				else if (outside)
+				{
+					orbit.RaiseOrbit();
+				}
+				else
+				{
+					orbit.LowerOrbit();
+				}
+			}
+
+			StartAnimation();
+		}
+
+		void ReleaseOrbits()
+		{
+			foreach (Orbit orbit in orbits)
+			{
+				orbit.Selected = false;
+				orbit.StandardOrbit();
+			}
+
+			selectedOrbit = null;
+			StartAnimation();
+		}
+
+		void MoveOrbit()
+		{
+			selectedOrbit.UpdatePos(xTouch, yTouch, centerX, centerY);
+
+			if (selectedOrbit == hueOrbit)
+			{
+				hue = (float)(gradientStep * hueOrbit.adjustedDegrees);
+			}
+			else if (selectedOrbit == saturationOrbit)
+			{
+				saturation = (float)saturationOrbit.currentOrbitValue / 100;
+			}
+			else if (selectedOrbit == levelOrbit)
+			{
+				level = (float)levelStep * (float)levelOrbit.adjustedDegrees;
+			}
+
+			SendOrbitValue();
+		}
+
+		//hands the values to the view, which raises OrbitValueChanged
+		void SendOrbitValue()
+		{
+			int red = orbitsControlView.Red;
+			int green = orbitsControlView.Green;
+			int blue = orbitsControlView.Blue;
+			uint mireds = orbitsControlView.Mireds;
+
+			if (hueOrbit != null)
+			{
+				Android.Graphics.Color colour = RGBColour();
+				red = colour.R;
+				green = colour.G;
+				blue = colour.B;
+			}
+
+			if (ctOrbit != null)
+			{
+				mireds = GetMireds();
+			}
+
+			orbitsControlView.SetOrbitValue(red, green, blue, mireds, levelOrbit.currentOrbitValue, selectedOrbit.orbitType, true);
 		}
 	}
 }

@@ -79,13 +79,13 @@ namespace SceneSet.Shared.RouterDiscovery
             if (v5DiscoListener == null)
             {
                 DiscoMessageDelegate message = v5DiscoMessageIn;
-                v5DiscoListener = new DiscoListener(message, DiscoVersion.V5);
+                v5DiscoListener = new DiscoListener(message, DiscoVersion.Disco_v5);
             }
 
             if (v4DiscoListener == null)
             {
                 DiscoMessageDelegate message = v4DiscoMessageIn;
-                v4DiscoListener = new DiscoListener(message, DiscoVersion.V4);
+                v4DiscoListener = new DiscoListener(message, DiscoVersion.Disco_v4);
             }
             discoListenersMutex.ReleaseMutex();
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SceneSet.Droid.FileService))]
 namespace SceneSet.Droid
 {
     class FileService : PlatformHelpers.IFileService

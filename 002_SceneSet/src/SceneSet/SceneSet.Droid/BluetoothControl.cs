@@ -273,7 +273,7 @@ namespace SceneSet.Droid
 
             if (ConnectionEvent != null)
             {
-                ConnectionEvent(this, autoConnect ? ConnectionStatus.AutoScanning : ConnectionStatus.Scanning);
+                ConnectionEvent(this, autoConnect ? ConnectionStatus.ScanningWithAutoConnect : ConnectionStatus.Scanning);
             }
 
             //Perform the actual BT scan
@@ -380,7 +380,7 @@ namespace SceneSet.Droid
 
                     if (ConnectionEvent != null)
                     {
-                        ConnectionEvent(this, ConnectionStatus.Connecting);
+                        ConnectionEvent(this, ConnectionStatus.AttemptingConnection);
                     }
 
 
@@ -723,7 +723,7 @@ namespace SceneSet.Droid
                 };
 
                 elvotraBLEDevices.Add(serialNumber, elvotraBLEDevice);
-                handle_ScanEvent(ScanStatus.Scanning);
+                handle_ScanEvent(ScanStatus.UpdateList);
             }
 
             if(ConnectOnScanResultEvent is not null && autoConnect && now > scanSampleTime)

@@ -3,6 +3,7 @@ using System.Globalization;
 using Java.Util;
 using SceneSet.PlatformHelpers;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SceneSet.Droid.Localize))]
 namespace SceneSet.Droid
 {
 	public class Localize : ILocalize

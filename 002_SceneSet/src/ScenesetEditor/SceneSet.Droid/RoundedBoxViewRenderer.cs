@@ -8,10 +8,9 @@ using Android.Views;
 using Android.Widget;
 using System.ComponentModel;
 using SceneSet.Events;
-using SceneSet.CommandObjects;
-using DroidCode;
 using SceneSet;
 
+[assembly: ExportRenderer(typeof(SceneSet.RoundedBoxView), typeof(SceneSet.Droid.RoundedBoxViewRenderer))]
 namespace SceneSet.Droid {
     public class RoundedBoxViewRenderer : BoxRenderer
     {

@@ -10,10 +10,9 @@ using Android.Widget;
 using System.ComponentModel;
 using System.Drawing;
 using SceneSet.Events;
-using SceneSet.CommandObjects;
-using DroidCode;
 using SceneSet;
 
+[assembly: ExportRenderer(typeof(SceneSet.SetColourView), typeof(SceneSet.Droid.SetColourViewRenderer))]
 namespace SceneSet.Droid
 {
 	internal class SetColourTimerState
@@ -260,7 +259,7 @@ namespace SceneSet.Droid
 				canvas.DrawCircle (startColMarker.currPosX, startColMarker.currPosY, ColorPositionMarker.ColorPosRadius + 18, paint);
 
 				paint.StrokeWidth = 16;
-				if (startColMarker.colourPosTouched && setColourView.currColourPosition == SetColourView.ColourPosition.START) {
+				if (startColMarker.colourPosTouched && setColourView.currColourPosition == SetColourView.ColourPosition.StartPos) {
 					paint.Color = ColorPositionMarker.colourPosHilite;
 				} else {
 					paint.Color = ColorPositionMarker.colourPosLolite;
@@ -272,7 +271,7 @@ namespace SceneSet.Droid
 				canvas.DrawCircle (midColMarker.currPosX, midColMarker.currPosY, ColorPositionMarker.ColorPosRadius + 18, paint);
 
 				paint.StrokeWidth = 16;
-				if (midColMarker.colourPosTouched && setColourView.currColourPosition == SetColourView.ColourPosition.MID) {
+				if (midColMarker.colourPosTouched && setColourView.currColourPosition == SetColourView.ColourPosition.MidPos) {
 					paint.Color = ColorPositionMarker.colourPosHilite;
 				} else {
 					paint.Color = ColorPositionMarker.colourPosLolite;
@@ -284,7 +283,7 @@ namespace SceneSet.Droid
 				canvas.DrawCircle (endColMarker.currPosX, endColMarker.currPosY, ColorPositionMarker.ColorPosRadius + 18, paint);
 
 				paint.StrokeWidth = 16;
-				if (endColMarker.colourPosTouched && setColourView.currColourPosition == SetColourView.ColourPosition.END) {
+				if (endColMarker.colourPosTouched && setColourView.currColourPosition == SetColourView.ColourPosition.EndPos) {
 					paint.Color = ColorPositionMarker.colourPosHilite;
 				} else {
 					paint.Color = ColorPositionMarker.colourPosLolite;
@@ -381,15 +380,15 @@ namespace SceneSet.Droid
 		bool ColorPosHitTest(float x, float y)
 		{
 			if (new RectangleF (startColMarker.currPosX - ColorPositionMarker.ColorPosRadius, startColMarker.currPosY - ColorPositionMarker.ColorPosRadius, ColorPositionMarker.ColorPosRadius * 2, ColorPositionMarker.ColorPosRadius * 2).Contains (x, y)) {
-				setColourView.currColourPosition = SetColourView.ColourPosition.START;
+				setColourView.currColourPosition = SetColourView.ColourPosition.StartPos;
 				startColMarker.colourPosTouched = true;
 				return true;
 			} else if (new RectangleF (midColMarker.currPosX - ColorPositionMarker.ColorPosRadius, midColMarker.currPosY - ColorPositionMarker.ColorPosRadius, ColorPositionMarker.ColorPosRadius * 2, ColorPositionMarker.ColorPosRadius * 2).Contains (x, y)) {
-				setColourView.currColourPosition = SetColourView.ColourPosition.MID;
+				setColourView.currColourPosition = SetColourView.ColourPosition.MidPos;
 				midColMarker.colourPosTouched = true;
 				return true;
 			} else if (new RectangleF (endColMarker.currPosX - ColorPositionMarker.ColorPosRadius, endColMarker.currPosY - ColorPositionMarker.ColorPosRadius, ColorPositionMarker.ColorPosRadius * 2, ColorPositionMarker.ColorPosRadius * 2).Contains (x, y)) {
-				setColourView.currColourPosition = SetColourView.ColourPosition.END;
+				setColourView.currColourPosition = SetColourView.ColourPosition.EndPos;
 				endColMarker.colourPosTouched = true;
 				return true;
 			} else {

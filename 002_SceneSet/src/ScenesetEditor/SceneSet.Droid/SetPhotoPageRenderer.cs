@@ -4,12 +4,12 @@ using Xamarin.Forms.Platform.Android;
 using Android.Content;
 using Android.Graphics;
 using SceneSet.Events;
-using SceneSet.CommandObjects;
 using System.Threading.Tasks;
 using Plugin.Permissions.Abstractions;
 using Plugin.Permissions;
 using Android.OS;
 
+[assembly: ExportRenderer(typeof(SceneSet.SetPhotoPage), typeof(SceneSet.Droid.SetPhotoPageRenderer))]
 namespace SceneSet.Droid
 {
 	internal class SetPhotoPageRenderer : PageRenderer

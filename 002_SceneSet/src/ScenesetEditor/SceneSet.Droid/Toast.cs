@@ -7,6 +7,7 @@ using Android.Content.Res;
 using Android.Graphics;
 using Android.OS;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SceneSet.Droid.Toast))]
 namespace SceneSet.Droid {
     internal class Toast : IToast {
         Android.Widget.Toast toast;

@@ -9,6 +9,7 @@ using Android.Views;
 using Android.Widget;
 using System.ComponentModel;
 
+[assembly: ExportRenderer(typeof(SceneSet.TouchButton), typeof(SceneSet.Droid.TouchButtonRenderer))]
 namespace SceneSet.Droid
 {
 	public class TouchButtonRenderer : ButtonRenderer
@@ -39,19 +40,19 @@ namespace SceneSet.Droid
 				switch (e.Action & MotionEventActions.Mask) {
 					case MotionEventActions.Down:
 						activePointerId = e.GetPointerId(0);
-						touchButton.SetTouchButtonEvent(Events.TouchButtonEvents.DOWN, true);
+						touchButton.SetTouchButtonEvent(Events.TouchButtonEvents.TouchDown, true);
 						break;
 
 					case MotionEventActions.Cancel:
 						int currentPointerId = e.GetPointerId(0);
 						activePointerId = InvalidPointerId;
-						touchButton.SetTouchButtonEvent(Events.TouchButtonEvents.CANCEL, true);
+						touchButton.SetTouchButtonEvent(Events.TouchButtonEvents.TouchCancelled, true);
 						break;
 
 					case MotionEventActions.Up:
 						currentPointerId = e.GetPointerId(0);
 						activePointerId = InvalidPointerId;
-						touchButton.SetTouchButtonEvent(Events.TouchButtonEvents.UP, true);
+						touchButton.SetTouchButtonEvent(Events.TouchButtonEvents.TouchUp, true);
 						break;
 				}
 			}

@@ -113,7 +113,7 @@ namespace SceneSet.Droid
             if (this.bleCtrl.BtGatt != null)
             {
                 this.bleCtrl.BtGatt.DiscoverServices();
-                this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.ConnectedToPeripheral);
+                this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.ConnectedDiscoverService);
 
                 if (this.bleCtrl.bool_isOTAmode)
                 {
@@ -153,7 +153,7 @@ namespace SceneSet.Droid
                 switch (status)
                 {
                     case GattStatus.Success: // Closed by user explicitly, according to Google it's only available on 21+ now
-                        this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.NotConnected);
+                        this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.Disconnected);
 
                         this.refSelectedPanel = null;
                         if (!App.AppSuspended && !AppData.is_pelredex_direct_connect)
@@ -174,11 +174,11 @@ namespace SceneSet.Droid
                         else
                         {
                             this.refSelectedPanel = null;
-                            this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.NotConnected);
+                            this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.Disconnected);
                             if (!this.bleCtrl.bool_isPasswordRequestReceived)
                             {
                                 this.bleCtrl.removeBond();
-                                this.bleCtrl.handle_AlertInfoEvent(AlertInfo.PelredexPanelClosedConnection);
+                                this.bleCtrl.handle_AlertInfoEvent(AlertInfo.BondingFail);
                             }
                         }
 
@@ -201,19 +201,19 @@ namespace SceneSet.Droid
                                 }
                                 else
                                 {
-                                    this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.NotConnected);
+                                    this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.Disconnected);
                                 }
                             }
                             else
                             {
                                 this.refSelectedPanel = null;
-                                this.bleCtrl.handle_AlertInfoEvent(AlertInfo.PelredexLostDirectCommunication);
+                                this.bleCtrl.handle_AlertInfoEvent(AlertInfo.ConnectFailTimeout);
                             }
                         }
                         break;
 
                     default: // Error
-                        this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.NotConnected);
+                        this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.Disconnected);
                         this.bleCtrl.removeBond();
 
                         this.refSelectedPanel = null;
@@ -226,7 +226,7 @@ namespace SceneSet.Droid
                         }
                         else
                         {
-                            this.bleCtrl.handle_AlertInfoEvent(AlertInfo.PelredexLostDirectCommunication);
+                            this.bleCtrl.handle_AlertInfoEvent(AlertInfo.ConnectFailTimeout);
                         }
                         break;
                 }
@@ -374,7 +374,7 @@ namespace SceneSet.Droid
 
                                         if (this.bleCtrl.BtGattChar.Uuid.ToString().Equals(otaUptDataCharacteristicUUID))
                                         {
-                                            this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.OTAInProgress);
+                                            this.bleCtrl.handle_ConnectionEvent(ConnectionStatus.ConnectedasOTA);
                                         }
 
                                         this.bleCtrl.bool_cancelAllConnectionProcess = false;

@@ -8,6 +8,7 @@ using SceneSet.Resx;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(SceneSet.CTSliderView), typeof(SceneSet.Droid.CTSliderViewRenderer))]
 namespace SceneSet.Droid
 {
     class CTSliderViewRenderer : ViewRenderer

@@ -15,8 +15,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms.Internals;
 using static Xamarin.Essentials.Permissions;
-using Interfaces;
-using PerceptiveText;
 using SceneSet.PlatformHelpers;
 using Java.Lang.Reflect;
 using Android.Database;
@@ -467,20 +465,20 @@ namespace SceneSet.Droid
                             AppData.CurrentGroup = null;
                             Settings.UpdateSettings();
 
-                            if (Settings.Connection == Settings.ConnectionType.ConnectedStandard)
+                            if (Settings.Connection == Settings.ConnectionType.ObdaLio)
                             {
                                 // Switch connection type if the restore holds no standard settings file
                                 if (!foundSettingsStandard)
                                 {
-                                    Settings.Connection = Settings.ConnectionType.ConnectedIll;
+                                    Settings.Connection = Settings.ConnectionType.Pelredex;
                                 }
                             }
-                            else if (Settings.Connection == Settings.ConnectionType.ConnectedIll)
+                            else if (Settings.Connection == Settings.ConnectionType.Pelredex)
                             {
                                 // Switch connection type if the restore holds no ill settings file
                                 if (!foundSettingsIll)
                                 {
-                                    Settings.Connection = Settings.ConnectionType.ConnectedStandard;
+                                    Settings.Connection = Settings.ConnectionType.ObdaLio;
                                 }
                             }
                             else
@@ -488,11 +486,11 @@ namespace SceneSet.Droid
                                 // Otherwise prefer the standard settings file
                                 if (foundSettingsStandard)
                                 {
-                                    Settings.Connection = Settings.ConnectionType.ConnectedStandard;
+                                    Settings.Connection = Settings.ConnectionType.ObdaLio;
                                 }
                                 else
                                 {
-                                    Settings.Connection = Settings.ConnectionType.ConnectedIll;
+                                    Settings.Connection = Settings.ConnectionType.Pelredex;
                                 }
                             }
 

@@ -100,6 +100,12 @@ namespace SceneSet.Shared
             obdaLioMutex.ReleaseMutex();
         }
 
+        // closes the router connections
+        public void Dispose()
+        {
+            obdaLio?.Dispose();
+        }
+
         public void AddIP(string routerIP)
         {
             if (obdaLio != null) {
