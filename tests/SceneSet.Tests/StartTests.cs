@@ -1,0 +1,94 @@
+using Xunit;
+
+namespace SceneSet.Tests
+{
+    /// <summary>Step 3 jobs: the first start, the demo, About, and going back to the connection choice.</summary>
+    public class StartTests
+    {
+        static PhoneDriver StartDemo(string home = null)
+        {
+            var phone = new PhoneDriver(home);
+            phone.Tap("Accepter");
+            phone.Tap("Mode DÉMO");
+            return phone;
+        }
+
+        [Fact]
+        public void FirstStartShowsTheEulaUntilItIsAccepted()
+        {
+            string home;
+            using (var phone = new PhoneDriver())
+            {
+                home = phone.Home;
+                Assert.Contains("(EULAPage)", phone.Screen);
+                phone.Tap("Voir le EULA");
+                Assert.Contains("(TextPage)", phone.Screen);
+                Assert.Contains("Contrat de licence utilisateur final", phone.Screen);
+                phone.Do("back");
+                phone.Do("back");
+                Assert.Contains("(EULAPage)", phone.Screen);
+                phone.Tap("Accepter");
+                Assert.Contains("(ChooseConnection)", phone.Screen);
+            }
+            using (var phone = new PhoneDriver(home))
+                Assert.Contains("(ChooseConnection)", phone.Screen);
+        }
+
+        [Fact]
+        public void DemoOpensItsDefaultPageAndTheNextStartGoesStraightToIt()
+        {
+            string home;
+            using (var phone = StartDemo())
+            {
+                home = phone.Home;
+                Assert.Contains("(MainPage)", phone.Screen);
+                foreach (var button in new[] { "Scénario 1.1", "Scénario 1.2", "Scénario 1.3", "Scénario 1.4", "Off", "△", "▽" })
+                    Assert.Contains("button: " + button, phone.Screen);
+                Assert.Contains("Groupe de démonstration", phone.Screen);
+
+                // the demo lights the pressed scene button itself
+                phone.Tap("Scénario 1.3");
+                Assert.Contains("button: Scénario 1.3 (#BFFFFFFF)", phone.Screen);
+                Assert.Contains("button: Scénario 1.1 (#3FFFFFFF)", phone.Screen);
+                phone.Do($"hold {phone.Number("△")} 1");
+                phone.Tap("Off");
+            }
+            using (var phone = new PhoneDriver(home))
+            {
+                Assert.Contains("(MainPage)", phone.Screen);
+                Assert.Contains("button: Scénario 1.1", phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void AboutShowsTheAppVersionAndOpensLicencesAndHistory()
+        {
+            using (var phone = StartDemo())
+            {
+                phone.Tap("menu.png");
+                phone.Do("answer À propos de SceneSet");
+                Assert.Contains("(AboutPage)", phone.Screen);
+                Assert.Contains("SceneSet v1.0", phone.Screen);
+                phone.Tap("Voir les concessions de licence");
+                Assert.Contains("Newtonsoft.Json", phone.Screen);
+                phone.Do("back");
+                phone.Tap("Voir historique");
+                Assert.Contains("1.0", phone.Screen);
+                Assert.Contains("(TextPage)", phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void ChooseConnectionFromTheMenuGoesBackToTheChoice()
+        {
+            using (var phone = StartDemo())
+            {
+                phone.Tap("menu.png");
+                phone.Do("answer Choisissez votre connexion");
+                Assert.Contains("(ChooseConnection)", phone.Screen);
+                phone.Tap("Mode DÉMO");
+                Assert.Contains("(MainPage)", phone.Screen);
+            }
+        }
+    }
+}
