@@ -154,7 +154,8 @@ namespace SceneSet
                 IFileService fileHelper = DependencyService.Get<IFileService>();
                 if (!fileHelper.ImgExists(ID.ToString() + "_grad.jpg"))
                 {
-                    var colours = new double[][] { StartColor.ColourValues, MidColor.ColourValues, EndColor.ColourValues };
+                    var black = new double[] { 0, 0, 0, 1 };
+                    var colours = new double[][] { StartColor?.ColourValues ?? black, MidColor?.ColourValues ?? black, EndColor?.ColourValues ?? black };
                     fileHelper.CreateGradientImage(colours, ID.ToString() + "_grad.jpg", 100, 100);
                 }
                 return (ImageSource)Path.Combine(fileHelper.GetDocPath(), ID.ToString() + "_grad.jpg");
@@ -646,7 +647,8 @@ namespace SceneSet
             {
                 return new Color[] { Color.Black, Color.Black, Color.Black };
             }
-            return new Color[] { CurrentGroup.StartColor.ToFormsColor(), CurrentGroup.MidColor.ToFormsColor(), CurrentGroup.EndColor.ToFormsColor() };
+            BackgroundColours colours = CurrentGroup.GroupColours;
+            return new Color[] { colours.StartColour, colours.MidColour, colours.EndColour };
         }
 
         public static bool IsLoginExpired()

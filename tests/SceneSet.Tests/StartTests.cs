@@ -1,3 +1,5 @@
+using System.IO;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace SceneSet.Tests
@@ -89,6 +91,34 @@ namespace SceneSet.Tests
                 phone.Tap("Mode DÉMO");
                 Assert.Contains("(MainPage)", phone.Screen);
             }
+        }
+    
+    }
+
+    /// <summary>The start moves version 1 settings (kept by Plugin.Settings) into the current settings file.</summary>
+    [Collection("Sockets")]
+    public class MigrationTests
+    {
+        [Fact]
+        public void VersionOneSettingsBecomeAPageOfTheCurrentVersion()
+        {
+            var home = PhoneDriver.NewHome();
+            Directory.CreateDirectory(Path.Combine(home, "files"));
+            File.WriteAllText(Path.Combine(home, "files", "Settings.json"),
+                "{\"FriendlyGroupNameKey\":\"Office\",\"GroupNumberKey\":\"7\",\"TermsAcceptedKey\":true,\"Scene1NameKey\":\"Bright\"}");
+            File.WriteAllText(Path.Combine(home, "files", "PropertyStore.json"), "{\"ConnectionKey\":\"ObdaLio\"}");
+            using (var phone = new PhoneDriver(home))
+            {
+                Assert.Contains("(MainPage)", phone.Screen);
+                Assert.Contains("label: Office", phone.Screen);
+                Assert.Contains("button: Bright", phone.Screen);
+            }
+            var settings = JObject.Parse(File.ReadAllText(Path.Combine(home, "files", "Settings.json")));
+            Assert.Equal(7, (int)settings["SettingsVersionKey"]);
+            Assert.Null(settings["FriendlyGroupNameKey"]);
+            Assert.Null(settings["GroupNumberKey"]);
+            var page = JObject.Parse(File.ReadAllText(Path.Combine(home, ".config", "SceneSetSettings.json")))["AppObjectGroupPages"][0];
+            Assert.Equal(7, (int)page["GroupNumber"]);
         }
     }
 }
