@@ -389,6 +389,31 @@ namespace Xamarin.Forms
         }
     }
 
+    /// <summary>The children of a layout, seen through the layout's own Add overloads.</summary>
+    public abstract class ChildList : IList<View>
+    {
+        protected readonly IList<View> Items;
+
+        protected ChildList(IList<View> items)
+        {
+            Items = items;
+        }
+
+        public View this[int index] { get => Items[index]; set => Items[index] = value; }
+        public int Count => Items.Count;
+        public bool IsReadOnly => false;
+        public void Add(View item) => Items.Add(item);
+        public void Clear() => Items.Clear();
+        public bool Contains(View item) => Items.Contains(item);
+        public void CopyTo(View[] array, int arrayIndex) => Items.CopyTo(array, arrayIndex);
+        public IEnumerator<View> GetEnumerator() => Items.GetEnumerator();
+        public int IndexOf(View item) => Items.IndexOf(item);
+        public void Insert(int index, View item) => Items.Insert(index, item);
+        public bool Remove(View item) => Items.Remove(item);
+        public void RemoveAt(int index) => Items.RemoveAt(index);
+        IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
+    }
+
     public enum StackOrientation { Vertical, Horizontal }
 
     public class StackLayout : Layout<View>
@@ -533,16 +558,11 @@ namespace Xamarin.Forms
             void AddVertical(View view);
         }
 
-        class GridList : IGridList<View>
+        class GridList : ChildList, IGridList<View>
         {
-            readonly Grid grid;
-
-            public GridList(Grid grid)
+            public GridList(Grid grid) : base(grid.InternalChildren)
             {
-                this.grid = grid;
             }
-
-            IList<View> Items => grid.InternalChildren;
 
             public void Add(View view, int left, int top)
             {
@@ -571,20 +591,6 @@ namespace Xamarin.Forms
                 SetRow(view, Items.Count);
                 Items.Add(view);
             }
-
-            public View this[int index] { get => Items[index]; set => Items[index] = value; }
-            public int Count => Items.Count;
-            public bool IsReadOnly => false;
-            public void Add(View item) => Items.Add(item);
-            public void Clear() => Items.Clear();
-            public bool Contains(View item) => Items.Contains(item);
-            public void CopyTo(View[] array, int arrayIndex) => Items.CopyTo(array, arrayIndex);
-            public IEnumerator<View> GetEnumerator() => Items.GetEnumerator();
-            public int IndexOf(View item) => Items.IndexOf(item);
-            public void Insert(int index, View item) => Items.Insert(index, item);
-            public bool Remove(View item) => Items.Remove(item);
-            public void RemoveAt(int index) => Items.RemoveAt(index);
-            IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
         }
     }
 
@@ -615,16 +621,11 @@ namespace Xamarin.Forms
             void Add(View view, Point position);
         }
 
-        class AbsoluteList : IAbsoluteList<View>
+        class AbsoluteList : ChildList, IAbsoluteList<View>
         {
-            readonly AbsoluteLayout layout;
-
-            public AbsoluteList(AbsoluteLayout layout)
+            public AbsoluteList(AbsoluteLayout layout) : base(layout.InternalChildren)
             {
-                this.layout = layout;
             }
-
-            IList<View> Items => layout.InternalChildren;
 
             public void Add(View view, Rectangle bounds, AbsoluteLayoutFlags flags = AbsoluteLayoutFlags.None)
             {
@@ -638,20 +639,6 @@ namespace Xamarin.Forms
                 SetLayoutBounds(view, new Rectangle(position.X, position.Y, AutoSize, AutoSize));
                 Items.Add(view);
             }
-
-            public View this[int index] { get => Items[index]; set => Items[index] = value; }
-            public int Count => Items.Count;
-            public bool IsReadOnly => false;
-            public void Add(View item) => Items.Add(item);
-            public void Clear() => Items.Clear();
-            public bool Contains(View item) => Items.Contains(item);
-            public void CopyTo(View[] array, int arrayIndex) => Items.CopyTo(array, arrayIndex);
-            public IEnumerator<View> GetEnumerator() => Items.GetEnumerator();
-            public int IndexOf(View item) => Items.IndexOf(item);
-            public void Insert(int index, View item) => Items.Insert(index, item);
-            public bool Remove(View item) => Items.Remove(item);
-            public void RemoveAt(int index) => Items.RemoveAt(index);
-            IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
         }
     }
 
@@ -710,16 +697,11 @@ namespace Xamarin.Forms
             void Add(View view, System.Linq.Expressions.Expression<Func<Rectangle>> bounds);
         }
 
-        class RelativeList : IRelativeList<View>
+        class RelativeList : ChildList, IRelativeList<View>
         {
-            readonly RelativeLayout layout;
-
-            public RelativeList(RelativeLayout layout)
+            public RelativeList(RelativeLayout layout) : base(layout.InternalChildren)
             {
-                this.layout = layout;
             }
-
-            IList<View> Items => layout.InternalChildren;
 
             public void Add(View view, Constraint xConstraint = null, Constraint yConstraint = null, Constraint widthConstraint = null, Constraint heightConstraint = null)
             {
@@ -736,20 +718,6 @@ namespace Xamarin.Forms
                 Add(view, Constraint.RelativeToParent(p => f().X), Constraint.RelativeToParent(p => f().Y),
                     Constraint.RelativeToParent(p => f().Width), Constraint.RelativeToParent(p => f().Height));
             }
-
-            public View this[int index] { get => Items[index]; set => Items[index] = value; }
-            public int Count => Items.Count;
-            public bool IsReadOnly => false;
-            public void Add(View item) => Items.Add(item);
-            public void Clear() => Items.Clear();
-            public bool Contains(View item) => Items.Contains(item);
-            public void CopyTo(View[] array, int arrayIndex) => Items.CopyTo(array, arrayIndex);
-            public IEnumerator<View> GetEnumerator() => Items.GetEnumerator();
-            public int IndexOf(View item) => Items.IndexOf(item);
-            public void Insert(int index, View item) => Items.Insert(index, item);
-            public bool Remove(View item) => Items.Remove(item);
-            public void RemoveAt(int index) => Items.RemoveAt(index);
-            IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
         }
     }
 
