@@ -20,7 +20,9 @@ namespace SceneSet.Launcher
         public static int Main(string[] args)
         {
             Console.OutputEncoding = Encoding.UTF8;
-            return new Phone(Console.Out).Run(Console.In, args);
+            // closing the app ends its process, as Android does, with whatever threads the app left running
+            Environment.Exit(new Phone(Console.Out).Run(Console.In, args));
+            return 0;
         }
     }
 
@@ -339,7 +341,17 @@ namespace SceneSet.Launcher
             return $"[{numbered.Count}]";
         }
 
-        static bool Shown(Element e) => !(e is VisualElement ve) || (ve.IsVisible && ve.Opacity > 0);
+        static bool Shown(Element e) => !(e is VisualElement ve) || (ve.IsVisible && ve.Opacity > 0 && OnScreen(ve));
+
+        /// <summary>False for a view slid wholly off the side of its page (TranslateTo), as a drawer out of sight.</summary>
+        static bool OnScreen(VisualElement ve)
+        {
+            double left = 0;
+            Element e = ve;
+            for (; e is VisualElement v && !(e is Page); e = e.Parent)
+                left += v.X + v.TranslationX;
+            return !(e is Page page) || ve.Width <= 0 || page.Width <= 0 || (left < page.Width && left + ve.Width > 0);
+        }
 
         static bool Tappable(Element e) => e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
 

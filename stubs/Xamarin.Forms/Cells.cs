@@ -12,6 +12,7 @@ namespace Xamarin.Forms
     {
         readonly Func<object> loadTemplate;
         readonly Dictionary<BindableProperty, BindingBase> bindings = new Dictionary<BindableProperty, BindingBase>();
+        readonly List<BindableObject> made = new List<BindableObject>();
 
         public DataTemplate(Type type)
         {
@@ -27,14 +28,24 @@ namespace Xamarin.Forms
         {
             var content = loadTemplate();
             if (content is BindableObject bindable)
+            {
                 foreach (var b in bindings)
                     bindable.SetBinding(b.Key, b.Value);
+                made.Add(bindable);
+            }
             return content;
         }
 
-        public void SetBinding(BindableProperty property, BindingBase binding) => bindings[property] = binding;
+        // Forms makes a list's rows only when it shows them, so a binding set on the template after the list got its
+        // items still reaches every row: here the rows already made get it too
+        public void SetBinding(BindableProperty property, BindingBase binding)
+        {
+            bindings[property] = binding;
+            foreach (var content in made)
+                content.SetBinding(property, binding);
+        }
 
-        public void SetBinding(BindableProperty property, string path) => bindings[property] = new Binding(path);
+        public void SetBinding(BindableProperty property, string path) => SetBinding(property, new Binding(path));
     }
 
     public abstract class Cell : Element
@@ -243,6 +254,10 @@ namespace Xamarin.Forms
             }
         }
 
+        protected override void OnSizeAllocated(double width, double height) => Arrange();
+
+        internal override void Arrange() => Sizes.Rows(HostChildren.OfType<Cell>(), RowHeight, Width, 0);
+
         public TableIntent Intent { get; set; }
         public bool HasUnevenRows { get; set; }
         public int RowHeight { get; set; } = -1;
@@ -354,6 +369,19 @@ namespace Xamarin.Forms
                 footer = value;
                 AdoptChild(footer as Element);
             }
+        }
+
+        protected override void OnSizeAllocated(double width, double height) => Arrange();
+
+        internal override void Arrange()
+        {
+            double y = 0;
+            if (header is VisualElement h)
+            {
+                h.Layout(new Rectangle(0, 0, Width, Sizes.Height(h, Width)));
+                y = h.Height;
+            }
+            Sizes.Rows(rows, RowHeight, Width, y);
         }
 
         /// <summary>The rows made from the items, in order.</summary>

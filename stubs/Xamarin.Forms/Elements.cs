@@ -104,7 +104,8 @@ namespace Xamarin.Forms
 
     public class VisualElement : Element
     {
-        public static readonly BindableProperty IsVisibleProperty = BindableProperty.Create(nameof(IsVisible), typeof(bool), typeof(VisualElement), true);
+        public static readonly BindableProperty IsVisibleProperty = BindableProperty.Create(nameof(IsVisible), typeof(bool), typeof(VisualElement), true,
+            propertyChanged: (b, o, n) => ((VisualElement)b).RequestChanged());
         public static readonly BindableProperty IsEnabledProperty = BindableProperty.Create(nameof(IsEnabled), typeof(bool), typeof(VisualElement), true);
         public static readonly BindableProperty OpacityProperty = BindableProperty.Create(nameof(Opacity), typeof(double), typeof(VisualElement), 1.0);
         public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(nameof(BackgroundColor), typeof(Color), typeof(VisualElement), Color.Default);
@@ -170,6 +171,13 @@ namespace Xamarin.Forms
                 OnPropertyChanged(nameof(Width));
                 OnPropertyChanged(nameof(Height));
             }
+            else
+                Arrange();
+        }
+
+        /// <summary>Places the children again at the same size (the host lays the page out after every step).</summary>
+        internal virtual void Arrange()
+        {
         }
 
         protected virtual void OnSizeAllocated(double width, double height)
@@ -331,9 +339,16 @@ namespace Xamarin.Forms
 
         protected virtual void LayoutChildren(double x, double y, double width, double height)
         {
-            foreach (var child in HostChildren.OfType<VisualElement>())
-                child.Layout(new Rectangle(0, 0, child.WidthRequest >= 0 ? child.WidthRequest : width, child.HeightRequest >= 0 ? child.HeightRequest : height));
+            var pad = Padding;
+            foreach (var child in HostChildren.OfType<View>())
+            {
+                var m = child.Margin;
+                double w = width - pad.HorizontalThickness - m.HorizontalThickness, h = height - pad.VerticalThickness - m.VerticalThickness;
+                child.Layout(new Rectangle(pad.Left + m.Left, pad.Top + m.Top, child.WidthRequest >= 0 ? Math.Min(child.WidthRequest, w) : w, child.HeightRequest >= 0 ? Math.Min(child.HeightRequest, h) : h));
+            }
         }
+
+        internal override void Arrange() => LayoutChildren(0, 0, Width, Height);
 
         protected override void OnSizeAllocated(double width, double height)
         {
@@ -423,6 +438,8 @@ namespace Xamarin.Forms
 
         public StackOrientation Orientation { get => (StackOrientation)GetValue(OrientationProperty); set => SetValue(OrientationProperty, value); }
         public double Spacing { get => (double)GetValue(SpacingProperty); set => SetValue(SpacingProperty, value); }
+
+        protected override void LayoutChildren(double x, double y, double width, double height) => Sizes.Stack(this, width, height);
     }
 
     public class ContentView : Layout
@@ -462,6 +479,13 @@ namespace Xamarin.Forms
         }
 
         public Task ScrollToAsync(Element element, ScrollToPosition position, bool animated) => Task.CompletedTask;
+
+        /* the content is as tall as it wants, at least the scroll view's height */
+        protected override void LayoutChildren(double x, double y, double width, double height)
+        {
+            if (Content != null)
+                Content.Layout(new Rectangle(0, 0, width, Math.Max(height, Sizes.Height(Content, width))));
+        }
     }
 
     public enum ScrollToPosition { MakeVisible, Start, Center, End }
@@ -541,6 +565,8 @@ namespace Xamarin.Forms
 
         public new IGridList<View> Children => new GridList(this);
 
+        protected override void LayoutChildren(double x, double y, double width, double height) => Sizes.GridLayout(this, width, height);
+
         public static int GetRow(BindableObject bindable) => (int)bindable.GetValue(RowProperty);
         public static int GetColumn(BindableObject bindable) => (int)bindable.GetValue(ColumnProperty);
         public static int GetRowSpan(BindableObject bindable) => (int)bindable.GetValue(RowSpanProperty);
@@ -609,6 +635,8 @@ namespace Xamarin.Forms
         public const double AutoSize = -1;
 
         public new IAbsoluteList<View> Children => new AbsoluteList(this);
+
+        protected override void LayoutChildren(double x, double y, double width, double height) => Sizes.Absolute(this, width, height);
 
         public static Rectangle GetLayoutBounds(BindableObject bindable) => (Rectangle)bindable.GetValue(LayoutBoundsProperty);
         public static AbsoluteLayoutFlags GetLayoutFlags(BindableObject bindable) => (AbsoluteLayoutFlags)bindable.GetValue(LayoutFlagsProperty);
@@ -685,9 +713,10 @@ namespace Xamarin.Forms
                     var c = (Constraint)child.GetValue(p);
                     return c == null ? fallback : c.Measure(this);
                 }
-                child.Layout(new Rectangle(Eval(XConstraintProperty, 0), Eval(YConstraintProperty, 0),
-                    Eval(WidthConstraintProperty, child.WidthRequest >= 0 ? child.WidthRequest : width),
-                    Eval(HeightConstraintProperty, child.HeightRequest >= 0 ? child.HeightRequest : height)));
+                // with no constraint a child is as big as it wants
+                double w = Eval(WidthConstraintProperty, Sizes.Width(child, width));
+                child.Layout(new Rectangle(Eval(XConstraintProperty, 0), Eval(YConstraintProperty, 0), w,
+                    Eval(HeightConstraintProperty, Sizes.Height(child, w))));
             }
         }
 

@@ -155,7 +155,13 @@ namespace Xamarin.Forms
         protected override void OnSizeAllocated(double width, double height)
         {
             base.OnSizeAllocated(width, height);
-            Content?.Layout(new Rectangle(0, 0, width, height));
+            Arrange();
+        }
+
+        internal override void Arrange()
+        {
+            var pad = Padding;
+            Content?.Layout(new Rectangle(pad.Left, pad.Top, Width - pad.HorizontalThickness, Height - pad.VerticalThickness));
         }
     }
 
@@ -430,6 +436,16 @@ namespace Xamarin.Forms
         public FlyoutLayoutBehavior FlyoutLayoutBehavior { get; set; }
 
         public event EventHandler IsPresentedChanged;
+
+        /* a tablet shows the flyout beside the detail, a phone one over the other */
+        protected override void OnSizeAllocated(double width, double height) => Arrange();
+
+        internal override void Arrange()
+        {
+            double flyoutWidth = Device.Idiom == TargetIdiom.Tablet ? Math.Min(320, Width / 3) : 0;
+            flyout?.Layout(new Rectangle(0, 0, flyoutWidth > 0 ? flyoutWidth : Width, Height));
+            detail?.Layout(new Rectangle(flyoutWidth, 0, Width - flyoutWidth, Height));
+        }
 
         public override IEnumerable<Element> HostChildren => new[] { flyout, detail }.Where(p => p != null);
 

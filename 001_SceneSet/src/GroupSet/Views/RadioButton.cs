@@ -6,13 +6,14 @@ using SceneSet.Events;
 namespace SceneSet
 {
     /// <summary>
-    /// Radio button choosing an orbit control type (older name of RadioButtonView). It has no renderer,
-    /// so a tap raises its touch down and touch up.
+    /// Radio button choosing an orbit control type (older name of RadioButtonView). It has no renderer:
+    /// it shows its state as a filled or empty circle, and a tap raises its touch down and touch up.
     /// </summary>
-    public class RadioButton : View
+    public class RadioButton : ContentView
     {
         #region BindableProperties
-        public static readonly BindableProperty SelectedProperty = BindableProperty.Create(nameof(Selected), typeof(bool), typeof(RadioButton), false);
+        public static readonly BindableProperty SelectedProperty = BindableProperty.Create(nameof(Selected), typeof(bool), typeof(RadioButton), false,
+            propertyChanged: (b, o, n) => ((Label)((RadioButton)b).Content).Text = (bool)n ? "●" : "○");
         public static readonly BindableProperty ControlTypeProperty = BindableProperty.Create(nameof(ControlType), typeof(GroupPage.OrbitControlType), typeof(RadioButton), GroupPage.OrbitControlType.Level);
         #endregion
 
@@ -32,6 +33,7 @@ namespace SceneSet
 
         public RadioButton()
         {
+            Content = new Label { Text = "○", HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center };
             var tapped = new TapGestureRecognizer();
             tapped.Tapped += (sender, e) =>
             {

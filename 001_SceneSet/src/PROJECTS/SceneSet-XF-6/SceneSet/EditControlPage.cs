@@ -417,7 +417,7 @@ namespace SceneSet
                 sceneNumPicker.Items.Add(i.ToString());
             }
 
-            if (Settings.Connection == Settings.ConnectionType.ObdaLio)
+            if (Settings.Connection != Settings.ConnectionType.Pelredex)
             {
                 sceneNumPicker.SelectedIndex = (int)blockSceneNum[1] - 1;
             }
@@ -435,7 +435,7 @@ namespace SceneSet
 
             sceneNumPicker.SelectedIndexChanged+= (sender, args) =>
             {
-                if (Settings.Connection == Settings.ConnectionType.ObdaLio)
+                if (Settings.Connection != Settings.ConnectionType.Pelredex)
                 {
                     appButton.Action = MainPage.GetBlockSceneComb((uint)(blockNumPicker.SelectedIndex + 1), (uint)(sceneNumPicker.SelectedIndex + 1));
                 }
@@ -488,7 +488,7 @@ namespace SceneSet
                 blockNumPicker.Items.Add(i.ToString());
             }
 
-            if (Settings.Connection == Settings.ConnectionType.ObdaLio)
+            if (Settings.Connection != Settings.ConnectionType.Pelredex)
             {
                 blockNumPicker.SelectedIndex = (int)blockSceneNum[0] - 1;
             }
@@ -506,7 +506,7 @@ namespace SceneSet
 
             blockNumPicker.SelectedIndexChanged += (sender, args) =>
             {
-                if (Settings.Connection == Settings.ConnectionType.ObdaLio)
+                if (Settings.Connection != Settings.ConnectionType.Pelredex)
                 {
                     appButton.Action = MainPage.GetBlockSceneComb((uint)(blockNumPicker.SelectedIndex + 1), (uint)(sceneNumPicker.SelectedIndex + 1));
                 }
