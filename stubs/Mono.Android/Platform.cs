@@ -25,6 +25,7 @@ namespace Xamarin.Forms.Platform.Android
             Application.DataFolder = activity.FilesDir.AbsolutePath;
             // the app's data folders exist from install on, as on Android ($HOME/.config is ApplicationData here)
             System.IO.Directory.CreateDirectory(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify));
+            System.IO.Directory.CreateDirectory(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal, System.Environment.SpecialFolderOption.DoNotVerify));
             var assemblies = LoadAppAssemblies(activity.GetType().Assembly);
             DependencyService.Initialize(assemblies);
             Platform.Start(activity, assemblies);
@@ -76,6 +77,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             this.application = application;
             Application.Current = application;
+            Host.Post(application.SendShown);
         }
 
         protected override void OnStart()

@@ -1,4 +1,5 @@
 // Stand-in for Xamarin.Essentials: the phone's display, its network access and (granted) permissions.
+using System.Linq;
 using System.Net.NetworkInformation;
 
 namespace Xamarin.Essentials
@@ -44,7 +45,9 @@ namespace Xamarin.Essentials
 
     public static class Connectivity
     {
-        public static NetworkAccess NetworkAccess => NetworkInterface.GetIsNetworkAvailable() ? NetworkAccess.Internet : NetworkAccess.None;
+        // the phone's WiFi is any interface that is up, loopback too (the routers are found there); Android gives a WiFi network
+        // the internet capability, so a connected one reads as Internet
+        public static NetworkAccess NetworkAccess => NetworkInterface.GetAllNetworkInterfaces().Any(n => n.OperationalStatus == OperationalStatus.Up) ? NetworkAccess.Internet : NetworkAccess.None;
     }
 
     // the app imports it with "using static" and calls nothing in it; every permission is granted

@@ -25,6 +25,7 @@ namespace Xamarin.Forms
     {
         static Application current;
         Page mainPage;
+        bool shown;
         IDictionary<string, object> properties;
 
         public Application()
@@ -63,7 +64,8 @@ namespace Xamarin.Forms
                 if (value != null)
                 {
                     value.Parent = this;
-                    value.SendAppearingTree();
+                    if (shown)
+                        value.SendAppearingTree();
                 }
                 OnPropertyChanged();
             }
@@ -96,6 +98,13 @@ namespace Xamarin.Forms
 
         protected virtual void OnResume()
         {
+        }
+
+        /// <summary>The platform shows the main page once the activity is up (LoadApplication): only then does it appear.</summary>
+        public void SendShown()
+        {
+            shown = true;
+            mainPage?.SendAppearingTree();
         }
 
         public void SendStart() => OnStart();
