@@ -83,7 +83,7 @@ namespace ObdaLio
 
         public bool CompareGroupBlockScene(int compGroup, uint compScene)
         {
-            if (compGroup == group && compScene == scene)
+            if (compGroup == group && compScene == (block - 1) * 16 + scene)
                 return true;
 
             return false;

@@ -996,7 +996,7 @@ namespace SceneSet.Resx {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Déconnexion.
+        ///   Looks up a localized string similar to Fermer la session.
         /// </summary>
         internal static string MenuLogoutTxt {
             get {

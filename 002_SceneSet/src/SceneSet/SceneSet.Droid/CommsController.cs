@@ -127,10 +127,11 @@ namespace SceneSet.Droid
             UseRouters(GetRouterIPAddressesInWorkgroup(e.WorkgroupName));
         }
 
-        /* listening ended without hearing the workgroup: use the router last heard, else give up */
+        /* listening ended without hearing the workgroup (the last tick comes after RouterDisco has cleared its
+           timeout, with progress 0): use the router last heard, else give up */
         void RouterDisco_WorkgroupsDiscoveryEvent(object sender, double progress)
         {
-            if (progress < 1 || connectionStatus != ConnectionStatus.Scanning || listeningWorkgroup == null)
+            if (progress > 0 || connectionStatus != ConnectionStatus.Scanning || listeningWorkgroup == null)
                 return;
             if (!string.IsNullOrEmpty(Settings.LastSeenWorkgroupIP))
             {

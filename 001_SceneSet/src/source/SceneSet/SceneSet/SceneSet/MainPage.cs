@@ -2614,7 +2614,7 @@ namespace SceneSet
                     case Settings.ConnectionType.ObdaLio:
                         string sipa = App.commsController.GetLastHeardRouterIP(Settings.Workgroup);
 
-                        if (sipa != "")
+                        if (sipa != null)
                         {
                             Settings.LastSeenWorkgroupIP = sipa;
                         }
