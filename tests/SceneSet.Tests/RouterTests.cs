@@ -22,7 +22,8 @@ namespace SceneSet.Tests
             return router;
         }
 
-        static PhoneDriver ConnectWifi()
+        // connects to the workgroup Office and, as a user must for commands to go out, authorises the router's serial
+        static PhoneDriver ConnectWifi(bool authorise = true)
         {
             var phone = new PhoneDriver();
             phone.Tap("Accepter");
@@ -30,7 +31,23 @@ namespace SceneSet.Tests
             phone.WaitFor("row: Office");
             phone.Tap("row: Office");
             phone.WaitFor("ConnUser.png");
+            if (authorise)
+            {
+                Menu(phone, "S'occuper du sytème");
+                AddSerial(phone);
+                phone.WaitFor("ConnUser.png");
+            }
             return phone;
+        }
+
+        static void AddSerial(PhoneDriver phone)
+        {
+            phone.Tap("Editer le numéro de série");
+            Assert.Contains("(SetRoutersPage)", phone.Screen);
+            phone.Tap("Ajouter un numéro de série");
+            Assert.Contains("row: 4242", phone.Do("answer 4242"));
+            phone.Do("back");
+            phone.Do("back");
         }
 
         static void AssertReceived(RouterStandIn router, string frame)
@@ -197,8 +214,13 @@ namespace SceneSet.Tests
         public void Security_PasswordLoginThatExpiresOnSleep_RouterSerials_Logout()
         {
             using (var router = StartRouter())
-            using (var phone = ConnectWifi())
+            using (var phone = ConnectWifi(false))
             {
+                // no router is authorised yet: a scene press does not go out
+                phone.Tap("Scénario 1.2");
+                Thread.Sleep(1000);
+                Assert.DoesNotContain(router.ReceivedFrames, f => f.Contains("C:11"));
+
                 Menu(phone, "S'occuper du sytème");
                 phone.Tap("Définir le mot de passe");
                 phone.Do("answer secret");
@@ -206,12 +228,10 @@ namespace SceneSet.Tests
                 Assert.Contains("Le mot de passe a été entré", phone.Do("answer Définir le mot de passe"));
                 phone.Do("answer OK");
 
-                phone.Tap("Editer le numéro de série");
-                Assert.Contains("(SetRoutersPage)", phone.Screen);
-                phone.Tap("Ajouter un numéro de série");
-                Assert.Contains("row: 4242", phone.Do("answer 4242"));
-                phone.Do("back");
-                phone.Do("back");
+                AddSerial(phone);
+                phone.WaitFor("ConnUser.png");
+                phone.Tap("Scénario 1.2");
+                AssertReceived(router, "V:2,C:11,A:1,K:1,G:1,B:1,S:2,F:200");
 
                 // the password is set and nobody is logged in: the menu only offers to log in
                 Assert.Contains("choices: Connexion | Régler le Groupe Principal | Choisissez", Menu(phone, "Connexion"));

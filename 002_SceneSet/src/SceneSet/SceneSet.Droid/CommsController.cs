@@ -52,6 +52,13 @@ namespace SceneSet.Droid
             Device.BeginInvokeOnMainThread(() => MessagingCenter.Send<ICommsController, T>(this, message, args));
         }
 
+        /* router commands go only to an authorised router: one whose serial number is in the security list has been
+           heard (Routers sets TransportLayer.RouterValidated), or the router's IP is fixed */
+        ObdaLioComms ValidatedRouter
+        {
+            get { return Comms.TransportLayer.RouterValidated || !string.IsNullOrEmpty(Settings.ForceIP) ? obdaLioComms : null; }
+        }
+
         GroupPage GetGroupPage(long pageID)
         {
             return AppData.GroupPages.FirstOrDefault(groupPage => groupPage.ID == pageID) ?? AppData.CurrentGroup;
@@ -90,6 +97,7 @@ namespace SceneSet.Droid
         public void ListenForWorkgroup(string workgroup, int listenPeriod = 10)
         {
             listeningWorkgroup = workgroup;
+            Comms.TransportLayer.RouterValidated = false;
             SetConnectionStatus(ConnectionStatus.Scanning, workgroup);
             routerDisco.ListenForWorkgroup(workgroup, listenPeriod);
         }
@@ -200,7 +208,7 @@ namespace SceneSet.Droid
             switch (Settings.Connection)
             {
                 case Settings.ConnectionType.ObdaLio:
-                    obdaLioComms?.ButtonDown(button, GetGroupPage(pageID));
+                    ValidatedRouter?.ButtonDown(button, GetGroupPage(pageID));
                     break;
                 case Settings.ConnectionType.Pelredex:
                     PanelButtonDown(button);
@@ -213,7 +221,7 @@ namespace SceneSet.Droid
             switch (Settings.Connection)
             {
                 case Settings.ConnectionType.ObdaLio:
-                    obdaLioComms?.ButtonUp(button, GetGroupPage(pageID));
+                    ValidatedRouter?.ButtonUp(button, GetGroupPage(pageID));
                     break;
                 case Settings.ConnectionType.Pelredex:
                     PanelButtonUp(button);
@@ -226,7 +234,7 @@ namespace SceneSet.Droid
             switch (Settings.Connection)
             {
                 case Settings.ConnectionType.ObdaLio:
-                    obdaLioComms?.ButtonLongPress(button, GetGroupPage(pageID));
+                    ValidatedRouter?.ButtonLongPress(button, GetGroupPage(pageID));
                     break;
                 case Settings.ConnectionType.Pelredex:
                     PanelButtonLongPress(button);
@@ -242,7 +250,7 @@ namespace SceneSet.Droid
                 case Settings.ConnectionType.ObdaLio:
                     if (button.Type == AppButton.ButtonType.RaiseLevel || button.Type == AppButton.ButtonType.LowerLevel)
                     {
-                        obdaLioComms?.ButtonUp(button, GetGroupPage(pageID));
+                        ValidatedRouter?.ButtonUp(button, GetGroupPage(pageID));
                     }
                     break;
                 case Settings.ConnectionType.Pelredex:
@@ -256,7 +264,7 @@ namespace SceneSet.Droid
             switch (Settings.Connection)
             {
                 case Settings.ConnectionType.ObdaLio:
-                    obdaLioComms?.GroupDirectLevel(level, GetGroupPage(pageID));
+                    ValidatedRouter?.GroupDirectLevel(level, GetGroupPage(pageID));
                     break;
                 case Settings.ConnectionType.Pelredex:
                     PanelDirectLevel(level);
@@ -269,7 +277,7 @@ namespace SceneSet.Droid
             switch (Settings.Connection)
             {
                 case Settings.ConnectionType.ObdaLio:
-                    obdaLioComms?.GroupDirectProportion(proportion, GetGroupPage(pageID));
+                    ValidatedRouter?.GroupDirectProportion(proportion, GetGroupPage(pageID));
                     break;
                 case Settings.ConnectionType.Pelredex:
                     PanelDirectProportion(proportion);
@@ -282,7 +290,7 @@ namespace SceneSet.Droid
             switch (Settings.Connection)
             {
                 case Settings.ConnectionType.ObdaLio:
-                    obdaLioComms?.GroupMireds(mireds, GetGroupPage(pageID));
+                    ValidatedRouter?.GroupMireds(mireds, GetGroupPage(pageID));
                     break;
                 case Settings.ConnectionType.Pelredex:
                     PanelMireds(mireds);
@@ -295,7 +303,7 @@ namespace SceneSet.Droid
             switch (Settings.Connection)
             {
                 case Settings.ConnectionType.ObdaLio:
-                    obdaLioComms?.GroupXY(x, y, GetGroupPage(pageID));
+                    ValidatedRouter?.GroupXY(x, y, GetGroupPage(pageID));
                     break;
                 case Settings.ConnectionType.Pelredex:
                     PanelXY(x, y);
