@@ -73,6 +73,12 @@ namespace Xamarin.Forms
                 case Image _:
                 case Switch _:
                     return Math.Min(available, Row);
+                case InputView input:
+                    return Math.Min(available, Math.Max(80, ((input.Text ?? "").Length + 2) * input.FontSize * 0.6));
+                case StackLayout stack when stack.Orientation == StackOrientation.Vertical:
+                    return Math.Min(available, Visible(stack.Children).Select(c => Width(c, available) + c.Margin.HorizontalThickness).DefaultIfEmpty(0).Max() + stack.Padding.HorizontalThickness);
+                case ContentView content when content.Content != null && !(content is ScrollView):
+                    return Math.Min(available, Width(content.Content, available) + content.Content.Margin.HorizontalThickness + content.Padding.HorizontalThickness);
                 case StackLayout stack when stack.Orientation == StackOrientation.Horizontal:
                     var kids = Visible(stack.Children).ToList();
                     return Math.Min(available, kids.Sum(c => Width(c, available) + c.Margin.HorizontalThickness) + Math.Max(0, kids.Count - 1) * stack.Spacing + stack.Padding.HorizontalThickness);
