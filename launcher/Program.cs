@@ -105,6 +105,9 @@ namespace SceneSet.Launcher
                 if (verb == "open")
                     return;
             }
+            // an open dialog covers the page, as on a phone
+            if (Host.Dialogs.Count > 0 && verb != "answer" && verb != "wait" && verb != "home")
+                throw new ArgumentException("a dialog is open: answer it first");
             switch (verb)
             {
                 case "tap":

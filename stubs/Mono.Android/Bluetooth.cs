@@ -80,9 +80,14 @@ namespace Android.Bluetooth
         {
         }
 
+        /// <summary>The first use of Bluetooth brings the simulated panels (PelredexPanels.cs) into range.</summary>
         public static BluetoothAdapter DefaultAdapter
         {
-            get { return adapter; }
+            get
+            {
+                PelredexPanels.Start();
+                return adapter;
+            }
         }
 
         public bool IsEnabled
@@ -244,8 +249,10 @@ namespace Android.Bluetooth
     /// as Android's binder calls do; one request at a time (a second one while busy is refused, as on Android).</summary>
     public sealed class BluetoothGatt : Java.Lang.Object
     {
-        /// <summary>How long the link takes to come up, or for the stack to give up on a device that does not answer.</summary>
+        /// <summary>How long the link takes to come up.</summary>
         const int LinkDelay = 100;
+        /// <summary>How long the stack tries a device that does not answer before it gives up (status 133).</summary>
+        const int GiveUpDelay = 30000;
         const int StatusDeviceNotConnected = 4;
         const int StatusWriteRequestBusy = 201;
 
@@ -276,7 +283,8 @@ namespace Android.Bluetooth
             get { return services; }
         }
 
-        /// <summary>Connects to the simulated peripheral with that address; with none there, a disconnect with status 133.</summary>
+        /// <summary>Connects to the simulated peripheral with that address; with none there, a disconnect with status 133
+        /// when the stack gives up, unless the app disconnects (cancels) first.</summary>
         internal static BluetoothGatt Connect(BluetoothDevice device, BluetoothGattCallback callback)
         {
             var gatt = new BluetoothGatt(device, callback);
@@ -300,7 +308,7 @@ namespace Android.Bluetooth
                 found.OnConnected(gatt);
                 gatt.callback.OnConnectionStateChange(gatt, GattStatus.Success, ProfileState.Connected);
                 return true;
-            }, LinkDelay);
+            }, found == null ? GiveUpDelay : LinkDelay);
             return gatt;
         }
 
@@ -642,7 +650,7 @@ namespace Android.Bluetooth
     }
 
     /// <summary>A BLE peripheral the stand-in stack can see: it advertises while a scan runs, and takes GATT links.
-    /// The registry is empty until the panel simulator (read from SCENESET_PANELS) fills it.</summary>
+    /// The simulated Pelredex panels (PelredexPanels.cs) fill the registry.</summary>
     internal class SimulatedPeripheral
     {
         public string Address;
@@ -683,6 +691,14 @@ namespace Android.Bluetooth
             lock (gate)
             {
                 peripherals.Add(peripheral);
+            }
+        }
+
+        public static void Remove(SimulatedPeripheral peripheral)
+        {
+            lock (gate)
+            {
+                peripherals.Remove(peripheral);
             }
         }
 

@@ -171,6 +171,7 @@ namespace SceneSet
 							break;
 						case ConnectionInfo.Options.BLE:
 							AppData.connectionFromChooseConnectionPage = Settings.ConnectionType.Pelredex;
+							gotoSelectBtDevicePage();
 							break;
 						case ConnectionInfo.Options.Demo:
 							Settings.Connection = Settings.ConnectionType.Demo;

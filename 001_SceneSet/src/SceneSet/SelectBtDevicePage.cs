@@ -294,6 +294,9 @@ namespace SceneSet
                 case ConnectionStatus.ConnectedasBootloader:
                     {
                         AppData.connectionFromChooseConnectionPage = Settings.ConnectionType.NotSet;
+                        Settings.Connection = Settings.ConnectionType.Pelredex;
+                        if (!AppData.ReadGroupPages())
+                            AppData.CreateGroupAndSetCurrent();
 
                         if (!loadingMainPage)
                         {

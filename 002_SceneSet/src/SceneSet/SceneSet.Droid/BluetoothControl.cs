@@ -338,6 +338,7 @@ namespace SceneSet.Droid
 
         void DisconnectExistingConnection(object state)
         {
+            bluetoothGatt?.Disconnect();
             btGattCallback = null;
             handle_ConnectionEvent(ConnectionStatus.Disconnected);
         }

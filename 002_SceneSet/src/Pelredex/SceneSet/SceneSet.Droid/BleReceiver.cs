@@ -9,6 +9,8 @@ namespace SceneSet.Droid
     [IntentFilter(new[] { Android.Bluetooth.BluetoothAdapter.ActionStateChanged })]
     public class BleAdapterStateReceiver : BroadcastReceiver
     {
+        public BLEControl bleControl;
+
         public override void OnReceive(Context context, Intent intent)
         {
             if (intent.Action.Equals(BluetoothAdapter.ActionStateChanged) == true)
@@ -33,6 +35,7 @@ namespace SceneSet.Droid
 
         public void bleStateOn(bool bleEnabled)
         {
+            bleControl?.handle_BLEAdapterEnabledEvent(bleEnabled);
         }
     }
 }
