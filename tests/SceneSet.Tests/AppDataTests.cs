@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using SceneSet.PlatformHelpers;
+using Xamarin.Forms;
 using Xunit;
 
 namespace SceneSet.Tests
@@ -109,6 +112,48 @@ namespace SceneSet.Tests
                 Assert.Equal(bytes[3] << 8 | bytes[4], bytes.Length - 6);
                 Assert.Equal(0, bytes.Sum(b => b) & 0xFF);
             }
+        }
+    }
+
+    public class AppDataFileTests
+    {
+        // each connection keeps its pages and security in its own settings file (the Android FileService's folder)
+        [Fact]
+        public void PagesAndSecurityAreKeptPerConnection()
+        {
+            var home = Directory.CreateTempSubdirectory("sceneset-test-").FullName;
+            Environment.SetEnvironmentVariable("HOME", home);
+            Directory.CreateDirectory(Path.Combine(home, ".config"));
+            Application.DataFolder = Path.Combine(home, "files");
+            new Application();
+            DependencyService.Register<IFileService, SceneSet.Droid.FileService>();
+            var files = new Dictionary<Settings.ConnectionType, string>
+            {
+                { Settings.ConnectionType.ObdaLio, "SceneSetSettings.json" },
+                { Settings.ConnectionType.Pelredex, "SceneSetSettingsIll.json" },
+                { Settings.ConnectionType.Demo, "SceneSetSettingsDemo.json" },
+            };
+            foreach (var connection in files.Keys)
+            {
+                Settings.Connection = connection;
+                Assert.False(AppData.ReadGroupPages());
+                AppData.CurrentGroup = GroupPage.CreateEmpty();
+                AppData.CurrentGroup.FriendlyGroupName = connection.ToString();
+                AppData.GroupPages.Add(AppData.CurrentGroup);
+                AppData.Security.Password = "hash of " + connection;
+                AppData.WriteGroupPages();
+                Assert.True(File.Exists(Path.Combine(home, ".config", files[connection])));
+            }
+            foreach (var connection in files.Keys)
+            {
+                Settings.Connection = connection;
+                Assert.True(AppData.ReadGroupPages());
+                Assert.Equal(connection.ToString(), Assert.Single(AppData.GroupPages).FriendlyGroupName);
+                Assert.Equal(connection.ToString(), AppData.CurrentGroup.FriendlyGroupName);
+                Assert.Equal("hash of " + connection, AppData.Security.Password);
+            }
+            Settings.Connection = Settings.ConnectionType.NotSet;
+            Assert.False(AppData.ReadGroupPages());
         }
     }
 }
