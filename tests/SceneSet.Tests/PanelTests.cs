@@ -243,6 +243,10 @@ namespace SceneSet.Tests
                 }
                 Assert.Contains("ctThumbnail.png", phone.Screen);
                 Assert.Contains("ConnUser.png", phone.Screen);
+
+                // About names the connected panel's firmware
+                phone.Menu("À propos de SceneSet");
+                Assert.Contains("1.02/4.01 Digidim", phone.Screen);
             }
         }
 
