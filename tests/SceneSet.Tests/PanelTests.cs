@@ -277,7 +277,11 @@ namespace SceneSet.Tests
                 phone.Tap("buttonPanel.png");
 
                 phone.LoginAdmin("9876");
-                phone.Do($"hold {phone.Number("Scénario 1")} 7");
+                // the scene-store time of the page settings (panel admin) is the long press to hold
+                phone.Menu("Modifier cette page");
+                phone.Do($"pick {phone.Number("picker Temps enregistrer le scénario")} 4");
+                phone.Do("back");
+                phone.Do($"hold {phone.Number("Scénario 1")} 5");
                 phone.Until("level 42 stored in scene 1");
                 phone.Until("Scénario enregistré");
                 phone.Tap("Scénario 2");
