@@ -382,6 +382,9 @@ namespace SceneSet.Launcher
                     var icon = (button.ImageSource as FileImageSource)?.File;
                     sb.AppendLine($"{pad}{Number(e)} button: {button.Text}{(string.IsNullOrEmpty(icon) ? "" : $" ({icon})")}{Colour(button.BackgroundColor)}{(button.IsEnabled ? "" : " (disabled)")}");
                     return;
+                case ProgressBar bar:
+                    sb.AppendLine($"{pad}{Number(e)} progress: {bar.Progress * 100:0}%");
+                    return;
                 case SearchBar search:
                     sb.AppendLine($"{pad}{Number(e)} search: '{search.Text}' ({search.Placeholder})");
                     return;

@@ -105,19 +105,31 @@ namespace Android.Bluetooth
 
     /// <summary>One Pelredex panel. It advertises the Pelredex service with its serial number in the manufacturer data,
     /// asks a connected app for a passcode and answers the frames the app writes from what it holds. It says on
-    /// standard error what it does, as a panel's lights would show it. Frames: [N][command][payload], N = bytes after N.</summary>
+    /// standard error what it does, as a panel's lights would show it. Frames: [N][command][payload], N = bytes after N.
+    /// Its two bootloaders take new firmware: the main (STM32) one block by block, each checked with its CRC, kept across
+    /// links until the exit runs the new image; the Bluetooth one, under its own name and the OTA service, .cyacd rows in
+    /// Cypress packets, each row checked with its checksum. Either then runs the version the image carries in its first bytes.</summary>
     internal class SimulatedPanel : SimulatedPeripheral
     {
         const string ServiceUuid = "0003cbbb-0000-1000-8000-00805f9b0132";
         const string CharacteristicUuid = "00000000-0000-1000-8000-00805f9b34fb";
         const string ConfigUuid = "00002902-0000-1000-8000-00805f9b34fb";
+        const string OtaServiceUuid = "00060000-f8ce-11e4-abf4-0002a5d5c51b";
+        const string OtaCharacteristicUuid = "00060001-f8ce-11e4-abf4-0002a5d5c51b";
+        const string OtaName = "PELREDEX OTA Bootloader";
         const int ManufacturerId = 0x0438;
         const int TextPart = 200;
         const int OffScene = 15;
         const byte NoButton = 0xFF;
+        // how long the main firmware's bootloader takes to write a block to flash (ms)
+        const int ProgramTime = 250;
 
         const byte Upload = 0x01, Download = 0x02, Settings = 0x03, Passcode = 0x05, PasscodeStatus = 0x06, Crc = 0x07,
-            Level = 0x08, Proportion = 0x09, Mireds = 0x0A, Colour = 0x0B, StandardScenes = 0x0C, FactoryReset = 0x0D, ButtonClick = 0x0E;
+            Level = 0x08, Proportion = 0x09, Mireds = 0x0A, Colour = 0x0B, StandardScenes = 0x0C, FactoryReset = 0x0D, ButtonClick = 0x0E,
+            StartStm = 0x10, BootStatus = 0x11, Program = 0x12, BootExit = 0x13, StartBle = 0x14;
+        const byte Ok = 1, No = 5;
+        // Cypress bootloader: commands, and the status of a row whose checksum is wrong
+        const byte ProgramRow = 0x39, ExitBootloader = 0x3B, ChecksumError = 0x08;
         const byte Admin = 1, User = 2;
         const byte Down = 0, Up = 1, LongPress = 2, Cancel = 3;
 
@@ -132,6 +144,9 @@ namespace Android.Bluetooth
 
         readonly uint serial;
         readonly UUID characteristicUuid = UUID.FromString(CharacteristicUuid);
+        readonly UUID otaCharacteristicUuid = UUID.FromString(OtaCharacteristicUuid);
+        readonly List<BluetoothGattService> panelServices = new List<BluetoothGattService>();
+        readonly List<BluetoothGattService> otaServices = new List<BluetoothGattService>();
 
         // what the panel keeps
         ulong gtin;
@@ -157,6 +172,11 @@ namespace Android.Bluetooth
         double x;
         double y;
         byte lit;
+        // the bootloaders, kept across links: the blocks of the new main firmware, the rows of the new Bluetooth firmware
+        List<byte[]> stmImage;
+        List<byte[]> bleRows;
+        string panelName;
+        Timer programmed;
 
         // the link
         BluetoothGatt link;
@@ -178,7 +198,13 @@ namespace Android.Bluetooth
             characteristic.AddDescriptor(new BluetoothGattDescriptor(UUID.FromString(ConfigUuid)));
             var service = new BluetoothGattService(UUID.FromString(ServiceUuid));
             service.AddCharacteristic(characteristic);
-            Services.Add(service);
+            panelServices.Add(service);
+            Services = panelServices;
+            var otaCharacteristic = new BluetoothGattCharacteristic(otaCharacteristicUuid);
+            otaCharacteristic.AddDescriptor(new BluetoothGattDescriptor(UUID.FromString(ConfigUuid)));
+            var otaService = new BluetoothGattService(UUID.FromString(OtaServiceUuid));
+            otaService.AddCharacteristic(otaCharacteristic);
+            otaServices.Add(otaService);
         }
 
         /// <summary>The factory state: the entry's values, standard scenes, lights off.</summary>
@@ -258,6 +284,12 @@ namespace Android.Bluetooth
             return (ushort)((int.Parse(parts[0]) << 8) | int.Parse(parts[1]));
         }
 
+        // 0x030A -> "3.10"
+        static string VersionText(ushort version)
+        {
+            return (version >> 8) + "." + (version & 0xFF).ToString("00");
+        }
+
         void LoadStandardScenes()
         {
             // scene 1 full, evenly down to scene 15; scene 16 is off
@@ -278,8 +310,11 @@ namespace Android.Bluetooth
                 passcodeTried = false;
                 upload = null;
                 sent = null;
-                // it asks for the passcode once the app listens, again until one comes
-                passcodeRequest = new Timer(_ => RequestPasscode(gatt), null, 1000, 3000);
+                // it asks for the passcode once the app listens, again until one comes; its Bluetooth bootloader does not
+                if (bleRows == null)
+                {
+                    passcodeRequest = new Timer(_ => RequestPasscode(gatt), null, 1000, 3000);
+                }
             }
             Say("connected");
         }
@@ -324,6 +359,11 @@ namespace Android.Bluetooth
         {
             lock (this)
             {
+                if (gatt == link && characteristic.Uuid.Equals(otaCharacteristicUuid))
+                {
+                    TakeBootPacket(value);
+                    return GattStatus.Success;
+                }
                 if (gatt != link || value.Length < 2 || value[0] != value.Length - 1)
                 {
                     Say("ignored " + BitConverter.ToString(value));
@@ -354,6 +394,12 @@ namespace Android.Bluetooth
             {
                 access = type;
                 Say("passcode " + code + ": " + (type == Admin ? "administrator" : "user"));
+                if (stmImage != null)
+                {
+                    Say("in its main firmware's bootloader, at block " + stmImage.Count);
+                    Answer(BootStatus, (byte)(stmImage.Count >> 8), (byte)stmImage.Count);
+                    return;
+                }
                 Answer(PasscodeStatus, type);
             }
             else
@@ -365,6 +411,11 @@ namespace Android.Bluetooth
 
         void Take(byte command, byte[] p)
         {
+            if (stmImage != null)
+            {
+                Boot(command, p);
+                return;
+            }
             switch (command)
             {
                 case Download:
@@ -452,9 +503,126 @@ namespace Android.Bluetooth
                     }
                     Answer(ButtonClick, lit);
                     break;
+                case StartStm:
+                    if (access == Admin)
+                    {
+                        stmImage = new List<byte[]>();
+                        Say("main firmware stopped in its bootloader");
+                    }
+                    Answer(StartStm, access == Admin ? Ok : No);
+                    break;
+                case StartBle:
+                    if (access == Admin)
+                    {
+                        bleRows = new List<byte[]>();
+                        Restart(true);
+                    }
+                    else
+                    {
+                        Say("Bluetooth bootloader refused: not administrator");
+                    }
+                    break;
                 default:
                     Say("ignored command " + command.ToString("X2"));
                     break;
+            }
+        }
+
+        /// <summary>The main firmware's bootloader: it wants its blocks in order, each with the CRC of its data, and
+        /// answers a block or a status with the block it wants next; the exit runs the new image once it has them all.</summary>
+        void Boot(byte command, byte[] p)
+        {
+            if (command == Program)
+            {
+                int block = (p[0] << 8) | p[1];
+                uint crc = (uint)((p[2] << 24) | (p[3] << 16) | (p[4] << 8) | p[5]);
+                byte[] data = p.Skip(6).ToArray();
+                if (block == stmImage.Count && crc == CrcOf(data))
+                {
+                    stmImage.Add(data);
+                    Say("block " + block + " programmed");
+                }
+                else
+                {
+                    Say("block " + block + " refused: it wants block " + stmImage.Count + " with its CRC");
+                }
+                // it answers once the block is written to flash
+                byte[] next = { 3, Program, (byte)(stmImage.Count >> 8), (byte)stmImage.Count };
+                BluetoothGatt gatt = link;
+                programmed = new Timer(_ => gatt.Notify(characteristicUuid, next), null, ProgramTime, Timeout.Infinite);
+            }
+            else if (command == BootExit)
+            {
+                bool whole = stmImage.Count > 0 && ((p[0] << 8) | p[1]) == stmImage.Count;
+                if (whole)
+                {
+                    stmVersion = (ushort)((stmImage[0][0] << 8) | stmImage[0][1]);
+                    stmImage = null;
+                    Say("main firmware " + VersionText(stmVersion) + " running");
+                }
+                else
+                {
+                    Say("stays in its bootloader: blocks missing");
+                }
+                Answer(BootExit, (byte)(whole ? 1 : 0));
+            }
+            else if (command == BootStatus)
+            {
+                Answer(BootStatus, (byte)(stmImage.Count >> 8), (byte)stmImage.Count);
+            }
+            else
+            {
+                Say("ignored command " + command.ToString("X2") + ": in its bootloader");
+            }
+        }
+
+        /// <summary>It restarts as its Bluetooth bootloader, advertising the OTA service under the bootloader's name, or
+        /// back as the panel; the link ends (19).</summary>
+        void Restart(bool bootloader)
+        {
+            if (bootloader)
+            {
+                panelName = Name;
+            }
+            Name = bootloader ? OtaName : panelName;
+            Services = bootloader ? otaServices : panelServices;
+            ServiceUuids = new List<ParcelUuid> { ParcelUuid.FromString(bootloader ? OtaServiceUuid : ServiceUuid) };
+            Say(bootloader ? "restarts as its Bluetooth bootloader" : "Bluetooth firmware " + VersionText(bleVersion) + " running");
+            link?.PeerDisconnect(19);
+        }
+
+        /// <summary>The Bluetooth bootloader: Cypress packets 01 [command] [length 2] [data] [checksum 2] 17 (little-endian,
+        /// the checksum makes the 16-bit sum of the packet 0). A program row carries a .cyacd row (array, row 2, length 2,
+        /// data, checksum making its byte sum 0); the exit runs the firmware of the rows.</summary>
+        void TakeBootPacket(byte[] packet)
+        {
+            int length = packet.Length < 7 ? -1 : packet[2] | (packet[3] << 8);
+            bool whole = length == packet.Length - 7 && packet[0] == 0x01 && packet[packet.Length - 1] == 0x17 &&
+                ((packet.Take(length + 4).Sum(b => b) + packet[length + 4] + (packet[length + 5] << 8)) & 0xFFFF) == 0;
+            byte[] row = whole ? packet.Skip(4).Take(length).ToArray() : new byte[0];
+            if (whole && packet[1] == ProgramRow)
+            {
+                bool good = row.Length > 6 && (row.Sum(b => b) & 0xFF) == 0;
+                if (good)
+                {
+                    bleRows.Add(row);
+                }
+                Say("row " + (row.Length > 2 ? (row[1] << 8) | row[2] : 0) + (good ? " programmed" : " refused: its checksum is wrong"));
+                byte[] answer = { 0x01, good ? (byte)0 : ChecksumError, 0, 0, 0, 0, 0x17 };
+                int checksum = -answer.Take(4).Sum(b => b);
+                answer[4] = (byte)checksum;
+                answer[5] = (byte)(checksum >> 8);
+                link.Notify(otaCharacteristicUuid, answer);
+            }
+            else if (whole && packet[1] == ExitBootloader && bleRows.Count > 0)
+            {
+                bleVersion = (ushort)((bleRows[0][5] << 8) | bleRows[0][6]);
+                bleRows = null;
+                Restart(false);
+            }
+            else
+            {
+                Say("bootloader ignored " + BitConverter.ToString(packet));
             }
         }
 

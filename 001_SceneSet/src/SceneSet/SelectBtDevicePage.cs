@@ -292,6 +292,7 @@ namespace SceneSet
                 case ConnectionStatus.ConnectedGettingData:
                 case ConnectionStatus.ConnectedAsUser:
                 case ConnectionStatus.ConnectedasBootloader:
+                case ConnectionStatus.ConnectedasContinueBootloader:
                     {
                         AppData.connectionFromChooseConnectionPage = Settings.ConnectionType.NotSet;
                         Settings.Connection = Settings.ConnectionType.Pelredex;

@@ -37,7 +37,19 @@ namespace SceneSet.Droid
          *  0C standard scenes, 0D factory reset   app: 01 0C | 01 0D  panel: 02 0C|0D [1 done | 0 refused]
          *  0E button       app:   03 0E [button id][0 down | 1 up | 2 long press | 3 cancel], or 01 0E: which is lit?
          *                  panel: 02 0E [lit button id | FF none]
-         *  10-14 stay for the bootloader (firmware update).
+         *  10 STM32 boot   app:   01 10                               the main firmware stops in its bootloader (admin only)
+         *                  panel: 02 10 [01 OK | 05 NO]
+         *  11 boot status  app:   02 11 00                            panel: 03 11 [next block 2], the block the bootloader wants;
+         *                         a panel left in its bootloader says it so, instead of 06, to a right passcode
+         *  12 program      app:   [N] 12 [block 2][CRC 4][data]       CRC = GetCRC.win_crc of the data
+         *                  panel: 03 12 [next block 2]                the same block again if its CRC or place is wrong
+         *  13 boot exit    app:   03 13 [blocks 2]                    panel: 02 13 [1 runs the new image | 0 blocks missing]
+         *  14 BLE boot     app:   01 14                               the panel restarts as "PELREDEX OTA Bootloader" (admin only)
+         *  The first two bytes of an STM32 image, and the first two data bytes of a .cyacd image's first row, are its version.
+         *  The Bluetooth bootloader takes Cypress packets on the OTA characteristic: 01 [command] [length 2][data] [checksum 2] 17,
+         *  little-endian, checksum = 0 - the sum of the bytes before it; 39 program row, data = a .cyacd row (array, row 2,
+         *  length 2, data, checksum), answer 01 [00 OK | 08 bad checksum] 00 00 [checksum 2] 17; 3B exit: no answer, the panel
+         *  runs the new firmware and ends the link (19), and the app connects to it again.
          */
         const byte command_settings = 0x03;
         const byte command_directLevel = 0x08;
@@ -55,6 +67,9 @@ namespace SceneSet.Droid
 
         const int textPart = 200;
 
+        const byte boot_programRow = 0x39;
+        const byte boot_exitBootloader = 0x3b;
+
         BLEControl bleControl;
         readonly object panelGate = new object();
         byte passwordType;
@@ -63,6 +78,15 @@ namespace SceneSet.Droid
         int downloadCount;
         BulkdataJsonFormat downloadBulk;
         PelredexPanel settingsWritten;
+        FirmwareVersionStatus firmwareStatus;
+        bootloader_Update stmImage;
+        List<string> bleImage;
+        bool stmUpload;
+        int stmFirst;
+        bool bleUpdate;
+        int bleRow;
+        bool bleUploaded;
+        DateTime otaStart;
 
         public void InitBLE()
         {
@@ -87,6 +111,11 @@ namespace SceneSet.Droid
         {
             PelredexPanel panel = bleControl.GetRefSelectedPanel();
             SetConnectionStatus(status, panel?.PanelSettings.UUID, panel?.serialNumber ?? 0);
+            if (status == ConnectionStatus.ConnectedasOTA && bleUpdate)
+            {
+                // connected to the Bluetooth bootloader: the upload goes, off the GATT callback's thread
+                Task.Run(() => startBleBootloaderUpload());
+            }
         }
 
         /* Bluetooth came on: the scan it stopped goes on */
@@ -109,6 +138,12 @@ namespace SceneSet.Droid
         {
             byte[] frame = e.characteristicValue;
             PelredexPanel panel = e.selectedPanel;
+            if (connectionStatus == ConnectionStatus.ConnectedasOTA)
+            {
+                // the Bluetooth bootloader's answer: the row is taken, or it goes again
+                SendBleRow(frame[1] == 0 ? bleRow + 1 : bleRow);
+                return;
+            }
             if (panel == null || frame == null || frame.Length < 3 || frame[0] != frame.Length - 1)
             {
                 return;
@@ -155,12 +190,60 @@ namespace SceneSet.Droid
                     litButtonId = payload[0];
                     Send(MessageCenterNotifications.notification_LightButtons, checkButtonToLit());
                 }
+                else if (command == bleControl.command_boot_startSTM32)
+                {
+                    if (payload[0] == bleControl.command_boot_startSTM32_OK)
+                    {
+                        startStm32BootloaderUpload();
+                    }
+                    else
+                    {
+                        Send(MessageCenterNotifications.notification_GeneralInfo, Resx.AppResources.UploadFailTitle);
+                    }
+                }
+                else if (command == bleControl.command_boot_status || command == bleControl.command_boot_program)
+                {
+                    if (stmUpload)
+                    {
+                        NextStmBlock((payload[0] << 8) | payload[1]);
+                    }
+                    else
+                    {
+                        // the panel was left in its bootloader: the update goes on from where it stopped
+                        SetConnectionStatus(ConnectionStatus.ConnectedasContinueBootloader, panel.PanelSettings.UUID, panel.serialNumber);
+                    }
+                }
+                else if (command == bleControl.command_boot_exit)
+                {
+                    stmUpload = false;
+                    Send(MessageCenterNotifications.notification_SetUpdateTimer, false);
+                    if (payload[0] == 1)
+                    {
+                        if (connectionStatus == ConnectionStatus.ConnectedasContinueBootloader)
+                        {
+                            // out of its bootloader, the panel has its data again
+                            SetConnectionStatus(ConnectionStatus.ConnectedGettingData, panel.PanelSettings.UUID, panel.serialNumber);
+                        }
+                        Send(MessageCenterNotifications.notification_OTAProgress, 1.0);
+                    }
+                    else
+                    {
+                        Send(MessageCenterNotifications.notification_GeneralInfo, Resx.AppResources.UploadFailTitle);
+                    }
+                }
             }
         }
 
         void PasswordStatus(PelredexPanel panel, byte status)
         {
             string uuid = panel.PanelSettings.UUID;
+            if (bleUploaded)
+            {
+                // the panel is back with its new Bluetooth firmware
+                bleUploaded = false;
+                Send(MessageCenterNotifications.notification_SetUpdateTimer, false);
+                Send(MessageCenterNotifications.notification_OTAProgress, 1.0);
+            }
             if (status == bleControl.command_correct_admin)
             {
                 SetConnectionStatus(ConnectionStatus.ConnectedAsAdmin, uuid, panel.serialNumber);
@@ -299,6 +382,12 @@ namespace SceneSet.Droid
             }
             AppData.dict_KnownPanels[panel.serialNumber] = known;
             AppData.WriteGroupPages();
+
+            // the panel's firmware against the bundled one of its generation
+            bool bleOld = panel.PanelSettings.bleFirmwareVersion < AppData.BleFirmVersion, stmOld = panel.PanelSettings.stmFirmwareVersion < panel.getLatestOtaVersion();
+            firmwareStatus = bleOld && stmOld ? FirmwareVersionStatus.BothNeedUpdate : bleOld ? FirmwareVersionStatus.BLENeedUpdate :
+                stmOld ? FirmwareVersionStatus.STMNeedUpdate : FirmwareVersionStatus.NoNeedUpdate;
+            Send(MessageCenterNotifications.notification_FirmwareUpdateAction, firmwareStatus);
 
             if (connectionStatus == ConnectionStatus.ConnectedGettingData)
             {
@@ -455,7 +544,10 @@ namespace SceneSet.Droid
             {
                 panel.PanelSettings.UserPassword = password;
             }
+            panel.setGeneration(panel.PanelSettings.stmFirmwareVersion);
             litButtonId = button_none;
+            firmwareStatus = FirmwareVersionStatus.NoNeedUpdate;
+            stmUpload = false;
             bleControl.connectPeripheral(ref panel, is_temp_connection);
         }
 
@@ -557,18 +649,97 @@ namespace SceneSet.Droid
 
         public void enableStmOTA()
         {
+            BLESendBytes(bleControl.command_boot_startSTM32_send);
         }
 
+        /* the panel restarts as its Bluetooth bootloader; connected to it, the upload starts */
         public void enableBleOTA()
         {
+            bleUpdate = true;
+            bleControl.bool_isOTAmode = true;
+            if (connectionStatus == ConnectionStatus.ConnectedasOTA)
+            {
+                startBleBootloaderUpload();
+            }
+            else
+            {
+                SendFrame(bleControl.command_boot_startBLE);
+            }
         }
 
         public void startBleBootloaderUpload()
         {
+            bleUpdate = false;
+            otaStart = DateTime.Now;
+            Send(MessageCenterNotifications.notification_SetUpdateTimer, true);
+            SendBleRow(1);
         }
 
+        /* the bootloader says which block it wants next: the upload starts, or goes on, there */
         public void startStm32BootloaderUpload()
         {
+            stmUpload = true;
+            stmFirst = -1;
+            otaStart = DateTime.Now;
+            Send(MessageCenterNotifications.notification_SetUpdateTimer, true);
+            BLESendBytes(bleControl.command_boot_status_send);
+        }
+
+        /* the block the bootloader wants, or the exit once it has them all */
+        void NextStmBlock(int next)
+        {
+            List<string> blocks = stmImage.blocks;
+            if (next >= blocks.Count)
+            {
+                SendFrame(bleControl.command_boot_exit, (byte)(blocks.Count >> 8), (byte)blocks.Count);
+                return;
+            }
+            if (stmFirst < 0)
+            {
+                stmFirst = next;
+            }
+            OtaProgress(next, stmFirst, blocks.Count);
+            byte[] data = Convert.FromHexString(blocks[next]);
+            uint crc = new GetCRC().win_crc(data);
+            SendFrame(bleControl.command_boot_program, new byte[] { (byte)(next >> 8), (byte)next, (byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc }
+                .Concat(data).ToArray());
+        }
+
+        /* row of the .cyacd lines (the first is its header), or the exit after the last */
+        void SendBleRow(int row)
+        {
+            bleRow = row;
+            if (row < bleImage.Count)
+            {
+                OtaProgress(row - 1, 0, bleImage.Count - 1);
+                BLESendBytes(BootPacket(boot_programRow, Convert.FromHexString(bleImage[row].Substring(1))));
+            }
+            else
+            {
+                bleUploaded = true;
+                BLESendBytes(BootPacket(boot_exitBootloader, new byte[0]));
+            }
+        }
+
+        /* a Cypress bootloader packet: 01 [command] [length 2] [data] [checksum 2] 17 */
+        byte[] BootPacket(byte command, byte[] data)
+        {
+            List<byte> packet = new List<byte> { 0x01, command, (byte)data.Length, (byte)(data.Length >> 8) };
+            packet.AddRange(data);
+            int checksum = -packet.Sum(b => b);
+            packet.AddRange(new byte[] { (byte)checksum, (byte)(checksum >> 8), 0x17 });
+            return packet.ToArray();
+        }
+
+        /* done of count parts sent, first of them before this run: the page's progress and time left */
+        void OtaProgress(int done, int first, int count)
+        {
+            double elapsed = (DateTime.Now - otaStart).TotalSeconds;
+            Send(MessageCenterNotifications.notification_OTAProgress, (double)done / count);
+            if (done > first)
+            {
+                Send(MessageCenterNotifications.notification_RemainingOtaTime, new int[] { (int)(elapsed * (count - first) / (done - first)), (int)elapsed });
+            }
         }
 
         public void BLESendPassword(String str_pwd, byte byte_password_type)
@@ -588,13 +759,17 @@ namespace SceneSet.Droid
             return AppData.CurrentGroup?.Buttons.Where(button => button.Id == litButtonId && button.Type != AppButton.ButtonType.ToggleOrbits).ToList();
         }
 
+        /* as the panel's data found it */
         public FirmwareVersionStatus getFirmwareUpdateStatus()
         {
-            return FirmwareVersionStatus.NoNeedUpdate;
+            return firmwareStatus;
         }
 
+        /* the update is done: the panel runs the bundled firmware, and the app leaves OTA mode */
         public void resetFirmwareUpdateStatus()
         {
+            firmwareStatus = FirmwareVersionStatus.NoNeedUpdate;
+            bleControl.bool_isOTAmode = false;
         }
 
         public void panelDataFactoryReset()
@@ -609,10 +784,12 @@ namespace SceneSet.Droid
 
         public void setBleBootLoaderBlocks_list(List<string> list_bleBoot)
         {
+            bleImage = list_bleBoot;
         }
 
         public void setStm32BootLoaderBlocks_obj(bootloader_Update obj_stm32Boot)
         {
+            stmImage = obj_stm32Boot;
         }
 
         public void panelDataWriteMired(PelredexPanel editedPanelData, GroupPage editedGroupPage)

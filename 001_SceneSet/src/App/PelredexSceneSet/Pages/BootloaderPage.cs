@@ -97,7 +97,7 @@ namespace SceneSet
         cancelBootloaderBtn.IsEnabled = false;
         if (firmStatus == FirmwareVersionStatus.ContinueSTMUpdate)
           startStm32BootloaderUpload();
-        else if (firmStatus == FirmwareVersionStatus.STMNeedUpdate)
+        else if (firmStatus == FirmwareVersionStatus.STMNeedUpdate || firmStatus == FirmwareVersionStatus.BothNeedUpdate)
           App.commsController.enableStmOTA();
       };
 
@@ -107,6 +107,8 @@ namespace SceneSet
       {
         rl.Children.Add(bootloaderSTM32Btn);
       }
+      if (firmStatus == FirmwareVersionStatus.BLENeedUpdate || firmStatus == FirmwareVersionStatus.ContinueBLEUpdate)
+        rl.Children.Add(bootloaderBleBtn);
 
       rl.Children.Add(cancelBootloaderBtn);
       this.Content = new ScrollView { Content = rl, Padding = new Thickness(10) };

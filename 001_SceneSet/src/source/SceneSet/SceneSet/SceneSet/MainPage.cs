@@ -1571,6 +1571,7 @@ namespace SceneSet
             }
 
             PelredexPanel ip = null;
+            firmNotiBtn.IsVisible = false;
 
             if (App.commsController != null)
             {
