@@ -374,7 +374,7 @@ namespace SceneSet.Launcher
                         PrintInteractive(c, sb, depth + 1);
                     return;
                 case Label label:
-                    var text = label.Text ?? label.FormattedText?.ToString();
+                    var text = label.Text;
                     if (!string.IsNullOrEmpty(text))
                         sb.AppendLine($"{pad}{Number(e)} {(Tappable(e) ? "tap " : "")}label: {text}");
                     return;

@@ -72,22 +72,6 @@ namespace Android.Content
             return null;
         }
 
-        public virtual void UnregisterReceiver(BroadcastReceiver receiver)
-        {
-            lock (gate)
-            {
-                if (receivers.RemoveAll(r => r.receiver == receiver) == 0)
-                {
-                    throw new Java.Lang.IllegalArgumentException("Receiver not registered: " + receiver);
-                }
-            }
-        }
-
-        public virtual void SendBroadcast(Intent intent)
-        {
-            Broadcast(intent);
-        }
-
         /// <summary>Delivers to the registered receivers whose filter has the action, on the main thread.</summary>
         internal static void Broadcast(Intent intent)
         {
@@ -124,11 +108,6 @@ namespace Android.Content
         }
 
         public IntentFilter(string action)
-        {
-            actions.Add(action);
-        }
-
-        public void AddAction(string action)
         {
             actions.Add(action);
         }
@@ -192,12 +171,6 @@ namespace Android.Content
         public ICollection<string> Categories
         {
             get { return categories.Count == 0 ? null : categories; }
-        }
-
-        public Intent SetAction(string action)
-        {
-            Action = action;
-            return this;
         }
 
         /// <summary>As Android: setting the data clears the type, and the other way round.</summary>

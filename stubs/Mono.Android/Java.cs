@@ -217,16 +217,6 @@ namespace Java.IO
             return System.IO.File.Exists(path) || System.IO.Directory.Exists(path);
         }
 
-        public bool Mkdirs()
-        {
-            if (System.IO.Directory.Exists(path))
-            {
-                return false;
-            }
-            System.IO.Directory.CreateDirectory(path);
-            return true;
-        }
-
         public override string ToString()
         {
             return path;

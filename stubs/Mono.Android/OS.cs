@@ -128,16 +128,10 @@ namespace Android.OS
     /// <summary>The phone's shared storage, a folder under $HOME (read each time, as tests change it).</summary>
     public static class Environment
     {
-        public const string DirectoryDocuments = "Documents";
 
         public static Java.IO.File ExternalStorageDirectory
         {
             get { return Folder(System.IO.Path.Combine(Home, "sdcard")); }
-        }
-
-        public static Java.IO.File GetExternalStoragePublicDirectory(string type)
-        {
-            return Folder(System.IO.Path.Combine(Home, "sdcard", type));
         }
 
         internal static string Home

@@ -147,11 +147,6 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>What the element's renderer last drew (null before it drew).</summary>
-        public static ABitmap GetBitmap(VisualElement element)
-        {
-            var renderer = GetRenderer(element);
-            return renderer != null && drawings.TryGetValue(renderer, out var bitmap) ? bitmap : null;
-        }
 
         /// <summary>A finger (pointer 0) at (x, y) in the renderer view's pixels; false if the element has no renderer.</summary>
         public static bool Touch(VisualElement element, MotionEventActions action, float x, float y)

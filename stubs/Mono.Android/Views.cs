@@ -355,16 +355,6 @@ namespace Android.Views
             SetWillNotDraw(true);
         }
 
-        public int ChildCount
-        {
-            get { return children.Count; }
-        }
-
-        public View GetChildAt(int index)
-        {
-            return index >= 0 && index < children.Count ? children[index] : null;
-        }
-
         public void AddView(View child)
         {
             if (child.parent != null)

@@ -32,8 +32,11 @@ namespace Xamarin.Essentials
 
     public static class DeviceDisplay
     {
-        // a phone held upright: 1080x2280 px at 2.625 px per unit
-        public static DisplayInfo MainDisplayInfo => new DisplayInfo(1080, 2280, 2.625, DisplayOrientation.Portrait);
+        // the screen the platform lays the pages out on, held upright: a phone, 1080x2280 px at 2.625 px per unit,
+        // or a tablet, 1600x2560 px at 2
+        public static DisplayInfo MainDisplayInfo => Xamarin.Forms.Host.Idiom == Xamarin.Forms.TargetIdiom.Tablet
+            ? new DisplayInfo(1600, 2560, 2, DisplayOrientation.Portrait)
+            : new DisplayInfo(1080, 2280, 2.625, DisplayOrientation.Portrait);
     }
 
     public enum NetworkAccess

@@ -290,12 +290,6 @@ namespace Xamarin.Forms
             SetValueCore(property, value, true);
         }
 
-        public void ClearValue(BindableProperty property)
-        {
-            SetValueCore(property, property.DefaultValue, true);
-            values.Remove(property);
-        }
-
         internal void SetValueFromBinding(BindableProperty property, object value)
         {
             SetValueCore(property, value, false);
@@ -372,14 +366,6 @@ namespace Xamarin.Forms
             PropertyChanging?.Invoke(this, new PropertyChangingEventArgs(propertyName));
         }
 
-        public Dispatcher Dispatcher { get; } = new Dispatcher();
-    }
-
-    public sealed class Dispatcher
-    {
-        public bool IsInvokeRequired => !Host.IsMainThread;
-
-        public void BeginInvokeOnMainThread(Action action) => Host.Post(action);
     }
 
     public static class BindableObjectExtensions

@@ -50,14 +50,11 @@ namespace Xamarin.Forms
 
     public abstract class Cell : Element
     {
-        public const int DefaultCellHeight = 40;
 
         public static readonly BindableProperty IsEnabledProperty = BindableProperty.Create(nameof(IsEnabled), typeof(bool), typeof(Cell), true);
 
         public bool IsEnabled { get => (bool)GetValue(IsEnabledProperty); set => SetValue(IsEnabledProperty, value); }
         public double Height { get; set; } = -1;
-        public double RenderHeight => Height;
-        public IList<MenuItem> ContextActions { get; } = new List<MenuItem>();
 
         public event EventHandler Tapped;
         public event EventHandler Appearing;
@@ -79,9 +76,6 @@ namespace Xamarin.Forms
 
         protected virtual void OnDisappearing() => Disappearing?.Invoke(this, EventArgs.Empty);
 
-        public void ForceUpdateSize()
-        {
-        }
     }
 
     public class ViewCell : Cell
@@ -115,11 +109,6 @@ namespace Xamarin.Forms
         public Color DetailColor { get => (Color)GetValue(DetailColorProperty); set => SetValue(DetailColorProperty, value); }
     }
 
-    public class ImageCell : TextCell
-    {
-        public ImageSource ImageSource { get; set; }
-    }
-
     public class SwitchCell : Cell
     {
         public static readonly BindableProperty OnProperty = BindableProperty.Create(nameof(On), typeof(bool), typeof(SwitchCell), false, BindingMode.TwoWay,
@@ -130,14 +119,6 @@ namespace Xamarin.Forms
         public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
 
         public event EventHandler<ToggledEventArgs> OnChanged;
-    }
-
-    public class EntryCell : Cell
-    {
-        public string Label { get; set; }
-        public string Text { get; set; }
-        public string Placeholder { get; set; }
-        public Keyboard Keyboard { get; set; }
     }
 
     public enum TableIntent { Menu, Settings, Form, Data }
@@ -327,12 +308,9 @@ namespace Xamarin.Forms
         public IEnumerable ItemsSource { get => (IEnumerable)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
         public object SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
         public SeparatorVisibility SeparatorVisibility { get; set; }
-        public Color SeparatorColor { get; set; }
         public int RowHeight { get; set; } = -1;
         public bool HasUnevenRows { get; set; }
-        public bool IsPullToRefreshEnabled { get; set; }
         public bool IsRefreshing { get; set; }
-        public bool IsGroupingEnabled { get; set; }
         public SelectionMode SelectionMode { get; set; } = SelectionMode.Single;
 
         public event EventHandler<SelectedItemChangedEventArgs> ItemSelected;
@@ -456,17 +434,6 @@ namespace Xamarin.Forms
             cell.SendTapped();
         }
 
-        public void BeginRefresh()
-        {
-            IsRefreshing = true;
-            Refreshing?.Invoke(this, EventArgs.Empty);
-        }
-
-        public void EndRefresh() => IsRefreshing = false;
-
-        public void ScrollTo(object item, ScrollToPosition position, bool animated)
-        {
-        }
     }
 
     public enum SelectionMode { None, Single, Multiple }

@@ -25,38 +25,17 @@ namespace Xamarin.Forms
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(Label), Color.Default);
         public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(nameof(FontSize), typeof(double), typeof(Label), 14.0);
         public static readonly BindableProperty FontAttributesProperty = BindableProperty.Create(nameof(FontAttributes), typeof(FontAttributes), typeof(Label), FontAttributes.None);
-        public static readonly BindableProperty FormattedTextProperty = BindableProperty.Create(nameof(FormattedText), typeof(FormattedString), typeof(Label), null);
 
         public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
         public Color TextColor { get => (Color)GetValue(TextColorProperty); set => SetValue(TextColorProperty, value); }
         public double FontSize { get => (double)GetValue(FontSizeProperty); set => SetValue(FontSizeProperty, value); }
         public FontAttributes FontAttributes { get => (FontAttributes)GetValue(FontAttributesProperty); set => SetValue(FontAttributesProperty, value); }
-        public FormattedString FormattedText { get => (FormattedString)GetValue(FormattedTextProperty); set => SetValue(FormattedTextProperty, value); }
         public string FontFamily { get; set; }
         public TextAlignment HorizontalTextAlignment { get; set; }
         public TextAlignment VerticalTextAlignment { get; set; }
-        public TextAlignment XAlign { get => HorizontalTextAlignment; set => HorizontalTextAlignment = value; }
-        public TextAlignment YAlign { get => VerticalTextAlignment; set => VerticalTextAlignment = value; }
         public LineBreakMode LineBreakMode { get; set; }
-        public int MaxLines { get; set; } = -1;
         public TextTransform TextTransform { get; set; }
         public Thickness Padding { get; set; }
-    }
-
-    public class Span : BindableObject
-    {
-        public string Text { get; set; }
-        public Color TextColor { get; set; }
-        public double FontSize { get; set; }
-        public FontAttributes FontAttributes { get; set; }
-        public IList<IGestureRecognizer> GestureRecognizers { get; } = new List<IGestureRecognizer>();
-    }
-
-    public class FormattedString : BindableObject
-    {
-        public IList<Span> Spans { get; } = new List<Span>();
-
-        public override string ToString() => string.Concat(Spans.Select(s => s.Text));
     }
 
     public class Button : View
@@ -121,8 +100,6 @@ namespace Xamarin.Forms
 
         public ImageSource Source { get => (ImageSource)GetValue(SourceProperty); set => SetValue(SourceProperty, value); }
         public Aspect Aspect { get => (Aspect)GetValue(AspectProperty); set => SetValue(AspectProperty, value); }
-        public bool IsOpaque { get; set; }
-        public bool IsLoading => false;
     }
 
     public class BoxView : View
@@ -186,8 +163,6 @@ namespace Xamarin.Forms
         public int MaxLength { get => (int)GetValue(MaxLengthProperty); set => SetValue(MaxLengthProperty, value); }
         public Color PlaceholderColor { get; set; }
         public Keyboard Keyboard { get; set; } = Keyboard.Default;
-        public bool IsSpellCheckEnabled { get; set; }
-        public bool IsTextPredictionEnabled { get; set; }
         public bool IsReadOnly { get; set; }
         public double FontSize { get; set; } = 14;
         public FontAttributes FontAttributes { get; set; }
@@ -206,7 +181,6 @@ namespace Xamarin.Forms
     {
         public bool IsPassword { get; set; }
         public ReturnType ReturnType { get; set; }
-        public int CursorPosition { get; set; }
 
         public event EventHandler Completed;
 
@@ -219,16 +193,8 @@ namespace Xamarin.Forms
 
     public enum ReturnType { Default, Done, Go, Next, Search, Send }
 
-    public class Editor : InputView
-    {
-        public event EventHandler Completed;
-
-        public void SendCompleted() => Completed?.Invoke(this, EventArgs.Empty);
-    }
-
     public class SearchBar : InputView
     {
-        public string SearchCommand { get; set; }
         public Color CancelButtonColor { get; set; }
 
         public event EventHandler SearchButtonPressed;
@@ -255,8 +221,6 @@ namespace Xamarin.Forms
             propertyChanged: (b, o, n) => ((Switch)b).Toggled?.Invoke(b, new ToggledEventArgs((bool)n)));
 
         public bool IsToggled { get => (bool)GetValue(IsToggledProperty); set => SetValue(IsToggledProperty, value); }
-        public Color OnColor { get; set; }
-        public Color ThumbColor { get; set; }
 
         public event EventHandler<ToggledEventArgs> Toggled;
     }
@@ -273,7 +237,6 @@ namespace Xamarin.Forms
         public IList<string> Items => items;
         public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
         public Color TextColor { get; set; }
-        public Color TitleColor { get; set; }
         public double FontSize { get; set; } = 14;
         public TextAlignment HorizontalTextAlignment { get; set; }
 
@@ -313,47 +276,11 @@ namespace Xamarin.Forms
         public event EventHandler SelectedIndexChanged;
     }
 
-    public class Slider : View
-    {
-        public static readonly BindableProperty ValueProperty = BindableProperty.Create(nameof(Value), typeof(double), typeof(Slider), 0.0, BindingMode.TwoWay,
-            propertyChanged: (b, o, n) => ((Slider)b).ValueChanged?.Invoke(b, new ValueChangedEventArgs((double)o, (double)n)));
-
-        public Slider()
-        {
-        }
-
-        public Slider(double min, double max, double val)
-        {
-            Minimum = min;
-            Maximum = max;
-            Value = val;
-        }
-
-        public double Minimum { get; set; }
-        public double Maximum { get; set; } = 1;
-        public double Value { get => (double)GetValue(ValueProperty); set => SetValue(ValueProperty, Math.Max(Minimum, Math.Min(Maximum, value))); }
-
-        public event EventHandler<ValueChangedEventArgs> ValueChanged;
-    }
-
-    public class ValueChangedEventArgs : EventArgs
-    {
-        public ValueChangedEventArgs(double oldValue, double newValue)
-        {
-            OldValue = oldValue;
-            NewValue = newValue;
-        }
-
-        public double OldValue { get; }
-        public double NewValue { get; }
-    }
-
     public class ProgressBar : View
     {
         public static readonly BindableProperty ProgressProperty = BindableProperty.Create(nameof(Progress), typeof(double), typeof(ProgressBar), 0.0);
 
         public double Progress { get => (double)GetValue(ProgressProperty); set => SetValue(ProgressProperty, Math.Max(0, Math.Min(1, value))); }
-        public Color ProgressColor { get; set; }
 
         public Task<bool> ProgressTo(double value, uint length, Easing easing)
         {
@@ -362,9 +289,4 @@ namespace Xamarin.Forms
         }
     }
 
-    public class ActivityIndicator : View
-    {
-        public bool IsRunning { get; set; }
-        public Color Color { get; set; }
-    }
 }

@@ -25,8 +25,6 @@ namespace Xamarin.Forms
 
         public Guid Id { get; } = Guid.NewGuid();
         public string StyleId { get; set; }
-        public string ClassId { get; set; }
-        public string AutomationId { get; set; }
 
         public event EventHandler<ElementEventArgs> ChildAdded;
         public event EventHandler<ElementEventArgs> ChildRemoved;
@@ -211,16 +209,6 @@ namespace Xamarin.Forms
             Unfocused?.Invoke(this, new FocusEventArgs(this, false));
         }
 
-        public void SendUnfocus() => Unfocus();
-
-        public void BatchBegin()
-        {
-        }
-
-        public void BatchCommit()
-        {
-        }
-
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 
         public INavigation Navigation
@@ -327,7 +315,6 @@ namespace Xamarin.Forms
 
         public Thickness Padding { get => (Thickness)GetValue(PaddingProperty); set => SetValue(PaddingProperty, value); }
         public bool IsClippedToBounds { get => (bool)GetValue(IsClippedToBoundsProperty); set => SetValue(IsClippedToBoundsProperty, value); }
-        public bool CascadeInputTransparent { get; set; } = true;
 
         public event EventHandler LayoutChanged;
 
@@ -364,14 +351,6 @@ namespace Xamarin.Forms
                 LayoutChildren(0, 0, Width, Height);
         }
 
-        public void RaiseChild(View view)
-        {
-        }
-
-        public void LowerChild(View view)
-        {
-        }
-
         protected void UpdateChildrenLayout()
         {
         }
@@ -394,6 +373,14 @@ namespace Xamarin.Forms
         internal ElementCollection<T> InternalChildren => children ?? (children = new ElementCollection<T>(this));
 
         public override IEnumerable<Element> HostChildren => InternalChildren;
+
+        /// <summary>Puts the view behind its siblings.</summary>
+        public void LowerChild(View view)
+        {
+            int index = view is T item ? InternalChildren.IndexOf(item) : -1;
+            if (index > 0)
+                InternalChildren.Move(index, 0);
+        }
 
         protected virtual void OnAdded(T view)
         {
@@ -680,11 +667,6 @@ namespace Xamarin.Forms
 
         public static Constraint RelativeToView(View view, Func<RelativeLayout, View, double> measure) => new Constraint { Measure = p => measure(p, view) };
 
-        public static Constraint FromExpression(System.Linq.Expressions.Expression<Func<double>> expression)
-        {
-            var f = expression.Compile();
-            return new Constraint { Measure = p => f() };
-        }
     }
 
     public class RelativeLayout : Layout<View>
@@ -700,9 +682,6 @@ namespace Xamarin.Forms
         public static void SetYConstraint(BindableObject bindable, Constraint value) => bindable.SetValue(YConstraintProperty, value);
         public static void SetWidthConstraint(BindableObject bindable, Constraint value) => bindable.SetValue(WidthConstraintProperty, value);
         public static void SetHeightConstraint(BindableObject bindable, Constraint value) => bindable.SetValue(HeightConstraintProperty, value);
-        public static void SetBoundsConstraint(BindableObject bindable, BoundsConstraint value)
-        {
-        }
 
         protected override void LayoutChildren(double x, double y, double width, double height)
         {
@@ -750,7 +729,4 @@ namespace Xamarin.Forms
         }
     }
 
-    public sealed class BoundsConstraint
-    {
-    }
 }

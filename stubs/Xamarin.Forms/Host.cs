@@ -116,18 +116,6 @@ namespace Xamarin.Forms
         }
 
         /// <summary>Runs the loop until the condition holds or the time is up.</summary>
-        public static bool RunUntil(Func<bool> condition, TimeSpan timeout)
-        {
-            var end = DateTime.UtcNow + timeout;
-            RunPending();
-            while (!condition())
-            {
-                if (DateTime.UtcNow >= end)
-                    return false;
-                Run(TimeSpan.FromMilliseconds(20));
-            }
-            return true;
-        }
 
         static bool RunOne()
         {

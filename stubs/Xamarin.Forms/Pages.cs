@@ -120,17 +120,6 @@ namespace Xamarin.Forms
             return Host.Show(dialog);
         }
 
-        public async Task<string> DisplayPromptAsync(string title, string message, string accept = "OK", string cancel = "Cancel",
-            string placeholder = null, int maxLength = -1, Keyboard keyboard = null, string initialValue = "")
-        {
-            var answer = await Host.Show(new HostDialog
-            {
-                Kind = "prompt", Title = title, Message = message, TakesText = true, Placeholder = placeholder,
-                InitialValue = initialValue, Cancel = cancel, Choices = { cancel }
-            });
-            return answer == cancel ? null : answer;
-        }
-
         public void ForceLayout()
         {
         }
@@ -242,9 +231,6 @@ namespace Xamarin.Forms
     public class NavigationPage : Page
     {
         public static readonly BindableProperty HasNavigationBarProperty = BindableProperty.CreateAttached("HasNavigationBar", typeof(bool), typeof(NavigationPage), true);
-        public static readonly BindableProperty HasBackButtonProperty = BindableProperty.CreateAttached("HasBackButton", typeof(bool), typeof(NavigationPage), true);
-        public static readonly BindableProperty BackButtonTitleProperty = BindableProperty.CreateAttached("BackButtonTitle", typeof(string), typeof(NavigationPage), null);
-        public static readonly BindableProperty TitleViewProperty = BindableProperty.CreateAttached("TitleView", typeof(View), typeof(NavigationPage), null);
 
         readonly List<Page> stack = new List<Page>();
 
@@ -258,10 +244,7 @@ namespace Xamarin.Forms
             Push(root);
         }
 
-        public Color BarBackgroundColor { get; set; }
-        public Color BarTextColor { get; set; }
         public Page CurrentPage => stack.LastOrDefault();
-        public Page RootPage => stack.FirstOrDefault();
         public IReadOnlyList<Page> Pages => stack;
 
         public event EventHandler<NavigationEventArgs> Pushed;
@@ -272,12 +255,6 @@ namespace Xamarin.Forms
         public override Page ShownPage => CurrentPage?.ShownPage ?? this;
 
         public static void SetHasNavigationBar(BindableObject page, bool value) => page.SetValue(HasNavigationBarProperty, value);
-        public static bool GetHasNavigationBar(BindableObject page) => (bool)page.GetValue(HasNavigationBarProperty);
-        public static void SetHasBackButton(BindableObject page, bool value) => page.SetValue(HasBackButtonProperty, value);
-        public static bool GetHasBackButton(BindableObject page) => (bool)page.GetValue(HasBackButtonProperty);
-        public static void SetBackButtonTitle(BindableObject page, string value) => page.SetValue(BackButtonTitleProperty, value);
-        public static void SetTitleView(BindableObject page, View value) => page.SetValue(TitleViewProperty, value);
-        public static View GetTitleView(BindableObject page) => (View)page.GetValue(TitleViewProperty);
 
         bool IsShown => HasAppeared;
 
@@ -432,7 +409,6 @@ namespace Xamarin.Forms
             }
         }
 
-        public bool IsGestureEnabled { get; set; } = true;
         public FlyoutLayoutBehavior FlyoutLayoutBehavior { get; set; }
 
         public event EventHandler IsPresentedChanged;
@@ -463,7 +439,6 @@ namespace Xamarin.Forms
             SendDisappearing();
         }
 
-        public virtual bool ShouldShowToolbarButton() => true;
     }
 
     public enum ToolbarItemOrder { Default, Primary, Secondary }
@@ -479,7 +454,6 @@ namespace Xamarin.Forms
         public object CommandParameter { get; set; }
         public ImageSource IconImageSource { get => (ImageSource)GetValue(IconImageSourceProperty); set => SetValue(IconImageSourceProperty, value); }
         public FileImageSource Icon { get => IconImageSource as FileImageSource; set => IconImageSource = value; }
-        public bool IsDestructive { get; set; }
         public bool IsEnabled { get; set; } = true;
 
         public event EventHandler Clicked;

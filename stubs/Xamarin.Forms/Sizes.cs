@@ -45,7 +45,7 @@ namespace Xamarin.Forms
                     h = table.HostChildren.OfType<Cell>().Sum(c => RowHeight(c, table.RowHeight, inner)) + table.Root.Count * 32;
                     break;
                 case Label label:
-                    var text = label.Text ?? label.FormattedText?.ToString() ?? "";
+                    var text = label.Text ?? "";
                     double chars = Math.Max(1, inner / (label.FontSize * 0.55));
                     h = Math.Max(1, text.Split('\n').Sum(l => Math.Ceiling(Math.Max(1, l.Length) / chars))) * label.FontSize * 1.4;
                     break;

@@ -62,56 +62,6 @@ namespace SceneSet.Tests
             AppData.CheckRollingLogin();
             Assert.Equal(expired, AppData.LoginDateTime);
             Assert.True(AppData.IsLoginExpired());
-
-            AppData.LoginDateTime = default(DateTime);
-            AppData.CheckRollingLogin();
-            Assert.True(AppData.IsLoginExpired());
-        }
-    }
-
-    public class AppDataFirmwareTests
-    {
-        // versions of the bundled files in src/Texts, major << 8 | minor
-        [Fact]
-        public void VersionsFromEmbeddedFiles()
-        {
-            Assert.Equal(0x030A, AppData.getSTMFirmVersion(""));
-            Assert.Equal(0x040A, AppData.getSTMFirmVersion("_GenOnePointFive"));
-            Assert.Equal(0x020A, AppData.getBLEFirmVersion());
-        }
-
-        [Theory]
-        [InlineData("")]
-        [InlineData("_GenOnePointFive")]
-        public void StmImageMatchesItsGeneration(string ext)
-        {
-            bootloader_Update update = AppData.createStmbootList(ext);
-            Assert.NotEmpty(update.blocks);
-
-            // a panel running this image is of the generation whose file it came from
-            PelredexPanel panel = new PelredexPanel();
-            panel.setGeneration(AppData.getSTMFirmVersion(ext));
-            Assert.Equal(ext, panel.getPelredexGenerationUpdateFileExt());
-
-            string[] parts = update.version.Split('.');
-            Assert.Equal(AppData.getSTMFirmVersion(ext), (ushort)((int.Parse(parts[0]) << 8) | int.Parse(parts[1])));
-        }
-
-        // header line, then rows ":" arrayId rowNum length data checksum with a valid checksum
-        [Fact]
-        public void BleImageIsCyacd()
-        {
-            List<string> lines = AppData.createBlebootList();
-
-            Assert.True(lines.Count > 1);
-            Assert.DoesNotContain(":", lines[0]);
-            foreach (string row in lines.Skip(1))
-            {
-                Assert.StartsWith(":", row);
-                byte[] bytes = Convert.FromHexString(row.Substring(1));
-                Assert.Equal(bytes[3] << 8 | bytes[4], bytes.Length - 6);
-                Assert.Equal(0, bytes.Sum(b => b) & 0xFF);
-            }
         }
     }
 

@@ -479,7 +479,6 @@ namespace SceneSet.Shared
                         SceneRecall(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockScene[0], blockScene[1]);
                         break;
                     case AppButton.ButtonType.Off:
-                    case AppButton.ButtonType.ToggleOnOff:
                         uint[] blockSceneNums = MainPage.GetBlockSceneNums(button.Action);
                         ToggleOnOff(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockSceneNums[0]);
                         break;
@@ -528,7 +527,6 @@ namespace SceneSet.Shared
                     SceneRecall(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockScene[0], blockScene[1]);
                     break;
                 case AppButton.ButtonType.Off:
-                case AppButton.ButtonType.ToggleOnOff:
                     uint[] blockSceneNums = MainPage.GetBlockSceneNums(button.Action);
                     ToggleOnOff(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockSceneNums[0]);
                     break;
