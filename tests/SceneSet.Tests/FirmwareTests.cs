@@ -89,21 +89,45 @@ namespace SceneSet.Tests
             }
         }
 
+        // the link is lost during the main update, and comes back
+        static void Interrupt(PanelPhone phone, bool leavePage)
+        {
+            phone.Tap(MainButton);
+            phone.Until("'Salon': block 1 programmed");
+            phone.Rewrite(PanelPhone.Panels(salon: "\"bleVersion\": \"2.10\", \"stmVersion\": \"3.02\", \"advertising\": false, "));
+            phone.Until("'Salon': disconnected");
+            if (leavePage)
+            {
+                phone.Do("back");
+            }
+            phone.Rewrite(PanelPhone.Panels(salon: "\"bleVersion\": \"2.10\", \"stmVersion\": \"3.02\", "));
+            phone.Until("'Salon': in its main firmware's bootloader, at block");
+        }
+
+        [Fact]
+        public void LinkBackDuringMainUpdate_TheUpdateGoesOnOnItsPage()
+        {
+            using (var phone = Connected("2.10", "3.02"))
+            {
+                OpenUpdatePage(phone);
+                Interrupt(phone, false);
+                phone.Until("'Salon': block 15 programmed");
+                Assert.Contains("(BootloaderPage)", phone.Screen);
+                Finish(phone, "'Salon': main firmware 3.10 running");
+                Assert.DoesNotContain("(ConnNC.png)", phone.Screen);
+            }
+        }
+
         [Fact]
         public void InterruptedMainUpdate_IsOfferedOnTheNextConnectionAndResumes()
         {
             using (var phone = Connected("2.10", "3.02"))
             {
                 OpenUpdatePage(phone);
-                phone.Tap(MainButton);
-                phone.Until("'Salon': block 1 programmed");
-                phone.Rewrite(PanelPhone.Panels(salon: "\"bleVersion\": \"2.10\", \"stmVersion\": \"3.02\", \"advertising\": false, "));
-                phone.Until("'Salon': disconnected");
-                phone.Rewrite(PanelPhone.Panels(salon: "\"bleVersion\": \"2.10\", \"stmVersion\": \"3.02\", "));
-                phone.Until("'Salon': in its main firmware's bootloader, at block");
+                Interrupt(phone, true);
 
-                // the stalled page left, the update is offered again and goes on where the panel stopped
-                phone.Do("back");
+                // the update page left, the update is offered again and goes on where the panel stopped
+                phone.Until("(BootloaderPage)");
                 phone.Do("wait 0.5");
                 Assert.Contains(MainButton, phone.Screen);
                 Assert.DoesNotContain("(disabled)", phone.Screen);

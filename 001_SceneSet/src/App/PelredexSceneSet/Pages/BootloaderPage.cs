@@ -254,6 +254,10 @@ namespace SceneSet
                   await Navigation.PopToRootAsync();
               }
           }
+          else if (arg.status == ConnectionStatus.ConnectedasContinueBootloader)//the link is back during the update
+          {
+              startStm32BootloaderUpload();
+          }
         });
       });
 
