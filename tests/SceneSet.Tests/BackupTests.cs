@@ -164,6 +164,23 @@ namespace SceneSet.Tests
         }
 
         [Fact]
+        public void OpeningASetFileOnTheFirstStart_TakesItToTheRestorePageOnceConnected()
+        {
+            using (var phone = new PhoneDriver(null, null, "--open", fx.Backup))
+            {
+                phone.Tap("Accepter");
+                phone.Tap("Wi-Fi");
+                phone.WaitFor("Office");
+                phone.Tap("Office");
+                phone.WaitFor("(FileSharePage)");
+                Assert.Contains("dialog: [alert] Valider l'importation des paramètres ?", phone.Screen);
+                phone.Do("answer Importer");
+                phone.Do("answer OK");
+                Assert.Equal(fx.Pages, PageRows(phone));
+            }
+        }
+
+        [Fact]
         public void ImportFromTheConnectionChoiceGivesBackTheSamePagesInAFreshDataFolder()
         {
             string home;

@@ -35,6 +35,7 @@ namespace SceneSet
 			{
 				Settings.TermsAccepted = true;
                 App.Current.MainPage = new NavigationPage(new ChooseConnection());
+                App.Navigation = App.Current.MainPage.Navigation;
 			};
 
             var acceptEULALayout = new StackLayout()
