@@ -151,6 +151,21 @@ namespace SceneSet.Tests
         }
 
         [Fact]
+        public void IdentifyThenConnectAnotherPanel_TheConnectionStays()
+        {
+            using (var phone = new PanelPhone())
+            {
+                phone.Until("| 1002 |");
+                phone.Do($"tap {phone.Number("| 1001 |") + 1}");
+                phone.Until("panel 1001 'Salon': disconnected");
+                phone.Connect("1002", "4321");
+                phone.Do("wait 5");
+                phone.Tap("Scénario 2");
+                phone.Until("'Cuisine': button 1: scene 2 recalled");
+            }
+        }
+
+        [Fact]
         public void BluetoothOff_ThePageOffersToTurnItOn_AndScanningResumesOnceOn()
         {
             using (var phone = new PanelPhone(PanelPhone.Panels(bluetoothOff: true)))

@@ -7,7 +7,7 @@ namespace SceneSet
 {
     class BtCell : ContentView
     {
-        System.Threading.Timer disconnectTimer;
+        static System.Threading.Timer disconnectTimer;
         async void DisconnectExistingConnection(System.Object state)
         {
             if (Application.Current.MainPage.Navigation.ModalStack.Count > 1)
