@@ -39,8 +39,13 @@ namespace SceneSet.Droid
             return connectionStatus;
         }
 
+        /* BLEControl, its GATT callback and Disconnect each report the same disconnect: it is passed on once */
         void SetConnectionStatus(ConnectionStatus status, string endPoint = null, ulong sn = 0)
         {
+            if (status == ConnectionStatus.Disconnected && connectionStatus == status)
+            {
+                return;
+            }
             connectionStatus = status;
             Send(MessageCenterNotifications.notification_ConnectionStatusChanged,
                 new ConnectionStatusAndEndPoint { status = status, endPoint = endPoint, snumber = sn });
