@@ -120,6 +120,7 @@ namespace Android.Bluetooth
             }
             Switch(State.TurningOff);
             scanner.StopAll();
+            BluetoothGatt.LoseAll();
             Switch(State.Off);
             return true;
         }
@@ -256,6 +257,9 @@ namespace Android.Bluetooth
         const int StatusDeviceNotConnected = 4;
         const int StatusWriteRequestBusy = 201;
 
+        /// <summary>The links that are up: switching the adapter off loses them.</summary>
+        static readonly HashSet<BluetoothGatt> links = new HashSet<BluetoothGatt>();
+
         readonly object gate = new object();
         readonly BluetoothDevice device;
         readonly BluetoothGattCallback callback;
@@ -304,6 +308,10 @@ namespace Android.Bluetooth
                 {
                     gatt.callback.OnConnectionStateChange(gatt, (GattStatus)133, ProfileState.Disconnected);
                     return true;
+                }
+                lock (links)
+                {
+                    links.Add(gatt);
                 }
                 found.OnConnected(gatt);
                 gatt.callback.OnConnectionStateChange(gatt, GattStatus.Success, ProfileState.Connected);
@@ -511,7 +519,23 @@ namespace Android.Bluetooth
                 state = ProfileState.Disconnected;
                 busy = false;
             }
+            lock (links)
+            {
+                links.Remove(this);
+            }
             linked?.OnDisconnected(this);
+        }
+
+        /// <summary>Each link up ends as a lost link does (8: supervision timeout).</summary>
+        internal static void LoseAll()
+        {
+            lock (links)
+            {
+                foreach (var gatt in links)
+                {
+                    gatt.PeerDisconnect(8);
+                }
+            }
         }
 
         /// <summary>Hidden API (refresh: clears the service cache), reached by reflection as on Android.</summary>
