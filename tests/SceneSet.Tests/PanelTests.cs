@@ -137,27 +137,18 @@ namespace SceneSet.Tests
         }
 
         [Fact]
-        public void IdentifyConnectsForAMomentWithoutAPasscode()
-        {
-            using (var phone = new PanelPhone())
-            {
-                phone.Until("| 1001 |");
-                phone.Do($"tap {phone.Number("| 1001 |") + 1}");
-                phone.Until("panel 1001 'Salon': disconnected");
-                Assert.DoesNotContain("passcode", phone.Screen);
-                Assert.Contains("(SelectBtDevicePage)", phone.Screen);
-                Assert.DoesNotContain("dialog:", phone.Screen);
-            }
-        }
-
-        [Fact]
-        public void IdentifyThenConnectAnotherPanel_TheConnectionStays()
+        public void IdentifyConnectsForAMomentWithoutAPasscode_AnotherPanelConnectedNextStays()
         {
             using (var phone = new PanelPhone())
             {
                 phone.Until("| 1002 |");
                 phone.Do($"tap {phone.Number("| 1001 |") + 1}");
                 phone.Until("panel 1001 'Salon': disconnected");
+                Assert.DoesNotContain("passcode", phone.Screen);
+                Assert.Contains("(SelectBtDevicePage)", phone.Screen);
+                Assert.DoesNotContain("dialog:", phone.Screen);
+
+                // within the identify's 5 s: its disconnect is stopped
                 phone.Connect("1002", "4321");
                 phone.Do("wait 5");
                 phone.Tap("Scénario 2");
