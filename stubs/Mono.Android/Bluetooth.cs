@@ -107,8 +107,10 @@ namespace Android.Bluetooth
             {
                 return true;
             }
-            Switch(State.TurningOn);
-            Switch(State.On);
+            // on at once, before the app hears it turning on: a scan started then finds the scanner
+            state = State.On;
+            Announce(State.Off, State.TurningOn);
+            Announce(State.TurningOn, State.On);
             return true;
         }
 
@@ -127,10 +129,16 @@ namespace Android.Bluetooth
 
         void Switch(State next)
         {
-            var intent = new Intent(ActionStateChanged);
-            intent.PutExtra(ExtraPreviousState, (int)state);
-            intent.PutExtra(ExtraState, (int)next);
+            var previous = state;
             state = next;
+            Announce(previous, next);
+        }
+
+        static void Announce(State previous, State next)
+        {
+            var intent = new Intent(ActionStateChanged);
+            intent.PutExtra(ExtraPreviousState, (int)previous);
+            intent.PutExtra(ExtraState, (int)next);
             Context.Broadcast(intent);
         }
 
