@@ -123,7 +123,7 @@ namespace SceneSet.Launcher
                     Pick(Find(parts), parts.Length > 2 ? parts[2] : "");
                     break;
                 case "answer":
-                    Answer(line.Length > 6 ? line.Substring(7) : null);
+                    Answer(line.Length > 6 ? line.Substring(7).TrimStart() : null);
                     break;
                 case "touch":
                     Touch(line);
