@@ -56,6 +56,15 @@ namespace SceneSet.Tests
             Assert.Equal(new[] { "7/1/Bright", "7/2/Dim", "7/17/Evening" }, parser.SceneNames.Select(s => s.Group + "/" + s.Scene + "/" + s.Name));
         }
 
+        // the device queries for emergency battery and total lamp time name their device, as their siblings do
+        [Theory]
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.QueryEmergencyBatteryTime, "V:2,C:175,A:1,@5")]
+        [InlineData(ObdaLioCommand.ObdaLioCommandIndex.QueryEmergencyTotalLampTime, "V:2,C:176,A:1,@5")]
+        public void EmergencyTimeQuery_NamesItsDevice(ObdaLioCommand.ObdaLioCommandIndex index, string expected)
+        {
+            Assert.Equal(expected, ObdaLioCommand.CommandFromIndex(index, 0, 0, 0, 0, 0, 0, 0, 0, 0, "5").ToAscii());
+        }
+
         static ObdaLioReplyParser Parse(ObdaLioCommand.ObdaLioCommandIndex index, string payload)
         {
             return ObdaLioCommand.CommandFromIndex(index, 0, 0, 0, 0, 0, 0, 0, 0, 0, "").ParseReply(payload, TargetedMessage.MessageError.Success);
@@ -78,7 +87,7 @@ namespace SceneSet.Tests
             var router = new TcpListener(IPAddress.Loopback, 50000);
             router.Start();
             var clients = new List<TcpClient>();
-            Task.Run(() => PlayRouter(router, clients));
+            Task.Run(() => PlayRouter(router, clients, frame => frame.Contains(",C:105,") ? "?" + frame + "=Kitchen#" : "!" + frame + "=3#"));
 
             var obdaLio = new ObdaLio.ObdaLio(IPAddress.Loopback, ((IObdaLioReceiver)this).ObdaLioReply, false);
             try
@@ -111,8 +120,132 @@ namespace SceneSet.Tests
             }
         }
 
-        // Answers each ">cmd#" frame: a group name for 105, error 3 for anything else
-        static void PlayRouter(TcpListener router, List<TcpClient> clients)
+        [Fact]
+        public void TCPConn_KeepsADollarInAGroupName_AndLosesNoReplyAfterIt()
+        {
+            var router = new TcpListener(IPAddress.Loopback, 50000);
+            router.Start();
+            var clients = new List<TcpClient>();
+            // group 7's name comes in one write with group 2's reply
+            Task.Run(() => PlayRouter(router, clients, frame => frame.EndsWith(",G:2") ? "?" + frame.Replace("G:2", "G:7") + "=Caf$#?" + frame + "=Hall#" : null));
+
+            var obdaLio = new ObdaLio.ObdaLio(IPAddress.Loopback, ((IObdaLioReceiver)this).ObdaLioReply, false);
+            try
+            {
+                var names = new Dictionary<ObdaLioCommand, string>();
+                var group7 = ObdaLioCommand.CommandFromIndex(ObdaLioCommand.ObdaLioCommandIndex.QueryDescriptionGroup, 7, 0, 0, 0, 0, 0, 0, 0, 0, "");
+                var group2 = ObdaLioCommand.CommandFromIndex(ObdaLioCommand.ObdaLioCommandIndex.QueryDescriptionGroup, 2, 0, 0, 0, 0, 0, 0, 0, 0, "");
+                obdaLio.SendCommand(this, group7, false, IPAddress.Loopback);
+                obdaLio.SendCommand(this, group2, false, IPAddress.Loopback);
+                while (names.Count < 2 && replies.TryTake(out var reply, TimeSpan.FromSeconds(15)))
+                {
+                    names[reply.Command] = reply.Parser.ReplyText;
+                }
+
+                Assert.Equal("Caf$", names.GetValueOrDefault(group7));
+                Assert.Equal("Hall", names.GetValueOrDefault(group2));
+            }
+            finally
+            {
+                obdaLio.Dispose();
+                router.Stop();
+                lock (clients)
+                {
+                    clients.ForEach(c => c.Close());
+                }
+            }
+        }
+
+        [Fact]
+        public void TCPConn_ADeviceThatFailsDoesNotStopTheRepliesOfAnother()
+        {
+            IPAddress failing = IPAddress.Parse("127.0.0.2");
+            var broken = new System.Threading.ManualResetEventSlim();
+            var device = new TcpListener(failing, 50000);
+            device.Start();
+            // takes its command, stops listening, sends half a reply and closes; set once the app has closed its side
+            Task.Run(() =>
+            {
+                try
+                {
+                    using (TcpClient client = device.AcceptTcpClient())
+                    {
+                        device.Stop();
+                        NetworkStream stream = client.GetStream();
+                        var buffer = new byte[4096];
+                        while (!Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length)).Contains('#'))
+                        {
+                        }
+                        stream.Write(Encoding.ASCII.GetBytes("?V:2"), 0, 4);
+                        client.Client.Shutdown(SocketShutdown.Send);
+                        while (stream.Read(buffer, 0, buffer.Length) > 0)
+                        {
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                broken.Set();
+            });
+            var router = new TcpListener(IPAddress.Loopback, 50000);
+            router.Start();
+            var clients = new List<TcpClient>();
+            Task.Run(() => PlayRouter(router, clients, frame => broken.Wait(20000) ? "?" + frame + "=Kitchen#" : null));
+
+            var obdaLio = new ObdaLio.ObdaLio(failing, ((IObdaLioReceiver)this).ObdaLioReply, false);
+            try
+            {
+                obdaLio.SendCommand(this, ObdaLioCommand.CommandFromIndex(ObdaLioCommand.ObdaLioCommandIndex.QueryDescriptionGroup, 2, 0, 0, 0, 0, 0, 0, 0, 0, ""), false, failing);
+                obdaLio.SendCommand(this, ObdaLioCommand.CommandFromIndex(ObdaLioCommand.ObdaLioCommandIndex.QueryDescriptionGroup, 7, 0, 0, 0, 0, 0, 0, 0, 0, ""), false, IPAddress.Loopback);
+
+                Assert.True(replies.TryTake(out var reply, TimeSpan.FromSeconds(15)));
+                Assert.Equal("Kitchen", reply.Parser.ReplyText);
+            }
+            finally
+            {
+                obdaLio.Dispose();
+                device.Stop();
+                router.Stop();
+                lock (clients)
+                {
+                    clients.ForEach(c => c.Close());
+                }
+            }
+        }
+
+        [Fact]
+        public void TCPConn_Connect_GivesUpAfterFiveSecondsWhenTheDeviceDoesNotAnswer()
+        {
+            IPAddress silent = IPAddress.Parse("127.0.0.3");
+            var device = new TcpListener(silent, 50000);
+            device.Start(0);
+            var waiting = new List<TcpClient>();
+            TCPConn tcpConn = null;
+            try
+            {
+                // a full backlog: the device drops every further connection request unanswered
+                do
+                {
+                    waiting.Add(new TcpClient());
+                }
+                while (waiting.Last().ConnectAsync(silent, 50000).Wait(500));
+
+                tcpConn = new TCPConn(silent, (message, reply, error) => { }, false);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                Assert.Null(tcpConn.Connect(silent));
+                Assert.InRange(watch.Elapsed.TotalSeconds, 4, 10);
+            }
+            finally
+            {
+                tcpConn?.Dispose();
+                device.Stop();
+                waiting.ForEach(c => c.Close());
+            }
+        }
+
+        // Answers each ">cmd#" frame with answer(cmd), or not at all when that is null
+        static void PlayRouter(TcpListener router, List<TcpClient> clients, Func<string, string> answer)
         {
             try
             {
@@ -139,9 +272,12 @@ namespace SceneSet.Tests
                                 {
                                     string frame = pending.Substring(1, end - 1);
                                     pending = pending.Substring(end + 1);
-                                    string answer = frame.Contains(",C:105,") ? "?" + frame + "=Kitchen#" : "!" + frame + "=3#";
-                                    byte[] bytes = Encoding.ASCII.GetBytes(answer);
-                                    stream.Write(bytes, 0, bytes.Length);
+                                    string reply = answer(frame);
+                                    if (reply != null)
+                                    {
+                                        byte[] bytes = Encoding.ASCII.GetBytes(reply);
+                                        stream.Write(bytes, 0, bytes.Length);
+                                    }
                                 }
                             }
                         }

@@ -406,7 +406,7 @@ namespace ObdaLio
 							{
 								BigString = BigString.Substring(0, dollaPos) + "," + BigString.Substring(equalsPos + 1);
 							}
-							dollaPos = BigString.IndexOf('$', dollaPos);
+							dollaPos = BigString.IndexOf('$', dollaPos + 1);
 						}
 
 						var replies = BigString.Split(new char[] { '#' }, StringSplitOptions.RemoveEmptyEntries);
