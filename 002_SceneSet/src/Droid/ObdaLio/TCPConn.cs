@@ -402,7 +402,7 @@ namespace ObdaLio
 						while (dollaPos >= 0)
 						{
 							int equalsPos = BigString.IndexOf('=', dollaPos);
-							if (equalsPos >= 0)
+							if (equalsPos >= 0 && equalsPos < BigString.IndexOf('#', dollaPos))
 							{
 								BigString = BigString.Substring(0, dollaPos) + "," + BigString.Substring(equalsPos + 1);
 							}
