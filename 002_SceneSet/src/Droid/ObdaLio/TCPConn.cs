@@ -480,10 +480,15 @@ namespace ObdaLio
 						ListOfIPAddresses.RemoveAt(0);
 					}
 				}
+				else
+				{
+					ListOfIPAddresses.RemoveAt(0);
+				}
 			}
 			catch (Exception)
 			{
 				Disconnect(lookOnIPaddress);
+				ListOfIPAddresses.RemoveAt(0);
 			}
 			int queueCount = 0;
 			sendQueueMutex.WaitOne();
