@@ -136,6 +136,7 @@ namespace ObdaLio
 					{
 						if (!result.AsyncWaitHandle.WaitOne(5000, false))
 						{
+							tcpClient.Close();
 							throw new TimeoutException("Connection timed out");
 						}
 
