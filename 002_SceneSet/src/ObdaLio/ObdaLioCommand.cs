@@ -212,7 +212,7 @@ namespace ObdaLio
                                         yaxis /= 65535;
                                         s += ",CX:" + xaxis.ToString("F", CultureInfo.InvariantCulture) + ";" + "CY:" + yaxis.ToString("F", CultureInfo.InvariantCulture);
 
-                                        if (obdaLioCommandIndex == ObdaLioCommandIndex.StoreAsSceneDevice)
+                                        if (obdaLioCommandIndex == ObdaLioCommandIndex.StoreAsSceneDevice && konstantLight == 0)
                                             s += ",H:1";
                                     }
                                     break;
