@@ -597,6 +597,7 @@ namespace ObdaLio
 					}
 					catch (Exception)
 					{
+						tcpClient.Close();
 					}
 				}
 			}
@@ -620,6 +621,7 @@ namespace ObdaLio
 				}
 				catch (Exception)
 				{
+					tcpClient.Close();
 				}
 			}
 
