@@ -91,6 +91,10 @@ namespace ObdaLio
                         IObdaLioReceiver receiver = (IObdaLioReceiver)TargetedMessage.sender;
                         receiver.ObdaLioReply(TargetedMessage.ipaddress, command, parser);
                     }
+                    else
+                    {
+                        obdaLioReplyDelegate?.Invoke(TargetedMessage.ipaddress, command, parser);
+                    }
                 }
             }
         }
