@@ -190,6 +190,10 @@ namespace SceneSet.Droid
                         break;
 
                     case GattStatus.Success + 8: //Connection TimeOut
+                        if (!bool_isServiceFound && !this.bleCtrl.bool_isOTAmode)
+                        {
+                            goto default; // lost before its services were found: the connection failed
+                        }
                         if (bool_isServiceFound && this.refSelectedPanel != null && !this.bleCtrl.bool_cancelAllConnectionProcess)
                         {
                             if (!AppData.is_pelredex_direct_connect)
