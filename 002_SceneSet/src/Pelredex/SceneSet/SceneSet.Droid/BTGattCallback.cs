@@ -351,7 +351,6 @@ namespace SceneSet.Droid
                                             else
                                             {
                                                 descriptor.SetValue(Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue.ToArray());
-                                                descriptor.SetValue(Android.Bluetooth.BluetoothGattDescriptor.EnableNotificationValue.ToArray());
                                                 bool descriptorWriteSuccess = gatt.WriteDescriptor(descriptor);
                                             }
                                             }
