@@ -361,13 +361,6 @@ namespace SceneSet.Droid
                 bool_isOTAmode = true;
             }
 
-            if (bool_isOTAmode)
-            {
-                handle_OTAEvent("Bonding with BLE device.");
-                removeBond();
-                checkBonding();
-            }
-
             if (!string.IsNullOrEmpty(selectedPelredexPanel.PanelSettings.UUID))
             {
                 bluetoothDevice = bluetoothAdapter.GetRemoteDevice(selectedPelredexPanel.PanelSettings.UUID);
@@ -377,6 +370,13 @@ namespace SceneSet.Droid
                 }
                 else
                 {
+                    if (bool_isOTAmode)
+                    {
+                        handle_OTAEvent("Bonding with BLE device.");
+                        removeBond();
+                        checkBonding();
+                    }
+
                     selectedPelredexPanel.PanelSettings.PelredexName = bluetoothDevice.Name;
 
                     if (ConnectionEvent != null)
