@@ -323,11 +323,8 @@ namespace SceneSet.Droid
         {
             RetireOldDevices();
             
-            if(retireOldDevicesTimer != null)
-            {
-                retireOldDevicesTimer = new System.Threading.Timer(
-                        RetireOldDevicesTimerCallback, null, 5000, Timeout.Infinite);
-            }
+            // the same timer again: once stopScanBT has disposed of it, it stays stopped
+            retireOldDevicesTimer?.Change(5000, Timeout.Infinite);
         }
 
         public void connectPeripheral(ref PelredexPanel selectedPelredexPanel, bool is_temp_connection)
