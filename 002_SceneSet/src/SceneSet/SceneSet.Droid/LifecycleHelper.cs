@@ -31,7 +31,7 @@ namespace SceneSet.Droid
 
         public double GetOsVersion()
         {
-            return double.Parse(Build.VERSION.Release, System.Globalization.CultureInfo.InvariantCulture);
+            return double.Parse(string.Join(".", Build.VERSION.Release.Split('.').Take(2)), System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /* the phone's IPv4 address and subnet mask */
