@@ -109,6 +109,7 @@ namespace SceneSet
             statusFlags = source.statusFlags;
             bleFirmwareVersion = source.bleFirmwareVersion;
             stmFirmwareVersion = source.stmFirmwareVersion;
+            stmGeneration = source.stmGeneration;
             realGTIN = source.realGTIN;
             paneldata_in_panelsetting = source.paneldata_in_panelsetting;
             isFavourite = source.isFavourite;
