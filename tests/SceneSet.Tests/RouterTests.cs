@@ -142,6 +142,13 @@ namespace SceneSet.Tests
                     DragOrbit(phone, 0, 1, 180, 270);
                     AssertReceived(router, "V:2,C:15,A:1,P:0,G:1,B:0,S:0,F:15");
 
+                    // near the middle the proportion snaps to 0 until the drag leaves the snap range
+                    int sent = router.ReceivedFrames.Length;
+                    DragOrbit(phone, 0, 1, 270, 262);
+                    DragOrbit(phone, 0, 1, 262, 240);
+                    AssertReceived(router, "V:2,C:15,A:1,P:-22,G:1,B:0,S:0,F:15");
+                    Assert.DoesNotContain(router.ReceivedFrames.Skip(sent), f => f.Contains(",P:-6,"));
+
                     phone.Tap("buttonPanel.png");
                     phone.Tap("button: Off");
                     phone.WaitFor("button: △ (#3FFFFFFF) (disabled)");

@@ -204,6 +204,9 @@ namespace SceneSet.Droid
 			{
 				if (usingSnap)
 				{
+					//the snap range is tested on the value at the touch
+					GetCurrOrbitVal();
+
 					if (HaveSnappedToZero)
 					{
 						if (IsInsideSnapRange())
@@ -211,6 +214,7 @@ namespace SceneSet.Droid
 							currentOrbitValue = 0;
 							int defaultValueAdjusted = defaultValue - lowerLimit;
 							touchDegrees = OrbitsControlViewRenderer.orbitStartAngle + defaultValueAdjusted * (OrbitsControlViewRenderer.orbitSweepAngle / orbitRange);
+							adjustedDegrees = defaultValueAdjusted * (OrbitsControlViewRenderer.orbitSweepAngle / orbitRange);
 						}
 						else
 						{
