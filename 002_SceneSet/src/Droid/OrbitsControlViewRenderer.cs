@@ -513,7 +513,7 @@ namespace SceneSet.Droid
 
 				paint.SetStyle(Android.Graphics.Paint.Style.Stroke);
 
-				float[] positions = new float[] { (float)0.0, (float)(1.0)};
+				float[] positions = new float[] { (float)0.0, (float)(0.75)};
 
 				SweepGradient satGradient = new SweepGradient(center.X, center.Y, colours, positions);
 
