@@ -254,6 +254,14 @@ namespace SceneSet.Tests
         }
 
         [Fact]
+        public void TheLongPressRingTicksWithNothingListening()
+        {
+            var ring = new ProgressAnimView();
+            ring.ProgressAnimTick(ProgressAnimView.ProgressAnimEvType.End, true);
+            Assert.Equal(ProgressAnimView.ProgressAnimEvType.End, ring.ProgressEvent);
+        }
+
+        [Fact]
         public void ColourThemesAreAppliedMadeEditedAndDeletedAsGradientJpegs()
         {
             using (var phone = StartDemo())

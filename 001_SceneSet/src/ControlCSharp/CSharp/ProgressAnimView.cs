@@ -32,7 +32,7 @@ namespace SceneSet
         public void ProgressAnimTick(ProgressAnimEvType progressEvent, bool notify)
         {
             ProgressEvent = progressEvent;
-            if (notify) { ProgressAnimEvent.Invoke(this, new EventArgs()); }
+            if (notify) { ProgressAnimEvent?.Invoke(this, new EventArgs()); }
         }
     }
 }
