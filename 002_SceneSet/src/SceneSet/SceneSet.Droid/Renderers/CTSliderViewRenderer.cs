@@ -96,6 +96,7 @@ namespace SceneSet.Droid
         {
             base.OnSizeChanged(w, h, oldw, oldh);
             reCalculatePos = true;
+            externalUpdate = true;
         }
 
         protected override void OnDraw(Canvas canvas)
