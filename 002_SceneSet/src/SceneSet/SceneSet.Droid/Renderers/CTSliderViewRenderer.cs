@@ -67,7 +67,7 @@ namespace SceneSet.Droid
 
             positions = new float[colors.Length];
 
-            var leftMultiplier = 1f / colors.Length;
+            var leftMultiplier = 1f / (colors.Length - 1);
 
             for (var i = 0; i < colors.Length; i++)
             {
