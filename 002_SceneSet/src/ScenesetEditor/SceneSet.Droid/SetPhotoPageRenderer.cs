@@ -23,10 +23,16 @@ namespace SceneSet.Droid
 		protected override void OnElementChanged (ElementChangedEventArgs<Page> e)
 		{
 			base.OnElementChanged (e);
+			if (page != null) {
+				page.libraryMenuItemCell.Tapped -= CheckFilePermissions;
+				page.cameraMenuItemCell.Tapped -= CheckCameraPermission;
+			}
 			page = e.NewElement as SetPhotoPage;
 
-			page.libraryMenuItemCell.Tapped += CheckFilePermissions;
-			page.cameraMenuItemCell.Tapped += CheckCameraPermission;
+			if (page != null) {
+				page.libraryMenuItemCell.Tapped += CheckFilePermissions;
+				page.cameraMenuItemCell.Tapped += CheckCameraPermission;
+			}
 		}
 
 		private async void CheckCameraPermission (object sender, EventArgs e)
