@@ -195,16 +195,16 @@ namespace SceneSet.Droid
 
 		void OnAnimationFrame (Object state)
 		{
-			animating = false;
-
-			if (startColMarker.UpdateMarkerPositions ())
-				animating = true;
-			if (midColMarker.UpdateMarkerPositions ())
-				animating = true;
-			if (endColMarker.UpdateMarkerPositions ())
-				animating = true;
-
 			Xamarin.Forms.Device.BeginInvokeOnMainThread (() => {
+				animating = false;
+
+				if (startColMarker.UpdateMarkerPositions ())
+					animating = true;
+				if (midColMarker.UpdateMarkerPositions ())
+					animating = true;
+				if (endColMarker.UpdateMarkerPositions ())
+					animating = true;
+
 				Invalidate ();
 			});
 		}
