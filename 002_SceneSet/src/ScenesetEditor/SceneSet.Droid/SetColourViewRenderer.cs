@@ -209,6 +209,15 @@ namespace SceneSet.Droid
 			});
 		}
 
+		protected override void Dispose (bool disposing)
+		{
+			if (disposing && timerState.animationControlTimer != null) {
+				timerState.animationControlTimer.Dispose ();
+				timerState.animationControlTimer = null;
+			}
+			base.Dispose (disposing);
+		}
+
 		protected override void OnSizeChanged (int w, int h, int oldw, int oldh)
 		{
 			base.OnSizeChanged (w, h, oldw, oldh);
