@@ -67,6 +67,15 @@ namespace SceneSet.Droid
 			handler.PostDelayed(Animate, animationInterval);
 		}
 
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				handler.RemoveCallbacksAndMessages(null);
+			}
+			base.Dispose(disposing);
+		}
+
 		void StopRing()
 		{
 			handler.RemoveCallbacksAndMessages(null);
