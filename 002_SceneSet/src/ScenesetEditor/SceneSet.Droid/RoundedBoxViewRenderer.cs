@@ -28,7 +28,7 @@ namespace SceneSet.Droid {
 			RoundedBoxView roundedBoxView = (RoundedBoxView)Element;
 
 			GetDrawingRect(rc);
-			interior = rc;
+			interior = new Android.Graphics.Rect(rc.Left, rc.Top, rc.Right, rc.Bottom);
 			interior.Inset((int)roundedBoxView.StrokeThickness, (int)roundedBoxView.StrokeThickness);
 
 			p.Color = roundedBoxView.FillColor.ToAndroid();
