@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SceneSet.Tests
@@ -223,6 +224,28 @@ namespace SceneSet.Tests
                 phone.Do("wait 6");
                 Assert.DoesNotContain("notice:", phone.Screen);
                 Assert.Contains("(SelectBtDevicePage)", phone.Screen);
+            }
+        }
+
+        [Fact]
+        public void AnotherPanelTappedWhileAnAttemptIsInHand_OnlyLetsItGo_ThenConnectsAndStays()
+        {
+            using (var phone = new PanelPhone())
+            {
+                phone.Until("| 1002 |");
+                phone.Rewrite(PanelPhone.Panels(salon: "\"advertising\": false, "));
+                phone.Until("panel 1001 'Salon': out of reach");
+                phone.Tap("| 1001 |");
+                phone.Do("answer Cancel");
+
+                // the cancelled attempt is still in hand: the tap lets it go ("try again") and starts none to drop
+                phone.Tap("| 1002 |");
+                Assert.Single(Regex.Matches(phone.Screen, "notice: toast"));
+                phone.Do("wait 5");
+                phone.Connect("1002", "4321");
+                phone.Do("wait 6");
+                phone.Tap("Scénario 2");
+                phone.Until("'Cuisine': button 1: scene 2 recalled");
             }
         }
     }

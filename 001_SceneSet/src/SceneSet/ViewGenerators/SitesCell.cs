@@ -47,8 +47,11 @@ namespace SceneSet
                             notificator.MakeToast(AppResources.ProblemConnectingTxt + ", " + AppResources.TryAgainTxt);
                         });
                     }
-                    if (null != disconnectTimer) disconnectTimer.Dispose();
-                    callBackAndDoConnectionDelegate(elvotraBLEDevice);
+                    else
+                    {
+                        if (null != disconnectTimer) disconnectTimer.Dispose();
+                        callBackAndDoConnectionDelegate(elvotraBLEDevice);
+                    }
                 }
             };
             GestureRecognizers.Add(tgr);
