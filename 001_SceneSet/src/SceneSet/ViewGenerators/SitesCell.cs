@@ -110,7 +110,7 @@ namespace SceneSet
                     {
                         if (null != disconnectTimer) disconnectTimer.Dispose();
                         App.commsController.Connect(elvotraBLEDevice.UUID, elvotraBLEDevice.SerialNumber, null, true, "");
-                        disconnectTimer = new System.Threading.Timer(DisconnectExistingConnection, null, 5000, System.Threading.Timeout.Infinite);
+                        disconnectTimer = new System.Threading.Timer(state => Device.BeginInvokeOnMainThread(() => DisconnectExistingConnection(state)), null, 5000, System.Threading.Timeout.Infinite);
                     }
                 }
             };
