@@ -597,6 +597,10 @@ namespace SceneSet
                         if (arg == -1)
                         {
                             MainPage.SetStatusLabel(AppResources.UploadFailTitle);
+                            if (!this.ToolbarItems.Contains(uploadToolbarItem))
+                            {
+                                this.ToolbarItems.Add(uploadToolbarItem);
+                            }
                             return;
                         }
 
