@@ -141,6 +141,7 @@ namespace SceneSet
     protected override void OnAppearing()
     {
       base.OnAppearing();
+      OtaBlockTimer?.Change(0, 1000);
 
       MessagingCenter.Subscribe<ICommsController, double>(this, MessageCenterNotifications.notification_OTAProgress, (sender, arg) =>
       {
@@ -192,6 +193,7 @@ namespace SceneSet
         {
           System.Diagnostics.Stopwatch otaStopwatch = new System.Diagnostics.Stopwatch();
           otaStopwatch.Start();
+          OtaBlockTimer?.Dispose();
           OtaBlockTimer = new System.Threading.Timer((timer) =>
                         {
                           TimeSpan ts = ((Stopwatch)timer).Elapsed;
@@ -203,7 +205,10 @@ namespace SceneSet
                         }, otaStopwatch, 0, 1000);
         }
         else//end the timer
-          OtaBlockTimer.Dispose();
+        {
+          OtaBlockTimer?.Dispose();
+          OtaBlockTimer = null;
+        }
       });
       MessagingCenter.Subscribe<ICommsController, int[]>(this, MessageCenterNotifications.notification_RemainingOtaTime, (sender, arg) =>
       {
@@ -266,6 +271,7 @@ namespace SceneSet
     protected override void OnDisappearing()
     {
       base.OnDisappearing();
+      OtaBlockTimer?.Change(Timeout.Infinite, Timeout.Infinite);
 
       MessagingCenter.Unsubscribe<ICommsController, double>(this, MessageCenterNotifications.notification_OTAProgress);
       MessagingCenter.Unsubscribe<ICommsController, bool>(this, MessageCenterNotifications.notification_SetUpdateTimer);
