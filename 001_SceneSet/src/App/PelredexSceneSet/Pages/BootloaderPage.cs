@@ -199,7 +199,7 @@ namespace SceneSet
                           TimeSpan ts = ((Stopwatch)timer).Elapsed;
                           Device.BeginInvokeOnMainThread(() =>
                           {
-                            label_estimatedTimeInfo.Text = "Estimated Time Remaining: " + remainingTime.Subtract(TimeSpan.FromSeconds(1)).ToString(@"mm\:ss");
+                            label_estimatedTimeInfo.Text = "Estimated Time Remaining: " + (remainingTime = remainingTime.Subtract(TimeSpan.FromSeconds(1))).ToString(@"mm\:ss");
                           });
                           MessagingCenter.Send(this as ContentPage, MessageCenterNotifications.notification_UpdatedOtaTime, ts);
                         }, otaStopwatch, 0, 1000);
