@@ -111,8 +111,8 @@ namespace SceneSet
 
             var topRightBoundsSize = bottomDimention / 2;
             var topRightBounds = new Rectangle(
-                width - (random.NextDouble() * (width / 2)) - (topLeftBoundsSize / 2),
-                random.NextDouble() * (height / 2) - (topLeftBoundsSize / 2),
+                width - (random.NextDouble() * (width / 2)) - (topRightBoundsSize / 2),
+                random.NextDouble() * (height / 2) - (topRightBoundsSize / 2),
                 topRightBoundsSize,
                 topRightBoundsSize);
 
