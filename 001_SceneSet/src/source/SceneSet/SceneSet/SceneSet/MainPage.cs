@@ -1033,11 +1033,13 @@ namespace SceneSet
 
         private async void OnOffTGR_Tapped(object sender, EventArgs e)
         {
-            if (sceneRecallBtns != null && sceneRecallBtns[0].IsEnabled &&
+            if (sceneRecallBtns != null && sceneRecallBtns.Count > 0 && sceneRecallBtns[0].IsEnabled &&
                 e != null && App.commsController != null && AppData.CurrentGroup != null)
             {
                 currentTchButton = null;
                 currentAppButton = GetAppButton(((Image)sender).StyleId);
+                if (currentAppButton == null)
+                    return;
                 currentButtonType = currentAppButton.Type;
 
                 if (inEditControlsMode)
