@@ -1650,7 +1650,7 @@ namespace SceneSet
                 {
                     isWaitingFirmUpdate = false;
 
-                    if (currentConnectionStatus == ConnectionStatus.ConnectedasBootloader)
+                    if (App.commsController.GetConnectionStatus() == ConnectionStatus.ConnectedasBootloader)
                     {
                         App.commsController.Disconnect(true, true);
                     }
