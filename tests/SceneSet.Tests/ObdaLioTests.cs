@@ -5,9 +5,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using ObdaLio;
 using SceneSet.Discovery;
+using SceneSet.Shared.RouterDiscovery;
 using Xunit;
 
 namespace SceneSet.Tests
@@ -336,6 +338,34 @@ namespace SceneSet.Tests
             {
                 listener.Stop();
             }
+        }
+
+        // The awaited workgroup is heard while the listen timer ticks (the workgroup list, still being filled, is slow to
+        // show it): the workgroup is found, the tick ends with listening ended, and no tick follows.
+        [Fact]
+        public void WorkgroupHeardAsTheListenTimerTicks_IsFoundAndTheTimerStops()
+        {
+            var disco = new RouterDisco();
+            var found = new BlockingCollection<string>();
+            var ticks = new BlockingCollection<double>();
+            disco.WorkgroupFoundEvent += (sender, e) => found.Add(e.WorkgroupName);
+            disco.WorkgroupsDiscoveryEvent += (sender, progress) => ticks.Add(progress);
+            disco.GetWorkgroups().CollectionChanged += (sender, e) => Thread.Sleep(1500);
+            disco.ListenForWorkgroup("Office", 10);
+            using (var router = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                byte[] packet = Datagram(384, 11, false, 32, 111111, 320, "Office");
+                string workgroup = null;
+                for (int i = 0; i < 50 && workgroup == null; i++)
+                {
+                    router.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, 60000));
+                    found.TryTake(out workgroup, 100);
+                }
+                Assert.Equal("Office", workgroup);
+            }
+            Assert.True(ticks.TryTake(out double last, 3000));
+            Assert.Equal(0, last);
+            Assert.False(ticks.TryTake(out _, 2000));
         }
 
         static byte[] Datagram(int length, int flagsAt, bool busy, int serialAt, int serial, int workgroupAt, string workgroup)

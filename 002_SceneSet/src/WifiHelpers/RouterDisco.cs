@@ -248,19 +248,26 @@ namespace SceneSet.Shared.RouterDiscovery
         /// <param name="state">Discovery state the timer was started in.</param>
         private void TimerCallback(Object state)
         {            
+            // The workgroups' mutex is taken before the state mutex, and the state mutex before the timeout mutex,
+            // in the order that a heard workgroup and the Listen and Stop methods take them.
+            if (Disco != null)
+            {
+                Disco.ForceWorkgroupsLastSeenUpdate();
+            }
+            stateMutex.WaitOne();
             timeoutMutex.WaitOne();            
-            timeoutTimer.Dispose();
-            timeoutTimer = null;
+            // A tick already queued when listening was stopped finds no timer.
+            if (timeoutTimer != null)
+            {
+                timeoutTimer.Dispose();
+                timeoutTimer = null;
+            }
             if (remainingTimeout > 0)
             {
                 remainingTimeout--;
             }
             if (remainingTimeout > 0)
             {
-                if (Disco != null)
-                {
-                    Disco.ForceWorkgroupsLastSeenUpdate();
-                }
                 timeoutTimer = new Timer(TimerCallback, state, 1000, Timeout.Infinite);
             }
             else
@@ -289,6 +296,7 @@ namespace SceneSet.Shared.RouterDiscovery
             }           
             
             timeoutMutex.ReleaseMutex();
+            stateMutex.ReleaseMutex();
         }
 
         internal ObservableCollection<SceneSet.PlatformHelpers.Workgroup> GetWorkgroups()
