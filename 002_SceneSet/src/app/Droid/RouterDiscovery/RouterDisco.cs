@@ -164,6 +164,13 @@ namespace SceneSet.Droid.RouterDiscovery
 
         private void TimerCallback(Object state)
         {
+            // The workgroups' mutex is taken before the state mutex, and the state mutex before the timeout mutex,
+            // in the order that a heard workgroup and the listen and stop methods take them.
+            if (Disco != null) {
+                Disco.ForceWorkgroupsLastSeenUpdate();
+            }
+
+            stateMutex.WaitOne();
             timeoutMutex.WaitOne();
 
             if (timeoutTimer != null) {
@@ -176,10 +183,6 @@ namespace SceneSet.Droid.RouterDiscovery
             }
 
             if (remainingTimeout > 0) {
-                if (Disco != null) {
-                    Disco.ForceWorkgroupsLastSeenUpdate();
-                }
-
                 // Restart the timer.
                 timeoutTimer = new Timer(TimerCallback, state, 1000, -1);
             } else {
@@ -203,6 +206,7 @@ namespace SceneSet.Droid.RouterDiscovery
             WorkgroupsDiscoveryEvent?.Invoke(this, timeoutPercentageComplete);
 
             timeoutMutex.ReleaseMutex();
+            stateMutex.ReleaseMutex();
         }
 
         internal ObservableCollection<Workgroup> GetWorkgroups() {
