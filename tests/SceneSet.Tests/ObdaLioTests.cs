@@ -368,6 +368,26 @@ namespace SceneSet.Tests
             Assert.False(ticks.TryTake(out _, 2000));
         }
 
+        // Listening stopped a second time: the multicast lock is released once, and the second stop does nothing
+        [Fact]
+        public void RoutersStoppedTwice_SecondStopDoesNothing()
+        {
+            var routers = new Routers();
+            routers.StartListening();
+            using (var router = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                byte[] packet = Datagram(384, 11, false, 32, 111111, 320, "Office");
+                // the listener binds on its own task: repeat until it hears
+                for (int i = 0; i < 50 && routers.Workgroups.Count == 0; i++)
+                {
+                    router.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, 60000));
+                    Thread.Sleep(100);
+                }
+            }
+            routers.StopListening();
+            Assert.Null(Record.Exception(() => routers.StopListening()));
+        }
+
         static byte[] Datagram(int length, int flagsAt, bool busy, int serialAt, int serial, int workgroupAt, string workgroup)
         {
             var packet = new byte[length];

@@ -70,7 +70,7 @@ namespace SceneSet.Shared.RouterDiscovery
 
             // Android requires a multicast lock to receive UDP broadcasts.
             WifiManager wifi = (WifiManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.WifiService);
-            if (wifi != null)
+            if (wifi != null && multicastLock == null)
             {
                 multicastLock = wifi.CreateMulticastLock("Log_Tag");
                 multicastLock.Acquire();
@@ -114,7 +114,11 @@ namespace SceneSet.Shared.RouterDiscovery
                 v4DiscoListener.Dispose();
                 v4DiscoListener = null;
             }
-            multicastLock.Release();
+            if (multicastLock != null)
+            {
+                multicastLock.Release();
+                multicastLock = null;
+            }
             discoListenersMutex.ReleaseMutex();
         }
 
