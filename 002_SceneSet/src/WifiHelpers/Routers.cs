@@ -230,7 +230,7 @@ namespace SceneSet.Shared.RouterDiscovery
 
                     }
 
-                    if (wg != null && !checkCounts)
+                    if (wg != null && foundRouter.IsReal && !checkCounts)
                     {
                         wg.RouterCount--;
                     }
@@ -250,11 +250,14 @@ namespace SceneSet.Shared.RouterDiscovery
 
                     if (wg == null)
                     {
-                        Workgroups.Add(new SceneSet.PlatformHelpers.Workgroup() { Name = WorkgroupName, RouterCount = 1, LastSeen = foundRouter.LastSeen });
+                        Workgroups.Add(new SceneSet.PlatformHelpers.Workgroup() { Name = WorkgroupName, RouterCount = foundRouter.IsReal ? 1 : 0, LastSeen = foundRouter.LastSeen });
                     }
                     else
                     {
-                        wg.RouterCount++;
+                        if (foundRouter.IsReal)
+                        {
+                            wg.RouterCount++;
+                        }
                         wg.LastSeen = foundRouter.LastSeen;
                     }
                 }
