@@ -72,15 +72,12 @@ namespace SceneSet.Comms
             bool madeConnection = false;
             if (ipAddress != null)
             {
-                //close any existing connection to a different router...
+                //close any existing connection, to the same router too, as it is replaced below...
                 if (commsSocket != null)
                 {
                     try
                     {
-                        if (((IPEndPoint)commsSocket.Client.RemoteEndPoint).Address.ToString() != ipAddress)
-                        {
-                            commsSocket.Close();
-                        }
+                        commsSocket.Close();
                     }
                     catch (Exception)
                     {
