@@ -34,12 +34,15 @@ namespace SceneSet.Comms
         static private bool throttledCommandPending = false;
 
         static private int timerInterval;
+        static private int timerGeneration;
         static private void StartTimer(int msInterval)
         {
             timerInterval = msInterval;
             var ts = new TimeSpan(0, 0, 0, 0, msInterval);
             timerRunning = true;
-            Device.StartTimer(ts, TimerCallback);
+            //a timer started before this one stops at its next tick, even though the flag it was stopped with is set again...
+            int generation = ++timerGeneration;
+            Device.StartTimer(ts, () => generation == timerGeneration && TimerCallback());
         }
 
         static private void StopTimer()
