@@ -431,7 +431,12 @@ namespace SceneSet.Droid
                             }
                             else
                             {
-                                entry.ExtractToFile(System.IO.Path.Combine(docPath, entry.FullName), true);
+                                // Only extract entries whose path stays inside the documents folder
+                                string entryPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(docPath, entry.FullName));
+                                if (entryPath.StartsWith(System.IO.Path.GetFullPath(docPath) + System.IO.Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                                {
+                                    entry.ExtractToFile(entryPath, true);
+                                }
                             }
                         }
 
