@@ -35,6 +35,12 @@ namespace SceneSet.Tests
                 BackupTests.AddPage(phone, "Salon");
                 Pages = BackupTests.PageRows(phone);
                 Assert.Matches(@"\| Groupe: 1\n.*\| Salon$", Pages);
+                // the colours page makes the themes' gradient images
+                phone.Tap("menu.png");
+                phone.Do("answer Modifier cette page");
+                phone.Tap("Couleurs d'arrière-plan");
+                phone.Do("back");
+                phone.Do("back");
                 phone.Tap("menu.png");
                 phone.Do("answer Sauvegarder & Partager");
                 phone.Tap("Sauvegarder les paramètres");
@@ -101,6 +107,7 @@ namespace SceneSet.Tests
                 Assert.Contains("SceneSetSettings.json", names);
                 foreach (Match image in Regex.Matches(fx.Pages, @"\((\d+_grad\.jpg)\)"))
                     Assert.Contains(image.Groups[1].Value, names);
+                Assert.Equal(5, names.Count(n => Regex.IsMatch(n, @"^\d+_themeGrad\.jpg$")));
             }
         }
 

@@ -260,7 +260,7 @@ namespace SceneSet.Droid
                     fileEntries.Add("SceneSetThemes.json");
                 }
 
-                List<string> themeGradFiles = System.IO.Directory.EnumerateFiles(docPath, "_themeGrad.jpg", System.IO.SearchOption.TopDirectoryOnly).ToList();
+                List<string> themeGradFiles = System.IO.Directory.EnumerateFiles(docPath, "*_themeGrad.jpg", System.IO.SearchOption.TopDirectoryOnly).ToList();
                 foreach (string themeGradFile in themeGradFiles)
                 {
                     string baseFName = themeGradFile.Substring(themeGradFile.LastIndexOfAny(new char[] { '/', '\\' }) + 1);
