@@ -188,6 +188,20 @@ namespace SceneSet.Tests
         }
 
         [Fact]
+        public void SettingsLeftInTheOldFolderAreKeptWhenTheDataFolderHasItsOwn()
+        {
+            string home = PhoneDriver.NewHome(), old = Path.Combine(home, "Documents", "SceneSetSettings.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(old));
+            File.WriteAllText(old, "{}");
+            Directory.CreateDirectory(Data(home));
+            File.WriteAllText(Path.Combine(Data(home), "SceneSetSettings.json"), "{}");
+            using (new PhoneDriver(home))
+            {
+            }
+            Assert.True(File.Exists(old));
+        }
+
+        [Fact]
         public void ImportFromTheConnectionChoiceGivesBackTheSamePagesInAFreshDataFolder()
         {
             string home;

@@ -25,11 +25,11 @@ namespace SceneSet.Droid
                 try
                 {
                     File.Move(OldFilename, NewFilename);
+                    File.Delete(OldFilename);
                 }
                 catch (Exception)
                 {
                 }
-                File.Delete(OldFilename);
             }
 
             OldFilename = Path.Combine(OldFilePath, "SceneSetSettings_bak.json");
@@ -39,11 +39,11 @@ namespace SceneSet.Droid
                 try
                 {
                     File.Move(OldFilename, NewFilename);
+                    File.Delete(OldFilename);
                 }
                 catch (Exception)
                 {
                 }
-                File.Delete(OldFilename);
             }
 
             OldFilename = Path.Combine(OldFilePath, "SceneSetThemes.json");
@@ -53,11 +53,11 @@ namespace SceneSet.Droid
                 try
                 {
                     File.Move(OldFilename, NewFilename);
+                    File.Delete(OldFilename);
                 }
                 catch (Exception)
                 {
                 }
-                File.Delete(OldFilename);
             }
         }
 
