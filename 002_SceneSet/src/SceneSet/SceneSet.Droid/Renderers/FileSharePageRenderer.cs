@@ -140,7 +140,7 @@ namespace SceneSet.Droid
 
                         var shareIntent = new Android.Content.Intent(Android.Content.Intent.ActionSend);
 
-                        shareIntent.PutExtra(Android.Content.Intent.ExtraStream, Android.Net.Uri.FromFile(mediaFile));
+                        shareIntent.PutExtra(Android.Content.Intent.ExtraStream, uriforFile);
                         shareIntent.PutExtra(Android.Content.Intent.ExtraEmail, "");
                         shareIntent.SetType("application/zip");
                         shareIntent.SetFlags(Android.Content.ActivityFlags.GrantReadUriPermission);
