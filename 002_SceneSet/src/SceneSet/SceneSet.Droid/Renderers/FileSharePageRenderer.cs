@@ -310,7 +310,12 @@ namespace SceneSet.Droid
             if (opSuccessful && outFile != null)
             {
                 // Compute a checksum and save to side of file
-                byte[] checksum = SHA256.Create().ComputeHash(GetFileStream(dupeFile));
+                byte[] checksum;
+                using (SHA256 sha256 = SHA256.Create())
+                using (FileStream hashStream = GetFileStream(dupeFile))
+                {
+                    checksum = sha256.ComputeHash(hashStream);
+                }
                 try
                 {
                     // Create the final compressed version and add the hash in the zip
