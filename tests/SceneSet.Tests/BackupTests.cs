@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using ObdaLioRouter;
 using Xunit;
@@ -137,10 +138,17 @@ namespace SceneSet.Tests
             File.WriteAllText(text, "pas une sauvegarde");
             using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
                 archive.CreateEntry("photo.jpg");
-            // a .set without settings, as a backup made in Demo mode is
-            using (var archive = ZipFile.Open(empty, ZipArchiveMode.Create))
-            using (var inner = new ZipArchive(archive.CreateEntry("temp.zip").Open(), ZipArchiveMode.Create))
+            // a .set without settings, as a backup made in Demo mode is (with its checksum)
+            var temp = new MemoryStream();
+            using (var inner = new ZipArchive(temp, ZipArchiveMode.Create, true))
                 inner.CreateEntry("lisezmoi.txt");
+            using (var archive = ZipFile.Open(empty, ZipArchiveMode.Create))
+            {
+                using (var entry = archive.CreateEntry("temp.zip").Open())
+                    entry.Write(temp.ToArray());
+                using (var checksum = new StreamWriter(archive.CreateEntry("checksum.txt").Open()))
+                    checksum.Write(Convert.ToBase64String(SHA256.HashData(temp.ToArray())));
+            }
 
             using (var phone = new PhoneDriver(fx.Home))
             {

@@ -413,6 +413,14 @@ namespace SceneSet.Droid
                 {
                     retStat = RestoreError.Restore_MissingZipFile;
                 }
+                else if (!fileService.FileExists("checksum.txt"))
+                {
+                    retStat = RestoreError.Restore_MissingChecksum;
+                }
+                else if (fileService.LoadText("checksum.txt") != Convert.ToBase64String(SHA256.HashData(System.IO.File.ReadAllBytes(System.IO.Path.Combine(docPath, "temp.zip")))))
+                {
+                    retStat = RestoreError.Restore_ChecksumFailed;
+                }
                 else
                 {
                     // Extract the  inner zip file
