@@ -105,5 +105,16 @@ namespace SceneSet.Tests
             Settings.Connection = Settings.ConnectionType.NotSet;
             Assert.False(AppData.ReadGroupPages());
         }
+
+        [Fact]
+        public void EveryConnectionIsReadBackAsSet()
+        {
+            new Application();
+            foreach (Settings.ConnectionType connection in Enum.GetValues(typeof(Settings.ConnectionType)))
+            {
+                Settings.Connection = connection;
+                Assert.Equal(connection, Settings.Connection);
+            }
+        }
     }
 }

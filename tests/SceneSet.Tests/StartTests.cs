@@ -120,5 +120,31 @@ namespace SceneSet.Tests
             var page = JObject.Parse(File.ReadAllText(Path.Combine(home, ".config", "SceneSetSettings.json")))["AppObjectGroupPages"][0];
             Assert.Equal(7, (int)page["GroupNumber"]);
         }
+
+        [Fact]
+        public void VersionTwoSettingsAreKeptWhenTheirPagesCannotBeSaved()
+        {
+            var home = PhoneDriver.NewHome();
+            Directory.CreateDirectory(Path.Combine(home, "files"));
+            File.WriteAllText(Path.Combine(home, "files", "Settings.json"),
+                "{\"SettingsVersionKey\":2,\"FriendlyGroupNameKey\":\"Office\",\"GroupKey\":7,\"TermsAcceptedKey\":true,\"Scene1NameKey\":\"Bright\"}");
+            File.WriteAllText(Path.Combine(home, "files", "PropertyStore.json"), "{\"ConnectionKey\":\"ObdaLio\"}");
+            // the settings file cannot be written: a folder stands in its place
+            var pages = Path.Combine(home, ".config", "SceneSetSettings.json");
+            Directory.CreateDirectory(pages);
+            using (var phone = new PhoneDriver(home))
+                Assert.Contains("(ChooseConnection)", phone.Screen);
+            var settings = JObject.Parse(File.ReadAllText(Path.Combine(home, "files", "Settings.json")));
+            Assert.Equal(2, (int)settings["SettingsVersionKey"]);
+            Assert.Equal("Office", (string)settings["FriendlyGroupNameKey"]);
+
+            // once it can be written, the next start moves them
+            Directory.Delete(pages);
+            using (var phone = new PhoneDriver(home))
+            {
+                Assert.Contains("label: Office", phone.Screen);
+                Assert.Contains("button: Bright", phone.Screen);
+            }
+        }
     }
 }

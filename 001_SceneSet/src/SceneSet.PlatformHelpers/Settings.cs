@@ -177,10 +177,13 @@ namespace SceneSet.PlatformHelpers
 				if (!string.IsNullOrWhiteSpace(json))
 				{
 					fileService.SaveText("SceneSetSettings.json", json);
+					if (fileService.LoadText("SceneSetSettings.json") != json)
+						return; //not saved: keep the old settings and version, to try again at the next start
 				}
 			}
-			catch (Exception) //don't do anything, don't want to crash the app
+			catch (Exception) //don't crash the app; not saved: keep the old settings and version
 			{
+				return;
 			}
 
 			//remove the unused values
@@ -226,10 +229,13 @@ namespace SceneSet.PlatformHelpers
 				if (!string.IsNullOrWhiteSpace(json))
 				{
 					fileService.SaveText("SceneSetSettings.json", json);
+					if (fileService.LoadText("SceneSetSettings.json") != json)
+						return; //not saved: keep the old settings and version, to try again at the next start
 				}
 			}
-			catch (Exception) //don't do anything, don't want to crash the app
+			catch (Exception) //don't crash the app; not saved: keep the old settings and version
 			{
+				return;
 			}
 
 			SettingsVersion = 4;
@@ -271,10 +277,13 @@ namespace SceneSet.PlatformHelpers
 				if (!string.IsNullOrWhiteSpace(json))
 				{
 					fileService.SaveText("SceneSetSettings.json", json);
+					if (fileService.LoadText("SceneSetSettings.json") != json)
+						return; //not saved: keep the old settings and version, to try again at the next start
 				}
 			}
-			catch (Exception) //don't do anything, don't want to crash the app
+			catch (Exception) //don't crash the app; not saved: keep the old settings and version
 			{
+				return;
 			}
 
 			SettingsVersion = 5;
@@ -284,9 +293,8 @@ namespace SceneSet.PlatformHelpers
         {
 			IFileService fileService = DependencyService.Get<IFileService>();
 
-			if (SettingsVersion == 5)
+			if (SettingsVersion == 5 && Version5to6(fileService))
 			{
-				Version5to6(fileService);
 				SettingsVersion = 6;
 			}
 
@@ -297,7 +305,7 @@ namespace SceneSet.PlatformHelpers
 			}
         }
 
-		public static void Version5to6(IFileService fileService)
+		public static bool Version5to6(IFileService fileService)
 		{
 			string json = fileService.LoadText("SceneSetSettings.json");
 			var jss = new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Ignore };
@@ -387,12 +395,16 @@ namespace SceneSet.PlatformHelpers
 					if (!string.IsNullOrWhiteSpace(json))
 					{
 						fileService.SaveText("SceneSetSettings.json", json);
+						if (fileService.LoadText("SceneSetSettings.json") != json)
+							return false; //not saved: don't update settings version
 					}
 				}
-				catch (Exception) //don't do anything, don't want to crash the app. don't want to update settings version or delete settings
+				catch (Exception) //don't want to crash the app. don't want to update settings version or delete settings
 				{
+					return false;
 				}
 			}
+			return true;
 		}
 
 		public static void Version6to7(IFileService fileService)
@@ -742,6 +754,7 @@ namespace SceneSet.PlatformHelpers
                  conType.Equals("ObdaLio") || conType.Equals("1") ? Settings.ConnectionType.ObdaLio :
                  conType.Equals("Pelredex") || conType.Equals("2") ? Settings.ConnectionType.Pelredex :
                  conType.Equals("Demo") || conType.Equals("3") ? Settings.ConnectionType.Demo :
+                 conType.Equals("Wyze") || conType.Equals("4") ? Settings.ConnectionType.Wyze :
                  /*ELSE*/ Settings.ConnectionType.NotSet;
             }
 
