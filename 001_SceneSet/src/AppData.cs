@@ -350,6 +350,7 @@ namespace SceneSet
                         }
 
                         xGrid++;
+                        loop++;
                     }
                 }
 
@@ -434,7 +435,7 @@ namespace SceneSet
                             jsonSetting.MissingMemberHandling = MissingMemberHandling.Ignore;
                             panels = JsonConvert.DeserializeObject<List<PelredexPanelDefinition>>(json, jsonSetting);
                         }
-                        catch (Exception) { return null; }
+                        catch (Exception) { panels = null; }
                     }
                 }
             }
@@ -445,7 +446,7 @@ namespace SceneSet
 
             if (panels == null || panels.Count == 0)
             {
-                string jsonMini = "{\"GTIN\": 0," +
+                string jsonMini = "[{\"GTIN\": [0]," +
                     "\"Buttons\": [" +
                     "{\"Id\": 0,\"ButtonType\": 0}," +
                     "{\"Id\": 1,\"ButtonType\": 0}," +
@@ -453,7 +454,7 @@ namespace SceneSet
                     "{\"Id\": 3,\"ButtonType\": 0}," +
                     "{\"Id\": 4,\"ButtonType\": 5}" +
                     "]," +
-                    "\"ControlType\": 0}";
+                    "\"ControlType\": 0}]";
 
                 panels = new List<PelredexPanelDefinition>();
 

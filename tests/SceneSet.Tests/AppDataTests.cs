@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using SceneSet.PlatformHelpers;
 using Xamarin.Forms;
 using Xunit;
@@ -104,6 +105,51 @@ namespace SceneSet.Tests
             }
             Settings.Connection = Settings.ConnectionType.NotSet;
             Assert.False(AppData.ReadGroupPages());
+        }
+
+        // in router mode the panel's buttons are addressed from 64 up, one address each, in the panel's order
+        [Fact]
+        public void InRouterModeEachButtonOfAMixedPanelHasItsOwnAddress()
+        {
+            var home = Directory.CreateTempSubdirectory("sceneset-test-").FullName;
+            Environment.SetEnvironmentVariable("HOME", home);
+            Application.DataFolder = Path.Combine(home, "files");
+            new Application();
+            DependencyService.Register<ILocalize, SceneSet.Droid.Localize>();
+            DependencyService.Register<IFileService, SceneSet.Droid.FileService>();
+            new App();
+            var panel = new PelredexPanel();
+            panel.PanelSettings.statusFlags = 0x20;
+            App.commsController = SelectedPanelComms.For(panel);
+            try
+            {
+                Settings.Connection = Settings.ConnectionType.Pelredex;
+                GroupPage page = GroupPage.CreateEmpty();
+                // two scene buttons, then off, raise and lower
+                GroupPage.SetGroupPageControls(ref page, 5030797001107);
+                Assert.Equal(new uint[] { 64, 65, 66, 67, 68 }, page.Buttons.Take(5).Select(button => button.Action));
+            }
+            finally
+            {
+                App.commsController = null;
+            }
+        }
+
+        // the comms controller with a selected panel and nothing else
+        public class SelectedPanelComms : DispatchProxy
+        {
+            PelredexPanel panel;
+
+            public static ICommsController For(PelredexPanel panel)
+            {
+                var comms = DispatchProxy.Create<ICommsController, SelectedPanelComms>();
+                ((SelectedPanelComms)(object)comms).panel = panel;
+                return comms;
+            }
+
+            protected override object Invoke(MethodInfo method, object[] args) =>
+                method.Name == nameof(ICommsController.GetSelectedPanel) ? panel
+                : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
         }
 
         [Fact]
