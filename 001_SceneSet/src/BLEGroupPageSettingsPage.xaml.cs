@@ -90,18 +90,29 @@ namespace SceneSet
 		{
 			base.OnAppearing();
 
+			CTStack.Children.Clear();
 			if (AppData.CurrentGroup.ControlType == GroupPage.OrbitControlType.CT)
 			{
 				RelativeLayout topLayout = new RelativeLayout() { HeightRequest = 200 };
 				CTStack.Children.Add(topLayout);
 
+				CTRangeContentView ctRangeContentView = new CTRangeContentView();
+				ctRangeContentView.OnCTValueChanged += ctRangeContentView_OnCTValueChanged;
 				topLayout.Children.Add(
-					new CTRangeContentView(),
+					ctRangeContentView,
 					Constraint.RelativeToParent((parent) => { return parent.X; }),
 					Constraint.RelativeToParent((parent) => { return parent.Y; }),
 					Constraint.RelativeToParent((parent) => { return parent.Width; }),
 					Constraint.RelativeToParent((parent) => { return parent.Height; }));
 			}
+		}
+
+		void ctRangeContentView_OnCTValueChanged(object sender, EventArgs e)
+		{
+			CTRangeContentView ctv = (CTRangeContentView)sender;
+			AppData.CurrentGroup.HighestMired = ctv.HighestMired;
+			AppData.CurrentGroup.LowestMired = ctv.LowestMired;
+			AppData.SettingsNeedSave = true;
 		}
 
 		void sceneNameEntry_TextChanged(object sender, TextChangedEventArgs e)

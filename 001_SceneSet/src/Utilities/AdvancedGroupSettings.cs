@@ -145,7 +145,9 @@ namespace SceneSet
 
             /* Add this at the end to create some space - so when setting via bluetooth */
             /* the ok button doesn't cover up the selection options */
-            stackLayout.Children.Add(new CTRangeContentView());
+            CTRangeContentView ctRangeContentView = new CTRangeContentView();
+            ctRangeContentView.OnCTValueChanged += ctRangeContentView_OnCTValueChanged;
+            stackLayout.Children.Add(ctRangeContentView);
 
             var myScrollView = new ScrollView { Content = stackLayout, Padding = new Thickness(10) };
             Content = myScrollView;
@@ -199,6 +201,8 @@ namespace SceneSet
                         uint bNum;
                         if (theBlockEntry != null && uint.TryParse(theBlockEntry.Text, out bNum) && (0 < bNum) && (bNum < 9))
                             blockNum = bNum;
+                        else /* this button's own block, not the last one edited */
+                            blockNum = MainPage.GetBlockSceneNums(AppData.CurrentGroup.Buttons.Where(i => i.Id.ToString() == entry.StyleId).FirstOrDefault()?.Action ?? 1)[0];
 
                         int ID;
 
@@ -233,6 +237,8 @@ namespace SceneSet
                         uint sNum;
                         if (theSceneEntry != null && uint.TryParse(theSceneEntry.Text, out sNum) && (0 < sNum) && (sNum < 17))
                             sceneNum = sNum;
+                        else /* this button's own scene, not the last one edited */
+                            sceneNum = MainPage.GetBlockSceneNums(AppData.CurrentGroup.Buttons.Where(i => i.Id.ToString() == entry.StyleId).FirstOrDefault()?.Action ?? 1)[1];
 
                         int ID;
 
@@ -248,6 +254,14 @@ namespace SceneSet
                     }
                 }
             }
+        }
+
+        void ctRangeContentView_OnCTValueChanged(object sender, EventArgs e)
+        {
+            CTRangeContentView ctv = (CTRangeContentView)sender;
+            AppData.CurrentGroup.HighestMired = ctv.HighestMired;
+            AppData.CurrentGroup.LowestMired = ctv.LowestMired;
+            AppData.SettingsNeedSave = true;
         }
 
         void constantLightSwitch_Toggled(object sender, ToggledEventArgs e)
