@@ -162,8 +162,8 @@ namespace SceneSet
                 }
             };
             mainLayout.Children.Add(lblLayout, 0,1,0,1);
-            mainLayout.Children.Add(btnFav, 2,3,0,1);
-            mainLayout.Children.Add(new BoxView { HeightRequest = 1, Color = Color.Silver }, 0,3,1,2);
+            mainLayout.Children.Add(btnFav, 1,2,0,1);
+            mainLayout.Children.Add(new BoxView { HeightRequest = 1, Color = Color.Silver }, 0,2,1,2);
 
             Content = mainLayout;
         }

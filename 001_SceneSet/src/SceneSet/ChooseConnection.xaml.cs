@@ -147,6 +147,7 @@ namespace SceneSet
 											{
 												if (!bPageSwitched)
 												{
+													IPAddress.TryParse(AppData.GetIPAddressAndSubnet()[0], out ipAddress);     // the address now: it may have been missing or changed since the tap
 													bSent = SendDummyUDPBroadcast(ipAddress);
 													if (bSent)
 													{

@@ -367,10 +367,9 @@ namespace SceneSet
 
                     return destId;
                 }
-
-                groupNumberLabel.TextColor = Color.Red;
             }
 
+            groupNumberLabel.TextColor = Color.Red;
             return 0;
 
         }

@@ -219,7 +219,7 @@ namespace SceneSet
                 this.cameraMenuItemCell.IsVisible = false;
                 this.noStoragePlainTextCell.IsVisible = true;
             }
-            this.cameraMenuItemCell.IsVisible = CrossMedia.Current.IsCameraAvailable && CrossMedia.Current.IsTakePhotoSupported;
+            this.cameraMenuItemCell.IsVisible = App.isPhotoStorageAvailable && CrossMedia.Current.IsCameraAvailable && CrossMedia.Current.IsTakePhotoSupported;
             this.libraryMenuItemCell.IsVisible = CrossMedia.Current.IsPickPhotoSupported;
         }
 
