@@ -65,10 +65,13 @@ namespace SceneSet.Droid
             {
                 scenesMutex.WaitOne();
                 scenes.Add(SceneNo, SceneGroupName);
-                scenesMutex.ReleaseMutex();
             }
             catch(Exception)
             {
+            }
+            finally
+            {
+                scenesMutex.ReleaseMutex();
             }
         }
 
@@ -89,7 +92,7 @@ namespace SceneSet.Droid
                 scenesMutex.WaitOne();
                 foreach (var scene in scenes)
                 {
-                    scenesList.Add(scene.Key, scene.Value);
+                    scenesList[scene.Key] = scene.Value;
                 }
                 scenesMutex.ReleaseMutex();
                 return true;
@@ -121,6 +124,10 @@ namespace SceneSet.Droid
                 {
                     GroupDiscovered(this, new GroupDiscoveredEventArgs(number, ipAddress));
                 }
+            }
+            else
+            {
+                state = States.Undiscovered;
             }
         }
 

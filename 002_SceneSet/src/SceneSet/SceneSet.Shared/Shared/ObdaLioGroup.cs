@@ -68,8 +68,10 @@ namespace SceneSet.Shared
             try {
                 scenesMutex.WaitOne();
                 scenes.Add(SceneNo, SceneGroupName);
+            } catch (Exception) {
+            } finally {
                 scenesMutex.ReleaseMutex();
-            } catch (Exception) { }
+            }
         }
 
         public string GetSceneName(int sceneNo)
@@ -85,7 +87,7 @@ namespace SceneSet.Shared
             if (scenesList != null && scenes != null) {
                 scenesMutex.WaitOne();
                 foreach (KeyValuePair<int, string> kvp in scenes) {
-                    scenesList.Add(kvp.Key, kvp.Value);
+                    scenesList[kvp.Key] = kvp.Value;
                 }
                 scenesMutex.ReleaseMutex();
                 return true;
@@ -120,6 +122,8 @@ namespace SceneSet.Shared
                     if (GroupDiscovered != null) {
                         GroupDiscovered(this, new GroupDiscoveredEventArgs(number, ipAddress));
                     }
+                } else {
+                    state = States.Undiscovered;
                 }
             }
         }
