@@ -299,6 +299,11 @@ namespace SceneSet.Droid
                     newGroup.Discover();
                 }
                 groupsMutex.ReleaseMutex();
+                if (expectedNumberOfGroups == 0)
+                {
+                    groupsState = ObdaLioGroup.States.Discovered;
+                    DiscoverSceneNames(ipAddress?.ToString());
+                }
             }
 
         }
@@ -401,7 +406,7 @@ namespace SceneSet.Droid
                         SendCommand(msg);           // send inital one time - followed by repeated at intervals until release.
 
                         timerMutex.WaitOne();
-                            if (timerType != TimerType.Stopped)
+                            if (commsRepeatTimer != null)
                             {
                                 commsRepeatTimer.Dispose();
                                 commsRepeatTimer = null;

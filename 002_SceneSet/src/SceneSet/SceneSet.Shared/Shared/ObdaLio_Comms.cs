@@ -403,6 +403,10 @@ namespace SceneSet.Shared
                     newGroup.Discover();
                 }
                 groupsMutex.ReleaseMutex();
+                if (expectedNumberOfGroups == 0) {
+                    groupsState = ObdaLioGroup.States.Discovered;
+                    DiscoverSceneNames(ipAddress?.ToString());
+                }
             }
         }
 
@@ -499,7 +503,7 @@ namespace SceneSet.Shared
 
                         // Start a repeat timer. The messages will be stopped when the button goes up.
                         timerMutex.WaitOne();
-                        if (timerType != TimerType.Stopped) {
+                        if (commsRepeatTimer != null) {
                             commsRepeatTimer.Dispose();
                             commsRepeatTimer = null;
                         }
