@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -14,10 +15,10 @@ namespace SceneSet.Tests
     [Collection("Sockets")]
     public class RouterTests
     {
-        static RouterStandIn StartRouter()
+        static RouterStandIn StartRouter(params string[] more)
         {
             var router = new RouterStandIn(RouterOptions.Parse(new[] { "--workgroup", "Office", "--serial", "4242",
-                "--group", "7=Kitchen", "--group", "2=Hall", "--scene", "7.1.1=Bright", "--scene", "7.1.2=Dim", "--scene", "7.1.15=Off" }));
+                "--group", "7=Kitchen", "--group", "2=Hall", "--scene", "7.1.1=Bright", "--scene", "7.1.2=Dim", "--scene", "7.1.15=Off" }.Concat(more).ToArray()));
             router.Start();
             return router;
         }
@@ -189,7 +190,8 @@ namespace SceneSet.Tests
         [Fact]
         public void FindGroupListsTheRoutersGroupsAndNamesThePage_TypingAGroupNumberSetsItsControls()
         {
-            using (var router = StartRouter())
+            // the router lists Dim twice: the second one is not stored, and the group's scenes can still be read
+            using (var router = StartRouter("--scene", "7.1.2=Dim"))
             using (var phone = ConnectWifi())
             {
                 Menu(phone, "Modifier cette page");
@@ -295,6 +297,23 @@ namespace SceneSet.Tests
                     phone.WaitFor("ConnUser.png");
                     AssertReceived(router, "V:2,C:165,A:1");
                 }
+            }
+        }
+
+        // a group the router answers with an error is not left querying: it can be queried again
+        [Fact]
+        public void GroupQueryAnsweredWithAnError_TheGroupCanBeQueriedAgain()
+        {
+            using (var router = StartRouter())
+            {
+                var obdaLio = new ObdaLio.ObdaLio(IPAddress.Loopback, (ip, command, reply) => { }, false);
+                var group = new SceneSet.Shared.ObdaLioGroup(obdaLio, IPAddress.Loopback, 9);
+                Assert.True(group.Discover());
+                AssertReceived(router, "V:2,C:105,A:1,G:9");
+                for (var end = DateTime.UtcNow.AddSeconds(5); group.State == SceneSet.Shared.ObdaLioGroup.States.Discovering && DateTime.UtcNow < end; )
+                    Thread.Sleep(100);
+                Assert.True(group.Discover(), "a group whose query failed can be queried again");
+                obdaLio.Dispose();
             }
         }
 
