@@ -114,11 +114,7 @@ namespace SceneSet.Tests
             finally
             {
                 obdaLio.Dispose();
-                router.Stop();
-                lock (clients)
-                {
-                    clients.ForEach(c => c.Close());
-                }
+                StopRouter(router, clients);
             }
         }
 
@@ -150,11 +146,7 @@ namespace SceneSet.Tests
             finally
             {
                 obdaLio.Dispose();
-                router.Stop();
-                lock (clients)
-                {
-                    clients.ForEach(c => c.Close());
-                }
+                StopRouter(router, clients);
             }
         }
 
@@ -208,11 +200,7 @@ namespace SceneSet.Tests
             {
                 obdaLio.Dispose();
                 device.Stop();
-                router.Stop();
-                lock (clients)
-                {
-                    clients.ForEach(c => c.Close());
-                }
+                StopRouter(router, clients);
             }
         }
 
@@ -243,6 +231,16 @@ namespace SceneSet.Tests
                 tcpConn?.Dispose();
                 device.Stop();
                 waiting.ForEach(c => c.Close());
+            }
+        }
+
+        // Stops the played router and closes the connections it took
+        static void StopRouter(TcpListener router, List<TcpClient> clients)
+        {
+            router.Stop();
+            lock (clients)
+            {
+                clients.ForEach(c => c.Close());
             }
         }
 
