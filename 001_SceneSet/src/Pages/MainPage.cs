@@ -545,10 +545,10 @@ namespace SceneSet
             switch (Device.RuntimePlatform)
             {
                 
-                case "iOS":
+                case Device.iOS:
                     backgroundView.Background = new LinearGradientBrush(gsc, new Xamarin.Forms.Point(0, 1), new Xamarin.Forms.Point(1, 0));
                     break;
-                case "Android":
+                case Device.Android:
                     backgroundView.Background = new LinearGradientBrush(gsc, new Xamarin.Forms.Point(1, 0), new Xamarin.Forms.Point(0, 1));
                     break;
                     default: break;
@@ -2440,14 +2440,14 @@ namespace SceneSet
             }
             else
             {
-                returnVal[0] = (uint)Math.Floor((double)(BlockAndSceneNum / 16.0));
+                returnVal[0] = (uint)Math.Floor(BlockAndSceneNum / 16.0);
 
                 if ((BlockAndSceneNum % 16.0) > 0)
                 {
                     returnVal[0]++;
                 }
 
-                returnVal[1] = (uint)(BlockAndSceneNum - (16 * (returnVal[0] - 1)));
+                returnVal[1] = BlockAndSceneNum - (16 * (returnVal[0] - 1));
             }
 
             return returnVal;
