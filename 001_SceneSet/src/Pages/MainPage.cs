@@ -154,10 +154,10 @@ namespace SceneSet
                 MovePagesMenu("out");
                 if(AppData.GroupPages != null)
                 {
-                    IEnumerable<GroupPage> gos = AppData.GroupPages.Where(groupPage => groupPage.ID == e.GroupPageID);
-                    if(gos != null && gos.Count() >0 && AppData.CurrentGroup.ID != gos.First().ID)
+                    IEnumerable<GroupPage> selectedPages = AppData.GroupPages.Where(groupPage => groupPage.ID == e.GroupPageID);
+                    if(selectedPages != null && selectedPages.Count() >0 && AppData.CurrentGroup.ID != selectedPages.First().ID)
                     {
-                        AppData.CurrentGroup = gos.First(); LoadLayouts(); SetBackgroundImage(); AddControls(); UpdateControlsStatus();
+                        AppData.CurrentGroup = selectedPages.First(); LoadLayouts(); SetBackgroundImage(); AddControls(); UpdateControlsStatus();
                     }
                 }
             };
@@ -1572,20 +1572,20 @@ namespace SceneSet
                 return;
             }
 
-            PelredexPanel ip = null;
+            PelredexPanel panel = null;
             firmNotiBtn.IsVisible = false;
 
             if (App.commsController != null)
             {
                 if (App.commsController.GetSelectedPanel() != null)
                 {
-                    ip = App.commsController.GetSelectedPanel();
+                    panel = App.commsController.GetSelectedPanel();
                 }
             }
 
-            if (ip != null)
+            if (panel != null)
             {
-                if (ip.PanelSettings != null)
+                if (panel.PanelSettings != null)
                 {
                     if (Device.RuntimePlatform == Device.iOS)
                     {
@@ -1611,10 +1611,10 @@ namespace SceneSet
 
         private async Task<bool> ShowUploadFailAlert()
         {
-            bool r = await DisplayAlert(AppResources.UploadFailTitle,
+            bool retry = await DisplayAlert(AppResources.UploadFailTitle,
                                             AppResources.UploadFailRetry, AppResources.YesTxt, AppResources.NoTxt);
 
-            if (r == true)
+            if (retry == true)
             {
                 PelredexPanel currPanel;
                 GroupPage grpToLoad;
@@ -1628,7 +1628,7 @@ namespace SceneSet
                 }
             }
 
-            return r;
+            return retry;
         }
 
         private async Task<bool> ShowFirmwareUpdateAlert()
@@ -1668,10 +1668,10 @@ namespace SceneSet
 
         private async Task<bool> ShowDownloadFailAlert()
         {
-            bool r = await DisplayAlert(AppResources.BulkdataDownloadErrorTxt, AppResources.QuestionRetryBulkdataDownloadTxt,
+            bool retry = await DisplayAlert(AppResources.BulkdataDownloadErrorTxt, AppResources.QuestionRetryBulkdataDownloadTxt,
                                             AppResources.YesTxt, AppResources.NoTxt);
 
-            if (r == true)
+            if (retry == true)
             {
                 App.commsController.BLESendCRC(null);
                 System.Threading.Thread.Sleep(500);
@@ -1682,7 +1682,7 @@ namespace SceneSet
                 App.commsController.Disconnect(true, true);
             }
 
-            return r;
+            return retry;
         }
 
         private async Task UpdateConnectionStatus(ConnectionStatus status)
@@ -1774,13 +1774,13 @@ namespace SceneSet
 
                 if (connEndPoint != 0 && AppData.dict_KnownPanels.ContainsKey(connEndPoint))
                 {
-                    PelredexPanelSettings ips = AppData.dict_KnownPanels[connEndPoint];
+                    PelredexPanelSettings panelSettings = AppData.dict_KnownPanels[connEndPoint];
                     
-                    if (ips != null)
+                    if (panelSettings != null)
                     {
-                        if (!string.IsNullOrEmpty(ips.PelredexName))
+                        if (!string.IsNullOrEmpty(panelSettings.PelredexName))
                         {
-                            display = ips.PelredexName;
+                            display = panelSettings.PelredexName;
                         }
                         else
                         {
@@ -2615,11 +2615,11 @@ namespace SceneSet
                 switch (Settings.Connection)
                 {
                     case Settings.ConnectionType.ObdaLio:
-                        string sipa = App.commsController.GetLastHeardRouterIP(Settings.Workgroup);
+                        string routerIP = App.commsController.GetLastHeardRouterIP(Settings.Workgroup);
 
-                        if (sipa != null)
+                        if (routerIP != null)
                         {
-                            Settings.LastSeenWorkgroupIP = sipa;
+                            Settings.LastSeenWorkgroupIP = routerIP;
                         }
 
                         break;
