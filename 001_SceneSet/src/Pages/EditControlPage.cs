@@ -152,7 +152,7 @@ namespace SceneSet
 
                 groupNumPicker.SelectedIndexChanged += (sender, args) =>
                 {
-                    editedGroupPage.OrbitDestination = (uint)AppData.DigiDimDestinationConversion.Where(entry => entry.Key == groupNumPicker.SelectedIndex).FirstOrDefault().Value;
+                    editedGroupPage.OrbitDestination = AppData.DigiDimDestinationConversion.Where(entry => entry.Key == groupNumPicker.SelectedIndex).FirstOrDefault().Value;
                 };
 
                 groupSL.Children.Add(groupNumPicker);
@@ -336,7 +336,7 @@ namespace SceneSet
                 appButton.SceneName = editSceneNameEntry.Text;
             };
 
-            StackLayout sceneSLreenameID = new StackLayout()
+            StackLayout sceneNameSL = new StackLayout()
             {
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.Start,
@@ -367,7 +367,7 @@ namespace SceneSet
 
             groupNumPicker.SelectedIndexChanged += (sender, args) =>
             {
-                appButton.Destination = (uint)AppData.DigiDimDestinationConversion.Where(entry=>entry.Key == groupNumPicker.SelectedIndex).FirstOrDefault().Value;
+                appButton.Destination = AppData.DigiDimDestinationConversion.Where(entry=>entry.Key == groupNumPicker.SelectedIndex).FirstOrDefault().Value;
             };
 
             editGroupEntry = new Entry()
@@ -583,7 +583,7 @@ namespace SceneSet
 
             if (appButton.Type == AppButton.ButtonType.SceneRecall || appButton.Type == AppButton.ButtonType.Off)
             {
-                editSL.Children.Add(sceneSLreenameID);
+                editSL.Children.Add(sceneNameSL);
             }
 
             if (Settings.Connection != Settings.ConnectionType.Pelredex)
@@ -625,28 +625,28 @@ namespace SceneSet
 
         private void editEntry_ValueChanged(object sender, TextChangedEventArgs e)
         {
-            Entry t = (Entry)sender;
+            Entry entry = (Entry)sender;
 
-            if (t == editGroupEntry)
+            if (entry == editGroupEntry)
             {
-                uint mAddress;
+                uint address;
 
-                if (UInt32.TryParse(e.NewTextValue, out mAddress))
+                if (UInt32.TryParse(e.NewTextValue, out address))
                 {
-                    if (mAddress < 1 || mAddress > 65536)
+                    if (address < 1 || address > 65536)
                     {
-                        t.Text = "";
+                        entry.Text = "";
                     }
                     else
                     {
                         if (appButton != null)
                         {
-                            appButton.Destination = mAddress;
+                            appButton.Destination = address;
                         }
 
                         if (isEditingOrbit)
                         {
-                            editedGroupPage.OrbitDestination = mAddress;
+                            editedGroupPage.OrbitDestination = address;
                         }
                     }
                 }
@@ -660,25 +660,25 @@ namespace SceneSet
 
         void RadioLabelSelected(object sender, EventArgs e)
         {
-            Label l = (Label)sender;
+            Label label = (Label)sender;
 
             levelRadBtn.Selected = false;
             ctRadBtn.Selected = false;
             rgbRadBtn.Selected = false;
 
-            if (l == levelRadLbl)
+            if (label == levelRadLbl)
             {
                 levelRadBtn.Selected = true;
                 editedGroupPage.ControlType = GroupPage.OrbitControlType.Level;
                 ctRangeContentView.IsVisible = false;
             }
-            else if (l == ctRadLbl)
+            else if (label == ctRadLbl)
             {
                 ctRadBtn.Selected = true;
                 editedGroupPage.ControlType = GroupPage.OrbitControlType.CT;
                 ctRangeContentView.IsVisible = true;
             }
-            else if (l == rgbRadLbl)
+            else if (label == rgbRadLbl)
             {
                 rgbRadBtn.Selected = true;
                 editedGroupPage.ControlType = GroupPage.OrbitControlType.RGB_LIGHT;
