@@ -436,10 +436,10 @@ namespace SceneSet
         {
             ToolbarItems.Remove(uploadToolbarItem);
 
-            var IP = new PelredexPanel();
-            IP.serialNumber = selectedPanel.serialNumber;           
-            IP.PanelSettings.UUID = selectedPanel.PanelSettings.UUID;
-            IP.PanelSettings.realGTIN = selectedPanel.PanelSettings.realGTIN;
+            var editedPanel = new PelredexPanel();
+            editedPanel.serialNumber = selectedPanel.serialNumber;           
+            editedPanel.PanelSettings.UUID = selectedPanel.PanelSettings.UUID;
+            editedPanel.PanelSettings.realGTIN = selectedPanel.PanelSettings.realGTIN;
 
             if (selectedPanel.PanelSettings.PelredexName != panelNameEntry.Text)
             {
@@ -452,9 +452,9 @@ namespace SceneSet
                 UpdateMainPage = true;
             }
 
-            IP.PanelSettings.PelredexName = panelNameEntry.Text;
-            IP.PanelSettings.UserPassword = connectionPasscodeEntry.Text;
-            IP.PanelSettings.AdminPassword = adminPasscodeEntry.Text;
+            editedPanel.PanelSettings.PelredexName = panelNameEntry.Text;
+            editedPanel.PanelSettings.UserPassword = connectionPasscodeEntry.Text;
+            editedPanel.PanelSettings.AdminPassword = adminPasscodeEntry.Text;
             if (bluetoothEnabledSwitch.IsToggled)
             {
                 if (advertisePowerPickerCell.SelectedIndex >= 0
@@ -463,44 +463,44 @@ namespace SceneSet
                     && advertisePowerPickerCell.SelectedIndex < powerValues.Length
                     )
                 {
-                    IP.PanelSettings.AdvertisePower = powerValues[advertisePowerPickerCell.SelectedIndex];
-                    IP.PanelSettings.ConnectionPower = powerValues[connectedPowerPickerCell.SelectedIndex];
+                    editedPanel.PanelSettings.AdvertisePower = powerValues[advertisePowerPickerCell.SelectedIndex];
+                    editedPanel.PanelSettings.ConnectionPower = powerValues[connectedPowerPickerCell.SelectedIndex];
                 }
             }
             else
             {
-                IP.PanelSettings.AdvertisePower = 0;
-                IP.PanelSettings.ConnectionPower = 0;
+                editedPanel.PanelSettings.AdvertisePower = 0;
+                editedPanel.PanelSettings.ConnectionPower = 0;
             }
             if (connectionTimeoutPickerCell.SelectedIndex >= 0 && connectionTimeoutPickerCell.SelectedIndex < timeoutValues.Length)
             {
-                IP.PanelSettings.Timeout = timeoutValues[connectionTimeoutPickerCell.SelectedIndex];
+                editedPanel.PanelSettings.Timeout = timeoutValues[connectionTimeoutPickerCell.SelectedIndex];
             }
 
             if (selectedPanel.PanelSettings.IsRouterMode)
             {
-                IP.PanelSettings.paneldata_in_panelsetting |= 16;
+                editedPanel.PanelSettings.paneldata_in_panelsetting |= 16;
             }
             else
             {
-                IP.PanelSettings.paneldata_in_panelsetting &= 255 - 16;
+                editedPanel.PanelSettings.paneldata_in_panelsetting &= 255 - 16;
             }
 
             if (autoReconnectEnabledSwitch.IsToggled)
             {
-                IP.PanelSettings.paneldata_in_panelsetting &= 255 - 8;
+                editedPanel.PanelSettings.paneldata_in_panelsetting &= 255 - 8;
             }
             else
             {
-                IP.PanelSettings.paneldata_in_panelsetting |= 8;
+                editedPanel.PanelSettings.paneldata_in_panelsetting |= 8;
             }
 
-            IP.PanelData.bluetoothEnabled = bluetoothEnabledSwitch.IsToggled;
-            IP.PanelData.controlsEnabled = panelControlsEnabledSwitch.IsToggled;
-            IP.PanelData.sceneStoreLocked = !sceneStoreEnabledSwitch.IsToggled;
+            editedPanel.PanelData.bluetoothEnabled = bluetoothEnabledSwitch.IsToggled;
+            editedPanel.PanelData.controlsEnabled = panelControlsEnabledSwitch.IsToggled;
+            editedPanel.PanelData.sceneStoreLocked = !sceneStoreEnabledSwitch.IsToggled;
 
             if (App.commsController != null)
-                App.commsController.panelDataWriteSceneStore(IP);
+                App.commsController.panelDataWriteSceneStore(editedPanel);
         }
 
         private void AutoReconnectEnabledSwitchCell_OnChanged(object sender, ToggledEventArgs e)
