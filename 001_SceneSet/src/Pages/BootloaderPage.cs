@@ -194,9 +194,9 @@ namespace SceneSet
           System.Diagnostics.Stopwatch otaStopwatch = new System.Diagnostics.Stopwatch();
           otaStopwatch.Start();
           OtaBlockTimer?.Dispose();
-          OtaBlockTimer = new System.Threading.Timer((timer) =>
+          OtaBlockTimer = new System.Threading.Timer((stopwatch) =>
                         {
-                          TimeSpan ts = ((Stopwatch)timer).Elapsed;
+                          TimeSpan ts = ((Stopwatch)stopwatch).Elapsed;
                           Device.BeginInvokeOnMainThread(() =>
                           {
                             label_estimatedTimeInfo.Text = "Estimated Time Remaining: " + (remainingTime = remainingTime.Subtract(TimeSpan.FromSeconds(1))).ToString(@"mm\:ss");

@@ -72,9 +72,9 @@ namespace SceneSet
         async void CallBackAndUpdateFav(FavouritePanel selectedBtDevice)
         {
             try {
-                var action = await DisplayAlert(AppResources.AskRemovePairing, AppResources.AreYouSureRemovePairing, 
+                var confirmed = await DisplayAlert(AppResources.AskRemovePairing, AppResources.AreYouSureRemovePairing, 
                                                 AppResources.RemoveTxt, AppResources.CancelTxt);
-                if (action) {
+                if (confirmed) {
                     if (App.commsController != null) {
                         App.commsController.RemoveKnownPanelAndGroupPages(selectedBtDevice.Uuid);
                     }
