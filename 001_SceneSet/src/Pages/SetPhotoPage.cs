@@ -38,29 +38,29 @@ namespace SceneSet
             
 
             smallBackgroundImg = new Image { Aspect = Aspect.AspectFill };
-            var firstImgPath = "";
+            var imgPath = "";
 
             // Define menu item cells
             switch (Device.RuntimePlatform)  // For the resx image IOS requires higher resolution
             {
                 case (Device.iOS):
-                    firstImgPath = "ic_photo_camera_black_64px.png";
+                    imgPath = "ic_photo_camera_black_64px.png";
                     break;
                 case (Device.Android):
-                    firstImgPath = "ic_photo_camera_black_32px.png";
+                    imgPath = "ic_photo_camera_black_32px.png";
                     break;
             }
-            cameraMenuItemCell = new MenuItemCell(Resx.AppResources.TakePhotoTxt, firstImgPath);
+            cameraMenuItemCell = new MenuItemCell(Resx.AppResources.TakePhotoTxt, imgPath);
             switch (Device.RuntimePlatform)  // For the resx image IOS requires higher resolution
             {
                 case (Device.iOS):
-                    firstImgPath = "ic_photo_album_black_64px.png";
+                    imgPath = "ic_photo_album_black_64px.png";
                     break;
                 case (Device.Android):
-                    firstImgPath = "ic_photo_album_black_32px.png";
+                    imgPath = "ic_photo_album_black_32px.png";
                     break;
             }
-            libraryMenuItemCell = new MenuItemCell(Resx.AppResources.ChoosePhotoTxt, firstImgPath);
+            libraryMenuItemCell = new MenuItemCell(Resx.AppResources.ChoosePhotoTxt, imgPath);
             noStoragePlainTextCell = new PlainTextCell(Resx.AppResources.SDCardRequiredTxt, Device.GetNamedSize(NamedSize.Medium, typeof(Label)));
 
             expandImageSwitchCell = new CustomSwitchCell { Text = Resx.AppResources.ExpandImgTxt, On = AppData.CurrentGroup.ImageFullScr };
