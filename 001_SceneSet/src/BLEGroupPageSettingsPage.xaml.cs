@@ -18,16 +18,16 @@ namespace SceneSet
 		{
 			InitializeComponent();
 
-			int num = 0;
+			int sceneButtonNumber = 0;
 			foreach (var button in AppData.CurrentGroup.Buttons)
 			{
 				if (button.Type == AppButton.ButtonType.SceneRecall)
 				{
-					num++;
+					sceneButtonNumber++;
 
 					SceneNumsStack.Children.Add(new Label()
 					{
-						Text = "Scene Button " + num,
+						Text = "Scene Button " + sceneButtonNumber,
 						FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
 						TextColor = (Color)Application.Current.Resources["AccentColor"],
 						HorizontalOptions = LayoutOptions.Start,
@@ -118,12 +118,12 @@ namespace SceneSet
 		void sceneNameEntry_TextChanged(object sender, TextChangedEventArgs e)
 		{
 			var sceneNameEntry = (Entry)sender;
-			int buttonNumber = int.Parse(sceneNameEntry.StyleId as string);
-			string number = sceneNameEntry.Text;
+			int buttonNumber = int.Parse(sceneNameEntry.StyleId);
+			string sceneName = sceneNameEntry.Text;
 			AppButton button = AppData.CurrentGroup.Buttons.Where(i => i.Id == buttonNumber).FirstOrDefault();
 			if (button != null)
 			{
-				button.SceneName = number;
+				button.SceneName = sceneName;
 			}
 			AppData.SettingsNeedSave = true;
 		}
@@ -133,15 +133,15 @@ namespace SceneSet
 			var numberEntry = sender as Entry;
 			if (numberEntry != null)
 			{
-				uint num = 0;
-				if (UInt32.TryParse(e.NewTextValue,out num) && num > 0 && num < 17) // allow 1-16
+				uint sceneNumber = 0;
+				if (UInt32.TryParse(e.NewTextValue,out sceneNumber) && sceneNumber > 0 && sceneNumber < 17) // allow 1-16
 				{
 					int buttonNumber = 0;
-					int.TryParse(numberEntry.StyleId as string, out buttonNumber);
+					int.TryParse(numberEntry.StyleId, out buttonNumber);
 					AppButton button = AppData.CurrentGroup.Buttons.Where(i => i.Id == buttonNumber).FirstOrDefault();
 					if (button != null)
 					{
-						button.Action = (num - 1);  // stored 0 based
+						button.Action = (sceneNumber - 1);  // stored 0 based
 					}
 					AppData.SettingsNeedSave = true;
 				}
