@@ -172,8 +172,7 @@ namespace SceneSet
             get
             {
                 IFileService fileHelper = DependencyService.Get<IFileService>();
-                var path = Path.Combine(fileHelper.GetDocPath(), ID.ToString() + "_thumb.jpg");
-                return (ImageSource)path;
+                return (ImageSource)Path.Combine(fileHelper.GetDocPath(), ID.ToString() + "_thumb.jpg");
             }
             set
             {

@@ -149,8 +149,7 @@ namespace SceneSet
             ctRangeContentView.OnCTValueChanged += ctRangeContentView_OnCTValueChanged;
             stackLayout.Children.Add(ctRangeContentView);
 
-            var myScrollView = new ScrollView { Content = stackLayout, Padding = new Thickness(10) };
-            Content = myScrollView;
+            Content = new ScrollView { Content = stackLayout, Padding = new Thickness(10) };
         }
 
         protected override void OnAppearing()
@@ -164,8 +163,8 @@ namespace SceneSet
         {
             if (App.commsController != null)
             {
-                int serNum = AppData.CurrentGroup.Destination < int.MaxValue ? AppData.CurrentGroup.GroupNumber : int.MaxValue;
-                App.commsController.GetGroupScenes(serNum, ref scenesList);
+                int groupNumber = AppData.CurrentGroup.Destination < int.MaxValue ? AppData.CurrentGroup.GroupNumber : int.MaxValue;
+                App.commsController.GetGroupScenes(groupNumber, ref scenesList);
             }
         }
         private string SetSceneName(uint sceneNumber, string currentName)
@@ -279,7 +278,7 @@ namespace SceneSet
 
         StackLayout BuildButtonConfig(Entry blockEntry, Entry sceneEntry, Switch constLightSwitch)
         {
-            StackLayout outer = new StackLayout
+            return new StackLayout
             {
                 Orientation = StackOrientation.Vertical,
                 HorizontalOptions = LayoutOptions.Start,
@@ -346,7 +345,6 @@ namespace SceneSet
                     }
                 }
             };
-            return outer;
         }
     }
 }

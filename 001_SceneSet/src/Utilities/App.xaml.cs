@@ -51,7 +51,7 @@ namespace SceneSet
                 SceneSet.Resx.AppResources.Culture = DependencyService.Get<ILocalize>().GetCurrentCultureInfo();
             }
 
-            Boolean isGroup = false;
+            Boolean hasGroupPages = false;
             commsController = DependencyService.Get<ICommsController>();
 
             lifecycleHelper = DependencyService.Get<ILifecycleHelper>();
@@ -62,7 +62,7 @@ namespace SceneSet
                 /* by iTunes on iOS */
                 DependencyService.Get<IFileService>().MigrateSettings();
                 PlatformHelpers.Settings.MigrateSettings();
-                isGroup = AppData.ReadGroupPages();
+                hasGroupPages = AppData.ReadGroupPages();
             }
             catch (Exception)
             {
@@ -80,7 +80,7 @@ namespace SceneSet
             }
             else
             {
-                if (!isGroup)
+                if (!hasGroupPages)
                 {
                     MainPage = new NavigationPage(new ChooseConnection());
                 }
