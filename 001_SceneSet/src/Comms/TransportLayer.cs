@@ -249,10 +249,7 @@ namespace SceneSet.Comms
                         {
                             //if we still haven't made a decision, then check if we haven't heard a heartbeat from the router for longer than the 
                             //router heatbeat interval... in this case, the router has been shuffled off to the great dialup in the sky...
-                            var lastHeardTime = lastHeardRouterTime;
-                            var now = sendingTime;
-
-                            if ((now - lastHeardTime).TotalSeconds > 5)
+                            if ((sendingTime - lastHeardRouterTime).TotalSeconds > 5)
                             {
                                 doBroadcast = true;
                             }
@@ -339,7 +336,7 @@ namespace SceneSet.Comms
                 ObdaLio.Dispose();
 
             }
-            catch(Exception exc)
+            catch(Exception)
             { 
             }
         }

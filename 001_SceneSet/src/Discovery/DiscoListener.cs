@@ -68,7 +68,7 @@ namespace SceneSet.Discovery
         private void ProcessIncommingMessage(string remoteIP, byte[] byteData)
         {
             var good_disco_response = false;
-            var workgroupOffset = 11;
+            var flagsOffset = 11;
             var workgroupStart = 320;
             var workgroupMaxLength = 64;
             var serialNumberOffset = 32;
@@ -77,7 +77,7 @@ namespace SceneSet.Discovery
             switch (discoVersion)
             {
                 case DiscoVersion.Disco_v4:
-                    workgroupOffset = 39;
+                    flagsOffset = 39;
                     workgroupStart = 44;
                     workgroupMaxLength = 44;
                     expectedLength = 88;
@@ -103,7 +103,7 @@ namespace SceneSet.Discovery
 
                 var str_Workgroup = Encoding.UTF8.GetString(byteData, workgroupStart, zeroTerminator);
 
-                bool discovery_busy_bit = 0 == ((byteData[workgroupOffset] & 0x02)) ? false : true;
+                bool discovery_busy_bit = 0 == ((byteData[flagsOffset] & 0x02)) ? false : true;
 
                 int serialNumber = (byteData[serialNumberOffset] << 24) + (byteData[serialNumberOffset + 1] << 16) + (byteData[serialNumberOffset + 2] << 8) + byteData[serialNumberOffset + 3];
 
