@@ -99,8 +99,8 @@ namespace SceneSet.PlatformHelpers
 		{
 			//following are values from V1 (0.0.0.1 and 0.0.0.2) which need to be moved into and transformed
 			string testV1Default = "testV1Default";
-			string FriendlyGroupName = AppSettings.GetValueOrDefault("FriendlyGroupNameKey", testV1Default);
-			if (FriendlyGroupName != null && FriendlyGroupName != testV1Default)
+			string friendlyGroupName = AppSettings.GetValueOrDefault("FriendlyGroupNameKey", testV1Default);
+			if (friendlyGroupName != null && friendlyGroupName != testV1Default)
 			{
 				try
 				{
@@ -125,10 +125,10 @@ namespace SceneSet.PlatformHelpers
 
 				//version 1 of settings had this formatted as a full ip string. Now octets hence parsing
 				string defValue2 = "";
-				string ipAdddressVal = AppSettings.GetValueOrDefault("IPAddressKey", defValue2);
-				if (ipAdddressVal != defValue2 && ipAdddressVal != "")
+				string ipAddressVal = AppSettings.GetValueOrDefault("IPAddressKey", defValue2);
+				if (ipAddressVal != defValue2 && ipAddressVal != "")
 				{
-					string[] octs = ipAdddressVal.Split('.');
+					string[] octs = ipAddressVal.Split('.');
 					if (octs.Length == 4)
 					{
 						//check if each octet is valid
@@ -354,11 +354,11 @@ namespace SceneSet.PlatformHelpers
 						Password = appV1.AppObjectSecurity.Password
 					}
 				};
-				foreach (int SerNum in appV1.AppObjectSecurity.RouterNumbers)
+				foreach (int routerNumber in appV1.AppObjectSecurity.RouterNumbers)
 				{
 					AppSecurity.SerialNumber RtrSerNum = new AppSecurity.SerialNumber
 					{
-						SerNum = SerNum
+						SerNum = routerNumber
 					};
 					appObject.AppObjectSecurity.RouterNumbers.Add(RtrSerNum);
 				}
