@@ -60,15 +60,15 @@ namespace SceneSet
                 if ((button.Type == AppButton.ButtonType.SceneRecall)||(button.Type == AppButton.ButtonType.Off))
                 {
                     uint[] blockAndSceneNums = MainPage.GetBlockSceneNums(button.Action);
-                    string blockNum = blockAndSceneNums[0].ToString();
-                    string sceneNum = blockAndSceneNums[1].ToString();
+                    string blockText = blockAndSceneNums[0].ToString();
+                    string sceneText = blockAndSceneNums[1].ToString();
 
                     bool mLight = button.MaintainsConstLight;
                     string buttonID = button.Id.ToString();
 
                     Entry bEntry = new Entry
                     {
-                        Text = blockNum,
+                        Text = blockText,
                         Keyboard = Keyboard.Numeric,
                         WidthRequest = 100,
                         StyleId = buttonID
@@ -78,7 +78,7 @@ namespace SceneSet
 
                     Entry sEntry = new Entry
                     {
-                        Text = sceneNum,
+                        Text = sceneText,
                         Keyboard = Keyboard.Numeric,
                         WidthRequest = 100,
                         StyleId = buttonID
@@ -185,16 +185,16 @@ namespace SceneSet
         private void sceneEntry_ValueChanged(System.Object sender, TextChangedEventArgs e)
         {
             var entry = sender as Entry;
-            uint num;
+            uint enteredScene;
 
 
             if (entry != null)
             {
-                if (uint.TryParse(e.NewTextValue, out num))
+                if (uint.TryParse(e.NewTextValue, out enteredScene))
                 {
-                    if ((0 < num) && (num < 17))
+                    if ((0 < enteredScene) && (enteredScene < 17))
                     {
-                        sceneNum = num;
+                        sceneNum = enteredScene;
 
                         Entry theBlockEntry = butBlock.Where(p => p.StyleId == entry.StyleId).FirstOrDefault();
                         uint bNum;
@@ -222,15 +222,15 @@ namespace SceneSet
         private void blockEntry_ValueChanged(System.Object sender, TextChangedEventArgs e)
         {
             var entry = sender as Entry;
-            uint num;
+            uint enteredBlock;
 
             if (entry != null)
             {
-                if (uint.TryParse(e.NewTextValue, out num))
+                if (uint.TryParse(e.NewTextValue, out enteredBlock))
                 {
-                    if ((0 < num) && (num < 9))
+                    if ((0 < enteredBlock) && (enteredBlock < 9))
                     {
-                        blockNum = num;
+                        blockNum = enteredBlock;
 
                         Entry theSceneEntry = butScene.Where(p => p.StyleId == entry.StyleId).FirstOrDefault();
                         uint sNum;
