@@ -26,10 +26,10 @@ namespace SceneSet.Discovery
         #endregion
 
         #region API Methods
-        public DiscoListener(DiscoMessageDelegate DiscoMessageDelegate, DiscoVersion disco_version)
+        public DiscoListener(DiscoMessageDelegate messageDelegate, DiscoVersion version)
         {
-            discoMessageDelegate = DiscoMessageDelegate;
-            discoVersion = disco_version;
+            discoMessageDelegate = messageDelegate;
+            discoVersion = version;
             Start();
         }
         #endregion
