@@ -60,15 +60,15 @@ namespace SceneSet
                 if ((button.Type == AppButton.ButtonType.SceneRecall)||(button.Type == AppButton.ButtonType.Off))
                 {
                     uint[] blockAndSceneNums = MainPage.GetBlockSceneNums(button.Action);
-                    string blockNum = blockAndSceneNums[0].ToString();
-                    string sceneNum = blockAndSceneNums[1].ToString();
+                    string blockText = blockAndSceneNums[0].ToString();
+                    string sceneText = blockAndSceneNums[1].ToString();
 
                     bool mLight = button.MaintainsConstLight;
                     string buttonID = button.Id.ToString();
 
                     Entry bEntry = new Entry
                     {
-                        Text = blockNum,
+                        Text = blockText,
                         Keyboard = Keyboard.Numeric,
                         WidthRequest = 100,
                         StyleId = buttonID
@@ -78,7 +78,7 @@ namespace SceneSet
 
                     Entry sEntry = new Entry
                     {
-                        Text = sceneNum,
+                        Text = sceneText,
                         Keyboard = Keyboard.Numeric,
                         WidthRequest = 100,
                         StyleId = buttonID
@@ -149,8 +149,7 @@ namespace SceneSet
             ctRangeContentView.OnCTValueChanged += ctRangeContentView_OnCTValueChanged;
             stackLayout.Children.Add(ctRangeContentView);
 
-            var myScrollView = new ScrollView { Content = stackLayout, Padding = new Thickness(10) };
-            Content = myScrollView;
+            Content = new ScrollView { Content = stackLayout, Padding = new Thickness(10) };
         }
 
         protected override void OnAppearing()
@@ -164,8 +163,8 @@ namespace SceneSet
         {
             if (App.commsController != null)
             {
-                int serNum = AppData.CurrentGroup.Destination < int.MaxValue ? AppData.CurrentGroup.GroupNumber : int.MaxValue;
-                App.commsController.GetGroupScenes(serNum, ref scenesList);
+                int groupNumber = AppData.CurrentGroup.Destination < int.MaxValue ? AppData.CurrentGroup.GroupNumber : int.MaxValue;
+                App.commsController.GetGroupScenes(groupNumber, ref scenesList);
             }
         }
         private string SetSceneName(uint sceneNumber, string currentName)
@@ -186,16 +185,16 @@ namespace SceneSet
         private void sceneEntry_ValueChanged(System.Object sender, TextChangedEventArgs e)
         {
             var entry = sender as Entry;
-            uint num;
+            uint enteredScene;
 
 
             if (entry != null)
             {
-                if (uint.TryParse(e.NewTextValue, out num))
+                if (uint.TryParse(e.NewTextValue, out enteredScene))
                 {
-                    if ((0 < num) && (num < 17))
+                    if ((0 < enteredScene) && (enteredScene < 17))
                     {
-                        sceneNum = num;
+                        sceneNum = enteredScene;
 
                         Entry theBlockEntry = butBlock.Where(p => p.StyleId == entry.StyleId).FirstOrDefault();
                         uint bNum;
@@ -223,15 +222,15 @@ namespace SceneSet
         private void blockEntry_ValueChanged(System.Object sender, TextChangedEventArgs e)
         {
             var entry = sender as Entry;
-            uint num;
+            uint enteredBlock;
 
             if (entry != null)
             {
-                if (uint.TryParse(e.NewTextValue, out num))
+                if (uint.TryParse(e.NewTextValue, out enteredBlock))
                 {
-                    if ((0 < num) && (num < 9))
+                    if ((0 < enteredBlock) && (enteredBlock < 9))
                     {
-                        blockNum = num;
+                        blockNum = enteredBlock;
 
                         Entry theSceneEntry = butScene.Where(p => p.StyleId == entry.StyleId).FirstOrDefault();
                         uint sNum;
@@ -279,7 +278,7 @@ namespace SceneSet
 
         StackLayout BuildButtonConfig(Entry blockEntry, Entry sceneEntry, Switch constLightSwitch)
         {
-            StackLayout outer = new StackLayout
+            return new StackLayout
             {
                 Orientation = StackOrientation.Vertical,
                 HorizontalOptions = LayoutOptions.Start,
@@ -346,7 +345,6 @@ namespace SceneSet
                     }
                 }
             };
-            return outer;
         }
     }
 }
