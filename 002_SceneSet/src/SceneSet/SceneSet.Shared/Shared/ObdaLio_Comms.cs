@@ -90,8 +90,7 @@ namespace SceneSet.Shared
                 }
 
                 if (IPAddress.TryParse(ipAddress, out IPAddress firstIpAddress)) {
-                    ObdaLioReplyDelegate hnrd = new ObdaLioReplyDelegate(ObdaLioReply);
-                    obdaLio = new ObdaLio.ObdaLio(firstIpAddress, hnrd, false);
+                    obdaLio = new ObdaLio.ObdaLio(firstIpAddress, new ObdaLioReplyDelegate(ObdaLioReply), false);
                     foreach (string ip in routerIPs) {
                         AddIP(ip);
                     }
@@ -120,16 +119,16 @@ namespace SceneSet.Shared
             if (obdaLio != null) {
                 IPAddress ipAddress = null;
                 if (msg.Command == LumoCommand.GroupRecallScene || msg.Command == LumoCommand.GroupRecallSceneCL) {
-                    int blockNo = (int)msg.Data1;
-                    int sceneNo = (int)msg.Data2;
+                    int sceneNo = (int)msg.Data1;
+                    int blockNo = (int)msg.Data2;
                     int constLight = (msg.Command == LumoCommand.GroupRecallSceneCL) ? 1 : 0;
                     obdaLio.SendCommand(
                         this,
                         ObdaLioCommand.CommandFromIndex(
                             ObdaLioCommand.ObdaLioCommandIndex.RecallSceneGroup,
                             msg.Group,
-                            sceneNo,
                             blockNo,
+                            sceneNo,
                             0,
                             constLight,
                             0,
@@ -244,8 +243,8 @@ namespace SceneSet.Shared
                 }
 
                 if (msg.Command == LumoCommand.GroupXY) {
-                    Int32 x = (Int32)Convert.ToInt32(msg.Data1 * 65535.0f);
-                    Int32 y = (Int32)Convert.ToInt32(msg.Data2 * 65535.0f);
+                    Int32 x = Convert.ToInt32(msg.Data1 * 65535.0f);
+                    Int32 y = Convert.ToInt32(msg.Data2 * 65535.0f);
                     Int32 packedXY = ((x << 16) + y);
                     // Fade time is hard wired to zero currently for this command
                     obdaLio.SendCommand(
@@ -268,8 +267,8 @@ namespace SceneSet.Shared
 
                 if (msg.Command == LumoCommand.GroupDirectLevelXY) {
                     int level = (int)msg.Data1;
-                    Int32 x = (Int32)Convert.ToInt32(msg.Data2 * 65535.0f);
-                    Int32 y = (Int32)Convert.ToInt32(msg.Data3 * 65535.0f);
+                    Int32 x = Convert.ToInt32(msg.Data2 * 65535.0f);
+                    Int32 y = Convert.ToInt32(msg.Data3 * 65535.0f);
                     Int32 packedXY = ((x << 16) + y);
                     obdaLio.SendCommand(
                         this,
@@ -461,9 +460,9 @@ namespace SceneSet.Shared
             bool rc = false;
             if (scenenamesKnown) {
                 groupsMutex.WaitOne();
-                ObdaLioGroup hnGroup = groups.Find(g => g.Number == group);
-                if (hnGroup != null) {
-                    hnGroup.GetSceneNames(ref scenesList);
+                ObdaLioGroup obdaLioGroup = groups.Find(g => g.Number == group);
+                if (obdaLioGroup != null) {
+                    obdaLioGroup.GetSceneNames(ref scenesList);
                     rc = true;
                 }
                 groupsMutex.ReleaseMutex();
