@@ -16,8 +16,7 @@ namespace ObdaLio
             IPAddressBase = IPAddress;
             obdaLioReplyDelegate = ObdaLioReplyDelegate;
 
-            TCPReplyDelegate tCPReplyDelegate = new TCPReplyDelegate(tcpReply);
-            tcpConn = new TCPConn(IPAddress, tCPReplyDelegate, OneShot);
+            tcpConn = new TCPConn(IPAddress, new TCPReplyDelegate(tcpReply), OneShot);
         }
 
         public void Dispose()
@@ -61,9 +60,9 @@ namespace ObdaLio
             {
                 return;
             }
-            string ObdaLioCommand = command.ToAscii();
+            string CommandAscii = command.ToAscii();
             
-            tcpConn.SendMessage(sender, ObdaLioCommand, command, priority, null, ts);
+            tcpConn.SendMessage(sender, CommandAscii, command, priority, null, ts);
         }
 
         internal void SendCommand(IObdaLioReceiver sender, ObdaLioCommand command, bool priority, IPAddress IPAddress)
@@ -72,9 +71,9 @@ namespace ObdaLio
             {
                 return;
             }
-            string ObdaLioCommand = command.ToAscii();
+            string CommandAscii = command.ToAscii();
             TimeSpan timeToLive = new TimeSpan(0L);
-            tcpConn.SendMessage(sender, ObdaLioCommand, command, priority, IPAddress, timeToLive);
+            tcpConn.SendMessage(sender, CommandAscii, command, priority, IPAddress, timeToLive);
         }
 
         private void tcpReply(TargetedMessage TargetedMessage, string Reply, TargetedMessage.MessageError MessageError)
@@ -107,10 +106,10 @@ namespace ObdaLio
                 string part = parts[i].ToUpper();
                 if (part == "C" && (i + 1 < parts.Length))
                 {
-                    int k = 0;
-                    if (int.TryParse(parts[i + 1], out k))
+                    int commandNumber = 0;
+                    if (int.TryParse(parts[i + 1], out commandNumber))
                     {
-                        return (ObdaLioCommand.ObdaLioCommandIndex)k;
+                        return (ObdaLioCommand.ObdaLioCommandIndex)commandNumber;
                     }
                 }
             }

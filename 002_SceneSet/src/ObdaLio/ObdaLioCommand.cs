@@ -202,8 +202,8 @@ namespace ObdaLio
                                     }
                                     else
                                     {
-                                        int xaxis_16bit = (proportion >> 16) & ((int)0xFFFF);
-                                        int yaxis_16bit = (proportion) & ((int)0xFFFF);
+                                        int xaxis_16bit = (proportion >> 16) & 0xFFFF;
+                                        int yaxis_16bit = (proportion) & 0xFFFF;
 
                                         double xaxis = System.Convert.ToDouble(xaxis_16bit);
                                         double yaxis = System.Convert.ToDouble(yaxis_16bit);
