@@ -359,10 +359,9 @@ namespace ObdaLio
 				{
 					if (ListOfIPAddresses.Count() == 0)
 					{
-						List<IPAddress> distinctLOIP =
+						ListOfIPAddresses =
 							(from mess in expectedReplyQueue
 							 select mess.ipaddress).Distinct().ToList();
-						ListOfIPAddresses = distinctLOIP;
 					}
 					lookOnIPaddress = ListOfIPAddresses.ElementAt(0);
 				}
