@@ -78,14 +78,12 @@ namespace SceneSet.Shared.RouterDiscovery
 
             if (v5DiscoListener == null)
             {
-                DiscoMessageDelegate message = v5DiscoMessageIn;
-                v5DiscoListener = new DiscoListener(message, DiscoVersion.Disco_v5);
+                v5DiscoListener = new DiscoListener(v5DiscoMessageIn, DiscoVersion.Disco_v5);
             }
 
             if (v4DiscoListener == null)
             {
-                DiscoMessageDelegate message = v4DiscoMessageIn;
-                v4DiscoListener = new DiscoListener(message, DiscoVersion.Disco_v4);
+                v4DiscoListener = new DiscoListener(v4DiscoMessageIn, DiscoVersion.Disco_v4);
             }
             discoListenersMutex.ReleaseMutex();
         }
