@@ -165,9 +165,9 @@ namespace SceneSet.Droid
                         break;
 
                     case LumoCommand.GroupDirectLevelMireds:
-                        int mireds2 = (Int32)msg.Data1;
-                        int level2 = (Int32)msg.Data2;
-                        obdaLio.SendCommand(this, ObdaLioCommand.CommandFromIndex(ObdaLioCommand.ObdaLioCommandIndex.DirectLevelGroup, msg.Group, 0, 0, 0, level2, 0, mireds2, 15, 0), true, ipAddress);
+                        int level2 = (Int32)msg.Data1;
+                        int mireds2 = (Int32)msg.Data2;
+                        obdaLio.SendCommand(this, ObdaLioCommand.CommandFromIndex(ObdaLioCommand.ObdaLioCommandIndex.DirectLevelGroup, msg.Group, 0, 0, 0, mireds2, 0, level2, 15, 0), true, ipAddress);
                         break;
 
                     case LumoCommand.GroupXY:
@@ -388,8 +388,8 @@ namespace SceneSet.Droid
                 {
                     case AppButton.ButtonType.SceneNormal:
                     case AppButton.ButtonType.SceneWallie:
-                        uint[] nums1 = MainPage.GetBlockSceneNums(button.Action);
-                        SceneRecall(button.MaintainsConstLight, SafeUintToInt(button.Destination), nums1[0], nums1[1]);
+                        uint[] blockScene = MainPage.GetBlockSceneNums(button.Action);
+                        SceneRecall(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockScene[0], blockScene[1]);
                         break;
 
                     case AppButton.ButtonType.RaiseLevel:           // on press (after on and repeatedly), on release (no action), on long-press (ignored)
@@ -417,8 +417,8 @@ namespace SceneSet.Droid
                         break;
 
                     case AppButton.ButtonType.ToggleOnOff:
-                        uint[] nums3 = MainPage.GetBlockSceneNums(button.Action);
-                        ToggleOnOff(button.MaintainsConstLight, SafeUintToInt(button.Destination), nums3[0]);
+                        uint[] blockSceneNums = MainPage.GetBlockSceneNums(button.Action);
+                        ToggleOnOff(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockSceneNums[0]);
                         break;
                 }
             }
@@ -430,8 +430,8 @@ namespace SceneSet.Droid
             {
                 case AppButton.ButtonType.SceneNormal:
                 case AppButton.ButtonType.SceneWallie:
-                    uint[] nums1 = MainPage.GetBlockSceneNums(button.Action);
-                    SceneRecall(button.MaintainsConstLight, SafeUintToInt(button.Destination), nums1[0], nums1[1]);
+                    uint[] blockScene = MainPage.GetBlockSceneNums(button.Action);
+                    SceneRecall(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockScene[0], blockScene[1]);
                     break;
 
                 case AppButton.ButtonType.RaiseLevel:           // stop the repeat on release
@@ -442,8 +442,8 @@ namespace SceneSet.Droid
                     break;
 
                 case AppButton.ButtonType.ToggleOnOff:
-                    uint[] nums3 = MainPage.GetBlockSceneNums(button.Action);
-                    ToggleOnOff(button.MaintainsConstLight, SafeUintToInt(button.Destination), nums3[0]);
+                    uint[] blockSceneNums = MainPage.GetBlockSceneNums(button.Action);
+                    ToggleOnOff(button.MaintainsConstLight, SafeUintToInt(button.Destination), blockSceneNums[0]);
                     break;
             }
         }
@@ -516,7 +516,7 @@ namespace SceneSet.Droid
         // messages arriving while it runs replace the pending message, which is sent when the timer pops.
         bool Throttle(Message msg)
         {
-            bool sentMessage = true;
+            bool throttled = true;
 
             timerMutex.WaitOne();
             if (timerType == TimerType.Repeat)  // if there is a repeat timer running, stop it
@@ -528,7 +528,7 @@ namespace SceneSet.Droid
 
             if (timerType == TimerType.Stopped)  // send latest command now
             {
-                sentMessage = false;
+                throttled = false;
                 timerType = TimerType.Throttle;
                 commsRepeatTimer = new Timer(CommsTimerCallback, msg, throttleTimerDelay, Timeout.Infinite);
             }
@@ -537,7 +537,7 @@ namespace SceneSet.Droid
                 throttledMsgToSend = msg; //  update this command and send it only after the timer pops
             }
             timerMutex.ReleaseMutex();
-            return sentMessage;
+            return throttled;
         }
 
         void CommsTimerCallback(object? state)

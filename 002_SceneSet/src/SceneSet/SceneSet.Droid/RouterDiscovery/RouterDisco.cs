@@ -58,7 +58,7 @@ namespace SceneSet.Droid.RouterDiscovery
                 remainingTimeout = timeout;
 
                 if (timeoutTimer == null) {
-                    timeoutTimer = new Timer(TimerCallback, state, 1000, -1);
+                    timeoutTimer = new Timer(TimerCallback, state, 1000, Timeout.Infinite);
                 }
 
                 timeoutMutex.ReleaseMutex();
@@ -184,7 +184,7 @@ namespace SceneSet.Droid.RouterDiscovery
 
             if (remainingTimeout > 0) {
                 // Restart the timer.
-                timeoutTimer = new Timer(TimerCallback, state, 1000, -1);
+                timeoutTimer = new Timer(TimerCallback, state, 1000, Timeout.Infinite);
             } else {
                 // Transition back to Idle.
                 switch ((RouterDiscoState)state) {
