@@ -106,8 +106,7 @@ namespace SceneSet.Droid
                 IPAddress ip;
                 if(IPAddress.TryParse(routerIP, out ip))
                 {
-                    var receiver = new ObdaLioReplyDelegate(ObdaLioReply);
-                    obdaLio = new ObdaLio(ip, receiver, false);
+                    obdaLio = new ObdaLio(ip, new ObdaLioReplyDelegate(ObdaLioReply), false);
                     foreach (var router in routerIPs)
                     {
                         AddIP(router);
