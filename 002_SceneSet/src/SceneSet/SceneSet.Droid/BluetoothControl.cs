@@ -287,8 +287,7 @@ namespace SceneSet.Droid
 
             if (autoConnect)
             {
-                DateTime now = DateTime.Now;
-                scanSampleTime = now + scanSampleTimeSpan;
+                scanSampleTime = DateTime.Now + scanSampleTimeSpan;
             }
 
             if (blescanner != null)
@@ -460,14 +459,11 @@ namespace SceneSet.Droid
   
             try
             {
-                BluetoothGatt localBluetoothGatt = gatt;
+                Java.Lang.Reflect.Method refreshMethod = gatt.Class.GetMethod("refresh");
 
-                Java.Lang.Reflect.Method localMethod = localBluetoothGatt.Class.GetMethod("refresh");
-
-                if (localMethod != null)
+                if (refreshMethod != null)
                 {
-                    bool bool1 = ((bool)localMethod.Invoke(localBluetoothGatt));
-                    return bool1;
+                    return (bool)refreshMethod.Invoke(gatt);
                 }
             }
             catch (Exception)
@@ -674,10 +670,10 @@ namespace SceneSet.Droid
 
                 if (manData != null && manData.Length >= (8))
                 {
-                    byte[] XX = AppData.get_part_bytearray_from_bytearray(4, 7, manData);
-                    byte[] XX_RE = XX.Reverse().ToArray();
+                    byte[] serialBytes = AppData.get_part_bytearray_from_bytearray(4, 7, manData);
+                    byte[] serialBytesReversed = serialBytes.Reverse().ToArray();
 
-                    serialNumber = BitConverter.ToUInt32(XX_RE, 0);
+                    serialNumber = BitConverter.ToUInt32(serialBytesReversed, 0);
                 }
             }
             else if((result.Device.Name is not null) && result.Device.Name.Equals(this.OTAName))
