@@ -105,7 +105,7 @@ namespace SceneSet.Droid
                 return;
             }
 
-            this.bleCtrl.handle_OTAEvent("Connected.");
+            this.bleCtrl.handle_GeneralInfoEvent("Connected.");
 
             // Stop Scan
             this.bleCtrl.stopScanBT();
@@ -279,7 +279,7 @@ namespace SceneSet.Droid
                         {
                             serviceindex = list_ServiceUUID.IndexOf(otaUptServiceUUID);
                             bool_isServiceFound = true;
-                            this.bleCtrl.handle_OTAEvent("Finding OTA service.");
+                            this.bleCtrl.handle_GeneralInfoEvent("Finding OTA service.");
                         }
                         else if (list_ServiceUUID.Contains(illuServiceUUID))
                         {
@@ -309,7 +309,7 @@ namespace SceneSet.Droid
                                 {
                                     charateristicindex = list_CharacteristicUUID.IndexOf(otaUptDataCharacteristicUUID);
                                     charateristicUUIDExists = true;
-                                    this.bleCtrl.handle_OTAEvent("Finding OTA characteristic.");
+                                    this.bleCtrl.handle_GeneralInfoEvent("Finding OTA characteristic.");
                                 }
                                 else if (list_CharacteristicUUID.Contains(illuProxyUUID))
                                 {
@@ -372,7 +372,7 @@ namespace SceneSet.Droid
                                         }
                                         if (mtuSuccess)
                                         {
-                                            this.bleCtrl.handle_OTAEvent("Set OTA mtu.");
+                                            this.bleCtrl.handle_GeneralInfoEvent("Set OTA mtu.");
                                         }
 
                                         if (this.bleCtrl.BtGattChar.Uuid.ToString().Equals(otaUptDataCharacteristicUUID))

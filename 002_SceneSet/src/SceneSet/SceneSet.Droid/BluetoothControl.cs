@@ -121,7 +121,7 @@ namespace SceneSet.Droid
         }
 
         public event EventHandler<String> GeneralInfoEvent;
-        public void handle_OTAEvent(String str_info)
+        public void handle_GeneralInfoEvent(String str_info)
         {
             if (GeneralInfoEvent != null)
             {
@@ -368,7 +368,7 @@ namespace SceneSet.Droid
                 {
                     if (bool_isOTAmode)
                     {
-                        handle_OTAEvent("Bonding with BLE device.");
+                        handle_GeneralInfoEvent("Bonding with BLE device.");
                         removeBond();
                         checkBonding();
                     }
@@ -401,7 +401,7 @@ namespace SceneSet.Droid
                         if (bluetoothGatt != null)
                         {
                             this.BtGatt = bluetoothGatt;
-                            handle_OTAEvent("Connecting to BLE device.");
+                            handle_GeneralInfoEvent("Connecting to BLE device.");
                         }
 
                         RInit = true;
