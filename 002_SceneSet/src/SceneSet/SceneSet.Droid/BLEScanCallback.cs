@@ -12,10 +12,10 @@ namespace SceneSet.Droid
         /// <summary>
         /// Initializes a new instance of the <see cref="BLEScanCallback"/> class.
         /// </summary>
-        /// <param name="s">S.</param>
-        public BLEScanCallback(BLEControl s)
+        /// <param name="bleControl">The BLE service.</param>
+        public BLEScanCallback(BLEControl bleControl)
         {
-            this.bleCtrl = s;
+            this.bleCtrl = bleControl;
         }
 
         /// <summary>

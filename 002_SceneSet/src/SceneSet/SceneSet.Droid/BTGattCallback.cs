@@ -28,11 +28,11 @@ namespace SceneSet.Droid
         /// <summary>
         /// Initializes a new instance of the <see cref="T:SceneSet.Droid.BTGattCallback"/> class.
         /// </summary>
-        /// <param name="s">S.</param>
+        /// <param name="bleControl">The BLE service.</param>
         /// <param name="selectedPanel">Selected panel.</param>
-        public BTGattCallback(BLEControl s, ref PelredexPanel selectedPanel)
+        public BTGattCallback(BLEControl bleControl, ref PelredexPanel selectedPanel)
         {
-            this.bleCtrl = s;
+            this.bleCtrl = bleControl;
             this.refSelectedPanel = selectedPanel;
         }
 
@@ -344,14 +344,14 @@ namespace SceneSet.Droid
                                             {
                                             BluetoothGattDescriptor descriptor = this.bleCtrl.BtGattChar.GetDescriptor(UUID.FromString(this.bleCtrl.CLIENT_CHARACTERISTIC_CONFIG));
                                             
-                                            if ((int)Android.OS.Build.VERSION.SdkInt >= 33)
+                                            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
                                             {
-                                                bool descriptorWriteSuccess = (gatt.WriteDescriptor(descriptor, Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue.ToArray())) == 0;
+                                                gatt.WriteDescriptor(descriptor, Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue.ToArray());
                                             }
                                             else
                                             {
                                                 descriptor.SetValue(Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue.ToArray());
-                                                bool descriptorWriteSuccess = gatt.WriteDescriptor(descriptor);
+                                                gatt.WriteDescriptor(descriptor);
                                             }
                                             }
                                         }
@@ -361,14 +361,12 @@ namespace SceneSet.Droid
                                             return;
                                         }
 
-                                        int iTryingGatt;
-                                        bool mtuSuccess;
-                                        iTryingGatt = 5;
-                                        mtuSuccess = false;
-                                        while ((mtuSuccess == false) && iTryingGatt > 0)
+                                        int mtuTriesLeft = 5;
+                                        bool mtuSuccess = false;
+                                        while ((mtuSuccess == false) && mtuTriesLeft > 0)
                                         {
                                             mtuSuccess = this.bleCtrl.BtGatt.RequestMtu(512);
-                                            iTryingGatt--;
+                                            mtuTriesLeft--;
                                         }
                                         if (mtuSuccess)
                                         {
@@ -503,12 +501,11 @@ namespace SceneSet.Droid
                 characteristicValue = value,
             };
 
-            byte[] valueArray = value;
             this.bleCtrl.responseHandler.RemoveCallbacksAndMessages(null);
 
-            if (valueArray.Length == 3)
+            if (value.Length == 3)
             {
-                if (valueArray[1] == 0x05)
+                if (value[1] == this.bleCtrl.command_requestPassword)
                 {
                     this.bleCtrl.bool_isPasswordRequestReceived = true;
 
