@@ -13,7 +13,7 @@ namespace SceneSet.Droid
 
         public override void OnReceive(Context context, Intent intent)
         {
-            if (intent.Action.Equals(BluetoothAdapter.ActionStateChanged) == true)
+            if (intent.Action.Equals(BluetoothAdapter.ActionStateChanged))
             {
                 switch (intent.GetIntExtra(BluetoothAdapter.ExtraState, int.MinValue))
                 {

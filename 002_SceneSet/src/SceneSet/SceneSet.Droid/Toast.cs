@@ -14,7 +14,7 @@ namespace SceneSet.Droid {
         Android.Widget.TextView textView;
 
         public Toast() {
-            if (((int)Build.VERSION.SdkInt) < (int)BuildVersionCodes.Tiramisu) {
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu) {
                 textView = new Android.Widget.TextView(Android.App.Application.Context);
                 textView.SetTextColor(ColorStateList.ValueOf(Color.White));
                 textView.SetBackgroundColor(Color.DarkGray);
@@ -25,12 +25,12 @@ namespace SceneSet.Droid {
         public bool MakeToast(string TextToShow) {
             HideToast();
 
-            if (((int)Build.VERSION.SdkInt) < (int)BuildVersionCodes.Tiramisu) {
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu) {
                 textView.Text = TextToShow;
                 toast = new Android.Widget.Toast(Android.App.Application.Context);
                 toast.Duration = Android.Widget.ToastLength.Long;
                 toast.View = textView;
-            } else if (((int)Build.VERSION.SdkInt) >= (int)BuildVersionCodes.Tiramisu) {
+            } else if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu) {
                 toast = Android.Widget.Toast.MakeText(Android.App.Application.Context, TextToShow, Android.Widget.ToastLength.Long);
             }
 
