@@ -150,7 +150,7 @@ namespace SceneSet.Droid
         public byte command_uploading = 0x01;
         public byte command_downloading = 0x02;
         public byte command_requestPassword = 0x05;
-        public byte command_reponsePasswordStatus = 0x06;
+        public byte command_responsePasswordStatus = 0x06;
         public byte command_sendCRC = 0x07;
         public byte command_sendButtonClickResponse = 0x0e;
 
@@ -565,9 +565,9 @@ namespace SceneSet.Droid
                 }
             }
 
-            foreach (UInt64 deviceName in RemovedDevices)
+            foreach (UInt64 serialNumber in RemovedDevices)
             {
-                elvotraBLEDevices.Remove(deviceName);
+                elvotraBLEDevices.Remove(serialNumber);
             }
             deviceListMutex.ReleaseMutex();
         }

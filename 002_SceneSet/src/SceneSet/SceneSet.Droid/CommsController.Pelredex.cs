@@ -157,7 +157,7 @@ namespace SceneSet.Droid
                 {
                     BLESendPassword(panel.PanelSettings.UserPassword, (byte)AccessLevelsE.USER);
                 }
-                else if (command == bleControl.command_reponsePasswordStatus)
+                else if (command == bleControl.command_responsePasswordStatus)
                 {
                     PasswordStatus(panel, payload[0]);
                 }
