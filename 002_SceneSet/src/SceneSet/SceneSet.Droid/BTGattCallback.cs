@@ -28,11 +28,11 @@ namespace SceneSet.Droid
         /// <summary>
         /// Initializes a new instance of the <see cref="T:SceneSet.Droid.BTGattCallback"/> class.
         /// </summary>
-        /// <param name="s">S.</param>
+        /// <param name="bleControl">The BLE service.</param>
         /// <param name="selectedPanel">Selected panel.</param>
-        public BTGattCallback(BLEControl s, ref PelredexPanel selectedPanel)
+        public BTGattCallback(BLEControl bleControl, ref PelredexPanel selectedPanel)
         {
-            this.bleCtrl = s;
+            this.bleCtrl = bleControl;
             this.refSelectedPanel = selectedPanel;
         }
 
@@ -105,7 +105,7 @@ namespace SceneSet.Droid
                 return;
             }
 
-            this.bleCtrl.handle_OTAEvent("Connected.");
+            this.bleCtrl.handle_GeneralInfoEvent("Connected.");
 
             // Stop Scan
             this.bleCtrl.stopScanBT();
@@ -279,7 +279,7 @@ namespace SceneSet.Droid
                         {
                             serviceindex = list_ServiceUUID.IndexOf(otaUptServiceUUID);
                             bool_isServiceFound = true;
-                            this.bleCtrl.handle_OTAEvent("Finding OTA service.");
+                            this.bleCtrl.handle_GeneralInfoEvent("Finding OTA service.");
                         }
                         else if (list_ServiceUUID.Contains(illuServiceUUID))
                         {
@@ -309,7 +309,7 @@ namespace SceneSet.Droid
                                 {
                                     charateristicindex = list_CharacteristicUUID.IndexOf(otaUptDataCharacteristicUUID);
                                     charateristicUUIDExists = true;
-                                    this.bleCtrl.handle_OTAEvent("Finding OTA characteristic.");
+                                    this.bleCtrl.handle_GeneralInfoEvent("Finding OTA characteristic.");
                                 }
                                 else if (list_CharacteristicUUID.Contains(illuProxyUUID))
                                 {
@@ -344,14 +344,14 @@ namespace SceneSet.Droid
                                             {
                                             BluetoothGattDescriptor descriptor = this.bleCtrl.BtGattChar.GetDescriptor(UUID.FromString(this.bleCtrl.CLIENT_CHARACTERISTIC_CONFIG));
                                             
-                                            if ((int)Android.OS.Build.VERSION.SdkInt >= 33)
+                                            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
                                             {
-                                                bool descriptorWriteSuccess = (gatt.WriteDescriptor(descriptor, Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue.ToArray())) == 0;
+                                                gatt.WriteDescriptor(descriptor, Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue.ToArray());
                                             }
                                             else
                                             {
                                                 descriptor.SetValue(Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue.ToArray());
-                                                bool descriptorWriteSuccess = gatt.WriteDescriptor(descriptor);
+                                                gatt.WriteDescriptor(descriptor);
                                             }
                                             }
                                         }
@@ -361,18 +361,16 @@ namespace SceneSet.Droid
                                             return;
                                         }
 
-                                        int iTryingGatt;
-                                        bool mtuSuccess;
-                                        iTryingGatt = 5;
-                                        mtuSuccess = false;
-                                        while ((mtuSuccess == false) && iTryingGatt > 0)
+                                        int mtuTriesLeft = 5;
+                                        bool mtuSuccess = false;
+                                        while ((mtuSuccess == false) && mtuTriesLeft > 0)
                                         {
                                             mtuSuccess = this.bleCtrl.BtGatt.RequestMtu(512);
-                                            iTryingGatt--;
+                                            mtuTriesLeft--;
                                         }
                                         if (mtuSuccess)
                                         {
-                                            this.bleCtrl.handle_OTAEvent("Set OTA mtu.");
+                                            this.bleCtrl.handle_GeneralInfoEvent("Set OTA mtu.");
                                         }
 
                                         if (this.bleCtrl.BtGattChar.Uuid.ToString().Equals(otaUptDataCharacteristicUUID))
@@ -503,12 +501,11 @@ namespace SceneSet.Droid
                 characteristicValue = value,
             };
 
-            byte[] valueArray = value;
             this.bleCtrl.responseHandler.RemoveCallbacksAndMessages(null);
 
-            if (valueArray.Length == 3)
+            if (value.Length == 3)
             {
-                if (valueArray[1] == 0x05)
+                if (value[1] == this.bleCtrl.command_requestPassword)
                 {
                     this.bleCtrl.bool_isPasswordRequestReceived = true;
 

@@ -121,7 +121,7 @@ namespace SceneSet.Droid
         }
 
         public event EventHandler<String> GeneralInfoEvent;
-        public void handle_OTAEvent(String str_info)
+        public void handle_GeneralInfoEvent(String str_info)
         {
             if (GeneralInfoEvent != null)
             {
@@ -150,7 +150,7 @@ namespace SceneSet.Droid
         public byte command_uploading = 0x01;
         public byte command_downloading = 0x02;
         public byte command_requestPassword = 0x05;
-        public byte command_reponsePasswordStatus = 0x06;
+        public byte command_responsePasswordStatus = 0x06;
         public byte command_sendCRC = 0x07;
         public byte command_sendButtonClickResponse = 0x0e;
 
@@ -287,8 +287,7 @@ namespace SceneSet.Droid
 
             if (autoConnect)
             {
-                DateTime now = DateTime.Now;
-                scanSampleTime = now + scanSampleTimeSpan;
+                scanSampleTime = DateTime.Now + scanSampleTimeSpan;
             }
 
             if (blescanner != null)
@@ -369,7 +368,7 @@ namespace SceneSet.Droid
                 {
                     if (bool_isOTAmode)
                     {
-                        handle_OTAEvent("Bonding with BLE device.");
+                        handle_GeneralInfoEvent("Bonding with BLE device.");
                         removeBond();
                         checkBonding();
                     }
@@ -402,7 +401,7 @@ namespace SceneSet.Droid
                         if (bluetoothGatt != null)
                         {
                             this.BtGatt = bluetoothGatt;
-                            handle_OTAEvent("Connecting to BLE device.");
+                            handle_GeneralInfoEvent("Connecting to BLE device.");
                         }
 
                         RInit = true;
@@ -460,14 +459,11 @@ namespace SceneSet.Droid
   
             try
             {
-                BluetoothGatt localBluetoothGatt = gatt;
+                Java.Lang.Reflect.Method refreshMethod = gatt.Class.GetMethod("refresh");
 
-                Java.Lang.Reflect.Method localMethod = localBluetoothGatt.Class.GetMethod("refresh");
-
-                if (localMethod != null)
+                if (refreshMethod != null)
                 {
-                    bool bool1 = ((bool)localMethod.Invoke(localBluetoothGatt));
-                    return bool1;
+                    return (bool)refreshMethod.Invoke(gatt);
                 }
             }
             catch (Exception)
@@ -569,9 +565,9 @@ namespace SceneSet.Droid
                 }
             }
 
-            foreach (UInt64 deviceName in RemovedDevices)
+            foreach (UInt64 serialNumber in RemovedDevices)
             {
-                elvotraBLEDevices.Remove(deviceName);
+                elvotraBLEDevices.Remove(serialNumber);
             }
             deviceListMutex.ReleaseMutex();
         }
@@ -674,10 +670,10 @@ namespace SceneSet.Droid
 
                 if (manData != null && manData.Length >= (8))
                 {
-                    byte[] XX = AppData.get_part_bytearray_from_bytearray(4, 7, manData);
-                    byte[] XX_RE = XX.Reverse().ToArray();
+                    byte[] serialBytes = AppData.get_part_bytearray_from_bytearray(4, 7, manData);
+                    byte[] serialBytesReversed = serialBytes.Reverse().ToArray();
 
-                    serialNumber = BitConverter.ToUInt32(XX_RE, 0);
+                    serialNumber = BitConverter.ToUInt32(serialBytesReversed, 0);
                 }
             }
             else if((result.Device.Name is not null) && result.Device.Name.Equals(this.OTAName))
