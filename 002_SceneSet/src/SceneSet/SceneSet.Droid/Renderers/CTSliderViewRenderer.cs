@@ -197,12 +197,12 @@ namespace SceneSet.Droid
                         UpdatePos();
 
                         float s = sliderMultiple * (maxMiredPos.X - leftStop);
-                        s = 100 - s;
-                        float maxV = (miredMultiple * s) + 100;
+                        s = MIRED_MINIMUM - s;
+                        float maxV = (miredMultiple * s) + MIRED_MINIMUM;
 
                         s = sliderMultiple * (minMiredPos.X - leftStop);
-                        s = 100 - s;
-                        float minV = (miredMultiple * s) + 100;
+                        s = MIRED_MINIMUM - s;
+                        float minV = (miredMultiple * s) + MIRED_MINIMUM;
 
                         cTSliderView.SetCTSliderValue((uint)maxV, (uint)minV, true);
 
