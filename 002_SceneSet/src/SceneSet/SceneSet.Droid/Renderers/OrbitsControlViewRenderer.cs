@@ -68,7 +68,7 @@ namespace SceneSet.Droid
 		}
 
 		public System.Drawing.PointF blobPoint;
-		private Android.Graphics.Color blobColour = Android.Graphics.Color.Rgb(Convert.ToInt32(255), Convert.ToInt32(255), Convert.ToInt32(255));
+		private Android.Graphics.Color blobColour = Android.Graphics.Color.Rgb(255, 255, 255);
 
 		public double touchRadians;
 		public double adjustedDegrees;
@@ -254,7 +254,7 @@ namespace SceneSet.Droid
 			double valPercent = valueRatio * 100.0d;
 
 			//find this value percentage against the total range
-			double rangeVal = (double)orbitRange /100.0d;
+			double rangeVal = orbitRange /100.0d;
 
 			double valueInRange = rangeVal * valPercent;
 
@@ -480,7 +480,7 @@ namespace SceneSet.Droid
 					hue = (float)(gradientStep * adjustedDegrees);
 				}
 
-				blobColour = new Android.Graphics.Color((int)(Android.Graphics.Color.HSVToColor(new float[] { hue, (float)(1.0), (float)(1.0) })));
+				blobColour = new Android.Graphics.Color(Android.Graphics.Color.HSVToColor(new float[] { hue, (float)(1.0), (float)(1.0) }));
 				paint.Color = blobColour;
 
 				returnVal = hue;
@@ -489,12 +489,10 @@ namespace SceneSet.Droid
 			{
 				int[] colours = new int[]{
 					(int)Android.Graphics.Color.White,
-					(int)Android.Graphics.Color.HSVToColor(new[] {hue, (float)(1.0), (float)(1.0)})
+					Android.Graphics.Color.HSVToColor(new[] {hue, (float)(1.0), (float)(1.0)})
 				};
 
-				Android.Graphics.Color eCol = new Android.Graphics.Color((int)(Android.Graphics.Color.HSVToColor(new float[] { hue, (float)(1.0), (float)(1.0) })));
-
-				var endColour = eCol;
+				Android.Graphics.Color endColour = new Android.Graphics.Color(Android.Graphics.Color.HSVToColor(new float[] { hue, (float)(1.0), (float)(1.0) }));
 
 				paint.Color = endColour;
 
@@ -532,7 +530,7 @@ namespace SceneSet.Droid
 
 				saturation = (float)currentOrbitValue / 100;
 
-				blobColour = new Android.Graphics.Color((int)(Android.Graphics.Color.HSVToColor(new float[] { hue, saturation, (float)(1.0) })));
+				blobColour = new Android.Graphics.Color(Android.Graphics.Color.HSVToColor(new float[] { hue, saturation, (float)(1.0) }));
 				paint.Color = blobColour;
 				returnVal = saturation;
 			}
@@ -564,15 +562,13 @@ namespace SceneSet.Droid
 
 				level = (float)OrbitsControlViewRenderer.levelStep * (float)adjustedDegrees;
 
-				blobColour = new Android.Graphics.Color((int)(Android.Graphics.Color.HSVToColor(new float[] { 0, 0, level })));
+				blobColour = new Android.Graphics.Color(Android.Graphics.Color.HSVToColor(new float[] { 0, 0, level }));
 				paint.Color = blobColour;
 				returnVal = level;
 			}
 			else if (orbitType == OrbitsControlView.OrbitType.CT)
 			{
-				Android.Graphics.Color bCol = OrbitsControlViewRenderer.defaultTemperatures.ElementAt(0).color.ToAndroid();
-
-				paint.Color = bCol;
+				paint.Color = OrbitsControlViewRenderer.defaultTemperatures.ElementAt(0).color.ToAndroid();
 
 				paint.SetStyle(Android.Graphics.Paint.Style.Fill);
 
@@ -986,7 +982,7 @@ namespace SceneSet.Droid
 			//a light's level is sent apart from its colour
 			float value = orbitsControlView.OrbitControlType == GroupPage.OrbitControlType.RGB_APP ? level : 1f;
 
-			return new Android.Graphics.Color((int)(Android.Graphics.Color.HSVToColor(new float[] { hue, saturation, value })));
+			return new Android.Graphics.Color(Android.Graphics.Color.HSVToColor(new float[] { hue, saturation, value }));
 		}
 
 		Android.Graphics.Color SwatchColour(Android.Graphics.Color ctCol)
@@ -1000,7 +996,7 @@ namespace SceneSet.Droid
 				return ctCol;
 			}
 
-			return new Android.Graphics.Color((int)(Android.Graphics.Color.HSVToColor(new float[] { 0, 0, level })));
+			return new Android.Graphics.Color(Android.Graphics.Color.HSVToColor(new float[] { 0, 0, level }));
 		}
 
 		void StartAnimation()
