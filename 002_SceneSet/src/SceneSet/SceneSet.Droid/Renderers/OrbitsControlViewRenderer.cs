@@ -330,28 +330,28 @@ namespace SceneSet.Droid
 				}
 				else if(orbitType == OrbitsControlView.OrbitType.level)
 				{
-					int[] colours2 = new int[]
+					int[] colours = new int[]
 					{
 						(int)Android.Graphics.Color.Black,
 						(int)Android.Graphics.Color.White,
 						(int)Android.Graphics.Color.White
 					};
 
-					float[] positions2 = new float[3]
+					float[] positions = new float[3]
 					{
 						(float)0.0,	// offset for first colour
 						(float)(0.75),
 						(float)(1.0)	// offset for last colour
 					};
 
-					Orbit.levelGradient = new SweepGradient(center.X, center.Y, colours2, positions2);
+					Orbit.levelGradient = new SweepGradient(center.X, center.Y, colours, positions);
 
-					Matrix gradientMatrix2 = new Matrix();
-					Orbit.levelGradient.GetLocalMatrix(gradientMatrix2);
-					gradientMatrix2.PostTranslate(center.X * -1, center.Y * -1);
-					gradientMatrix2.PostRotate(135);
-					gradientMatrix2.PostTranslate(center.X, center.Y);
-					levelGradient.SetLocalMatrix(gradientMatrix2);
+					Matrix gradientMatrix = new Matrix();
+					Orbit.levelGradient.GetLocalMatrix(gradientMatrix);
+					gradientMatrix.PostTranslate(center.X * -1, center.Y * -1);
+					gradientMatrix.PostRotate(135);
+					gradientMatrix.PostTranslate(center.X, center.Y);
+					levelGradient.SetLocalMatrix(gradientMatrix);
 				}
 				else if(orbitType == OrbitsControlView.OrbitType.CT)
 				{
@@ -515,12 +515,12 @@ namespace SceneSet.Droid
 
 				SweepGradient satGradient = new SweepGradient(center.X, center.Y, colours, positions);
 
-				Matrix gradientMatrix2 = new Matrix();
-				satGradient.GetLocalMatrix(gradientMatrix2);
-				gradientMatrix2.PostTranslate(center.X * -1, center.Y * -1);
-				gradientMatrix2.PostRotate(135);
-				gradientMatrix2.PostTranslate(center.X, center.Y);
-				satGradient.SetLocalMatrix(gradientMatrix2);
+				Matrix gradientMatrix = new Matrix();
+				satGradient.GetLocalMatrix(gradientMatrix);
+				gradientMatrix.PostTranslate(center.X * -1, center.Y * -1);
+				gradientMatrix.PostRotate(135);
+				gradientMatrix.PostTranslate(center.X, center.Y);
+				satGradient.SetLocalMatrix(gradientMatrix);
 
 				paint.SetShader(satGradient);
 				canvas.DrawArc(oval, (float)OrbitsControlViewRenderer.orbitStartAngle,
