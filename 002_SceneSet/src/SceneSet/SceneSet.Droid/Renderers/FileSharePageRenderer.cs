@@ -232,20 +232,20 @@ namespace SceneSet.Droid
                 fileEntries.Add("SceneSetSettingsIll.json");
             }
 
-            foreach (GroupPage page in AppData.GroupPages)
+            foreach (GroupPage groupPage in AppData.GroupPages)
             {
                 // Add group images
-                fName = (page.ID).ToString() + ".jpg";
+                fName = (groupPage.ID).ToString() + ".jpg";
                 if (System.IO.File.Exists(System.IO.Path.Combine(docPath, fName)))
                 {
                     fileEntries.Add(fName);
                 }
-                fName = (page.ID).ToString() + "_thumb.jpg";
+                fName = (groupPage.ID).ToString() + "_thumb.jpg";
                 if (System.IO.File.Exists(System.IO.Path.Combine(docPath, fName)))
                 {
                     fileEntries.Add(fName);
                 }
-                fName = (page.ID).ToString() + "_grad.jpg";
+                fName = (groupPage.ID).ToString() + "_grad.jpg";
                 if (System.IO.File.Exists(System.IO.Path.Combine(docPath, fName)))
                 {
                     fileEntries.Add(fName);
@@ -380,15 +380,14 @@ namespace SceneSet.Droid
                 {
                     // Need to copy from file picker to local disk file
                     Stream s = (Context as MainActivity).ContentResolver.OpenInputStream(Android.Net.Uri.Parse(zipFileName));
-                    FileStream FilePath = System.IO.File.Create(outFile);
-                    s.CopyTo(FilePath);
-                    FilePath.Close();
+                    FileStream localFile = System.IO.File.Create(outFile);
+                    s.CopyTo(localFile);
+                    localFile.Close();
                     zipFileName = outFile;
                 }
                 else
                 {
-                    Android.Net.Uri ImportUri = Android.Net.Uri.Parse(zipFileName);
-                    zipFileName = ImportUri.Path;
+                    zipFileName = Android.Net.Uri.Parse(zipFileName).Path;
                 }
 
                 // Extract the inner temp file, use alternative method not requiring Directory.Exists() as security rights can block this under Android 13
@@ -457,22 +456,22 @@ namespace SceneSet.Droid
                         if (foundSettingsStandard || foundSettingsIll)
                         {
                             // Remove all group image files that we do not need
-                            foreach (GroupPage page in AppData.GroupPages)
+                            foreach (GroupPage groupPage in AppData.GroupPages)
                             {
                                 // remove group images
-                                string fName = (page.ID).ToString() + ".jpg";
+                                string fName = (groupPage.ID).ToString() + ".jpg";
                                 if (!extractedfileEntries.Contains(fName) && fileService.ImgExists(fName))
                                 {
                                     fileService.DeleteImg(fName);
                                 }
 
-                                fName = (page.ID).ToString() + "_thumb.jpg";
+                                fName = (groupPage.ID).ToString() + "_thumb.jpg";
                                 if (!extractedfileEntries.Contains(fName) && fileService.ImgExists(fName))
                                 {
                                     fileService.DeleteImg(fName);
                                 }
 
-                                fName = (page.ID).ToString() + "_grad.jpg";
+                                fName = (groupPage.ID).ToString() + "_grad.jpg";
                                 if (!extractedfileEntries.Contains(fName) && fileService.ImgExists(fName))
                                 {
                                     fileService.DeleteImg(fName);
