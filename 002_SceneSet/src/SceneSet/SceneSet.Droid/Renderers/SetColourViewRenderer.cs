@@ -313,8 +313,7 @@ namespace SceneSet.Droid
 
 			if (animating) {
 				if (timerState.animationControlTimer == null) {
-					System.Threading.Timer timer = new System.Threading.Timer (timerDelegate, timerState, animationInterval, animationInterval);
-					timerState.animationControlTimer = timer;
+					timerState.animationControlTimer = new System.Threading.Timer (timerDelegate, timerState, animationInterval, animationInterval);
 				}
 			} else if (timerState.animationControlTimer != null) {
 				timerState.animationControlTimer.Dispose ();

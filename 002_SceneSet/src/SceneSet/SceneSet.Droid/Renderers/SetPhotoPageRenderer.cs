@@ -77,7 +77,7 @@ namespace SceneSet.Droid
 		private async Task<bool> GetFilePermissions ()
 		{
 			bool permissionGranted = false;
-			if (((int)Build.VERSION.SdkInt) >= (int)BuildVersionCodes.Tiramisu) {
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu) {
 				permissionGranted = true;
 			} else {
 				try {
