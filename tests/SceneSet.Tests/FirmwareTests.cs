@@ -4,7 +4,7 @@ using Xunit;
 namespace SceneSet.Tests
 {
     /// <summary>
-    /// Step 6 jobs: the panel Salon (admin passcode 1111) with firmware older than the bundled one (Bluetooth 2.10,
+    /// The panel Salon (admin passcode 1111) with firmware older than the bundled one (Bluetooth 2.10,
     /// main 3.10 for its generation) is offered the update by the firmware icon and takes it through its bootloaders.
     /// </summary>
     public class FirmwareTests

@@ -21,7 +21,7 @@ namespace SceneSet.Tests
 
     public class ObdaLioCommandTests
     {
-        // Arguments as ObdaLioComms passes them for group 7; texts from notes/protocols.md appendix
+        // Arguments as ObdaLioComms passes them for group 7; each text as an ObdaLio router takes the command
         [Theory]
         [InlineData(ObdaLioCommand.ObdaLioCommandIndex.RecallSceneGroup, 1, 3, 0, 0, 0, 200, "V:2,C:11,A:1,K:0,G:7,B:1,S:3,F:200")]
         [InlineData(ObdaLioCommand.ObdaLioCommandIndex.RecallSceneGroup, 2, 1, 1, 0, 0, 200, "V:2,C:11,A:1,K:1,G:7,B:2,S:1,F:200")]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SceneSet.Tests
 {
-    /// <summary>Step 7 jobs on the demo: pages of the control page, their settings, controls and backgrounds.</summary>
+    /// <summary>On the demo: the pages of the control page, their settings, controls and backgrounds.</summary>
     public class PagesTests
     {
         static PhoneDriver StartDemo(params string[] args)

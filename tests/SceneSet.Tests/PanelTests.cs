@@ -9,7 +9,7 @@ using Xunit;
 namespace SceneSet.Tests
 {
     /// <summary>
-    /// Step 5 jobs with two simulated Pelredex panels (SCENESET_PANELS): Salon (4 scenes and Off, passcodes 0000/1111)
+    /// A phone with two simulated Pelredex panels (SCENESET_PANELS): Salon (4 scenes and Off, passcodes 0000/1111)
     /// and Cuisine (2 scenes, Off, raise, lower, colour temperature, passcodes 4321/9876). The panels say on standard
     /// error what they receive, as their lights would show it.
     /// </summary>

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SceneSet.Tests
 {
-    /// <summary>Step 4 jobs: WiFi, with the router stand-in (workgroup Office) beside the app.</summary>
+    /// <summary>WiFi, with the router stand-in (workgroup Office) beside the app.</summary>
     [Collection("Sockets")]
     public class RouterTests
     {
@@ -158,7 +158,7 @@ namespace SceneSet.Tests
                     AssertReceived(router, "V:2,C:13,A:1,G:1,L:127,F:15");
                 }
 
-                // the page's orbit type (step 7 edits it): CT, then colour
+                // the page's orbit type (EditControlPage sets it): CT, then colour
                 var pages = Path.Combine(home, ".config", "SceneSetSettings.json");
                 File.WriteAllText(pages, File.ReadAllText(pages).Replace("\"ControlType\":0", "\"ControlType\":1"));
                 using (var phone = new PhoneDriver(home))

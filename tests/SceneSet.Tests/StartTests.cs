@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SceneSet.Tests
 {
-    /// <summary>Step 3 jobs: the first start, the demo, About, and going back to the connection choice.</summary>
+    /// <summary>The first start, the demo, About, and going back to the connection choice.</summary>
     public class StartTests
     {
         static PhoneDriver StartDemo(string home = null)
