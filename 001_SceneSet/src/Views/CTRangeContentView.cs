@@ -137,12 +137,12 @@ namespace SceneSet
             StackLayout mainStack = new StackLayout { Orientation = StackOrientation.Vertical, VerticalOptions = LayoutOptions.Start, HorizontalOptions = LayoutOptions.FillAndExpand };
             mainTitle = new Label { Text = AppResources.TemperatureRangeTxt, TextColor = labelColor, FontSize = mainLabelSize, HorizontalTextAlignment = TextAlignment.Start, VerticalOptions = LayoutOptions.CenterAndExpand, HorizontalOptions = LayoutOptions.Fill };
             mainStack.Children.Add(mainTitle);
-            StackLayout xyzStack = new StackLayout { Orientation = StackOrientation.Vertical, VerticalOptions = LayoutOptions.Start, HorizontalOptions = LayoutOptions.Fill };
-            xyzStack.Children.Add(new StackLayout { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Start, HorizontalOptions = LayoutOptions.Start, Children = { ctLowerLimitLabel, ctUpperValLabel } });
-            xyzStack.Children.Add(new StackLayout { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Start, HorizontalOptions = LayoutOptions.Start, Children = { ctUpperLimitLabel, ctLowerValLabel } });
+            StackLayout limitValuesStack = new StackLayout { Orientation = StackOrientation.Vertical, VerticalOptions = LayoutOptions.Start, HorizontalOptions = LayoutOptions.Fill };
+            limitValuesStack.Children.Add(new StackLayout { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Start, HorizontalOptions = LayoutOptions.Start, Children = { ctLowerLimitLabel, ctUpperValLabel } });
+            limitValuesStack.Children.Add(new StackLayout { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Start, HorizontalOptions = LayoutOptions.Start, Children = { ctUpperLimitLabel, ctLowerValLabel } });
 
 
-            mainStack.Children.Add(xyzStack);
+            mainStack.Children.Add(limitValuesStack);
 
             HighestMired = AppData.CurrentGroup.HighestMired;
             LowestMired = AppData.CurrentGroup.LowestMired;
@@ -183,10 +183,10 @@ namespace SceneSet
 
         private void UpdateCTLabels(UInt32 HiMired, UInt32 LoMired)
         {
-            UInt32 ret = RoundKelvinVal(HiMired);
-            ctUpperValLabel.Text = ret.ToString() + " K";
-            ret = RoundKelvinVal(LoMired);
-            ctLowerValLabel.Text = ret.ToString() + " K";
+            UInt32 kelvin = RoundKelvinVal(HiMired);
+            ctUpperValLabel.Text = kelvin.ToString() + " K";
+            kelvin = RoundKelvinVal(LoMired);
+            ctLowerValLabel.Text = kelvin.ToString() + " K";
         }
 
         private void cTSliderView_CTSliderValueChanged(object sender, System.EventArgs e)
@@ -214,7 +214,7 @@ namespace SceneSet
                 switch (btn.StyleId)
                 {
                     case "u+": // increase max
-                        if (HighestMired < 400)
+                        if (HighestMired < CTSliderView.AbsoluteMaximumMired)
                         {
                             HighestMired++;
                             update = true;
@@ -235,7 +235,7 @@ namespace SceneSet
                         }
                         break;
                     case "l-":  // decrease min
-                        if (LowestMired > 100)
+                        if (LowestMired > CTSliderView.AbsoluteMinimumMired)
                         {
                             LowestMired--;
                             update = true;
