@@ -129,7 +129,7 @@ namespace SceneSet
             {
                 if (!string.IsNullOrWhiteSpace(passwordEntry.Text))
                 {
-                    App.commsController.BLESendPassword(passwordEntry.Text, 1);
+                    App.commsController.BLESendPassword(passwordEntry.Text, (byte)AccessLevelsE.ADMIN);
                 }
 
                 await Navigation.PopAsync();
