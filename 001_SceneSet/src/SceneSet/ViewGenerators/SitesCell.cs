@@ -121,11 +121,11 @@ namespace SceneSet
             };
             nameLabel.SetBinding(Label.TextProperty, "Name");
 
-            Label dateLabel = new Label()
+            Label serialNumberLabel = new Label()
             {
                 FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label))
             };
-            dateLabel.SetBinding(Label.TextProperty, "SerialNumber");
+            serialNumberLabel.SetBinding(Label.TextProperty, "SerialNumber");
 
             rssiImage.SetBinding(Image.SourceProperty, new Binding("RSSI", BindingMode.OneWay, new RssiToImageConverter()));
 
@@ -137,7 +137,7 @@ namespace SceneSet
                 Children =
                 {
                     nameLabel,
-                    dateLabel
+                    serialNumberLabel
                 }
             };
 
