@@ -54,11 +54,11 @@ namespace SceneSet
 
                         for (int buttonNo = 0; buttonNo < AppData.MaxButtonsPerPage; buttonNo++)
                         {
-                            var theForm = (from i in AppData.CurrentGroup.Buttons where i.Id == buttonNo select i).FirstOrDefault();
-                            if (theForm != null)
+                            var btn = (from i in AppData.CurrentGroup.Buttons where i.Id == buttonNo select i).FirstOrDefault();
+                            if (btn != null)
                             {
-                                theForm.SceneName = SetSceneName(theForm.Action, theForm.SceneName);
-                                theForm.Destination = AppData.CurrentGroup.Destination;
+                                btn.SceneName = SetSceneName(btn.Action, btn.SceneName);
+                                btn.Destination = AppData.CurrentGroup.Destination;
                             }
                         }
                     }
@@ -128,7 +128,7 @@ namespace SceneSet
 		public void FilterGroups(object sender, EventArgs args)
         {
             string text = searchBar.Text ?? "";
-            var filteredResult = groupInfoList.Where(groupName => groupName.Name.ToLower().Contains(text.ToLower()));
+            var filteredResult = groupInfoList.Where(groupInfo => groupInfo.Name.ToLower().Contains(text.ToLower()));
             List<GroupInfo> filteredGroups = new List<GroupInfo>();
             foreach (GroupInfo group in filteredResult)
             {
