@@ -35,7 +35,7 @@ namespace SceneSet
             }
 
             manualGroupSettingMenuItemCell = new MenuItemCell(AppResources.ManualGroupSettingTxt,
-                (ImageSource)fileName);
+                fileName);
             manualGroupSettingMenuItemCell.Tapped +=
                 (sender, e) =>
                 {
@@ -59,7 +59,7 @@ namespace SceneSet
                 }
 
                 findGroupMenuItemCell = new MenuItemCell(AppResources.FindGroupTxt,
-                    (ImageSource)fileName);
+                    fileName);
                 findGroupMenuItemCell.Tapped +=
                     (sender, e) =>
                     {
@@ -80,7 +80,7 @@ namespace SceneSet
                 }
 
                 changeLayoutMenuItemCell = new MenuItemCell(AppResources.ButtonLayoutTxt,
-                    (ImageSource)fileName);
+                    fileName);
                 changeLayoutMenuItemCell.Tapped +=
                     (sender, e) =>
                     {
@@ -102,7 +102,7 @@ namespace SceneSet
             }
 
             backgroundColoursMenuItemCell = new MenuItemCell(AppResources.BackgroundColoursTxt,
-                (ImageSource)fileName);
+                fileName);
             backgroundColoursMenuItemCell.Tapped +=
                 (sender, e) =>
                 {
@@ -123,7 +123,7 @@ namespace SceneSet
             }
 
             backgroundPictureMenuItemCell = new MenuItemCell(AppResources.BackgroundPictureTxt,
-                (ImageSource)fileName);
+                fileName);
             backgroundPictureMenuItemCell.Tapped +=
                 (sender, e) =>
                 {
