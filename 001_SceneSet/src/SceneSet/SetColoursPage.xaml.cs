@@ -47,12 +47,12 @@ namespace SceneSet
             themeView.OnThemeSelected += (s, e) => {
                 if(TheThemes != null){
                     TempTheme = CurrentTheme;
-                    IEnumerable<BindableTheme> bindingTest = from theme in TheThemes
+                    IEnumerable<BindableTheme> matchingThemes = from theme in TheThemes
                                                 where theme.ID == e.ID
                                                 select theme;
-                    if(bindingTest != null && bindingTest.Count() > 0) {
+                    if(matchingThemes != null && matchingThemes.Count() > 0) {
                         newThemeControls.IsVisible = false;
-                        CurrentTheme = bindingTest.First();
+                        CurrentTheme = matchingThemes.First();
                         loadBackgroundColor(new AppColor[] {new AppColor(CurrentTheme.StartColor), new AppColor(CurrentTheme.MidColor), new AppColor(CurrentTheme.EndColor)});
                         applyImg.IsVisible = true;
                         acceptDiscardLayout.IsVisible = true;
@@ -104,20 +104,20 @@ namespace SceneSet
 
             if (Device.Idiom == TargetIdiom.Phone){
                 if(Device.RuntimePlatform == "iOS"){
-                    controlsLayout.Children.Add(orbitViewStart, xConstraint: Constraint.Constant(2), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - (double)4) / 2; }),
-                                    widthConstraint: Constraint.RelativeToParent(parent => {return (double)(parent.Width - 4);}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 4; }));
-                    controlsLayout.Children.Add(orbitViewMid, xConstraint: Constraint.Constant(2), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - (double)4) / 2; }),
-                                    widthConstraint: Constraint.RelativeToParent(parent => {return (double)(parent.Width - 4);}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 4; }));
-                    controlsLayout.Children.Add(orbitViewEnd, xConstraint: Constraint.Constant(2), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - (double)4) / 2; }),
-                                    widthConstraint: Constraint.RelativeToParent(parent => {return (double)(parent.Width - 4);}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 4; }));
+                    controlsLayout.Children.Add(orbitViewStart, xConstraint: Constraint.Constant(2), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - 4) / 2; }),
+                                    widthConstraint: Constraint.RelativeToParent(parent => {return parent.Width - 4;}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 4; }));
+                    controlsLayout.Children.Add(orbitViewMid, xConstraint: Constraint.Constant(2), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - 4) / 2; }),
+                                    widthConstraint: Constraint.RelativeToParent(parent => {return parent.Width - 4;}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 4; }));
+                    controlsLayout.Children.Add(orbitViewEnd, xConstraint: Constraint.Constant(2), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - 4) / 2; }),
+                                    widthConstraint: Constraint.RelativeToParent(parent => {return parent.Width - 4;}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 4; }));
                 }
                 else{
-                    controlsLayout.Children.Add(orbitViewStart, xConstraint: Constraint.Constant(10), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - (double)20) / 2; }),
-                                    widthConstraint: Constraint.RelativeToParent(parent => {return (double)(parent.Width - 20);}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 20; }));
-                    controlsLayout.Children.Add(orbitViewMid, xConstraint: Constraint.Constant(10), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - (double)20) / 2; }),
-                                    widthConstraint: Constraint.RelativeToParent(parent => {return (double)(parent.Width - 20);}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 20; }));
-                    controlsLayout.Children.Add(orbitViewEnd, xConstraint: Constraint.Constant(10), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - (double)20) / 2; }),
-                                    widthConstraint: Constraint.RelativeToParent(parent => {return (double)(parent.Width - 20);}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 20; }));
+                    controlsLayout.Children.Add(orbitViewStart, xConstraint: Constraint.Constant(10), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - 20) / 2; }),
+                                    widthConstraint: Constraint.RelativeToParent(parent => {return parent.Width - 20;}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 20; }));
+                    controlsLayout.Children.Add(orbitViewMid, xConstraint: Constraint.Constant(10), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - 20) / 2; }),
+                                    widthConstraint: Constraint.RelativeToParent(parent => {return parent.Width - 20;}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 20; }));
+                    controlsLayout.Children.Add(orbitViewEnd, xConstraint: Constraint.Constant(10), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - 20) / 2; }),
+                                    widthConstraint: Constraint.RelativeToParent(parent => {return parent.Width - 20;}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 20; }));
                 }
                 controlsLayout.Children.Add(themesOuterLayout, xConstraint: Constraint.RelativeToParent(parent => { return parent.Width - (parent.Width * .3); }),
                                             yConstraint: Constraint.RelativeToParent(parent => { return (parent.Width * .3); }), widthConstraint: Constraint.RelativeToParent(parent => { return (parent.Width * .3); }),
@@ -201,19 +201,19 @@ namespace SceneSet
             if(parent.Height > parent.Width){
                 return 40;
             }
-            return (parent.Width / 2 - (parent.Height - (double)80) / 2);
+            return (parent.Width / 2 - (parent.Height - 80) / 2);
         }
         double orbitControlY(RelativeLayout parent) {
             if(parent.Height > parent.Width){
-                return parent.Height / 2 - (parent.Width - (double)80) / 2;
+                return parent.Height / 2 - (parent.Width - 80) / 2;
             }
-            return parent.Height / 2 - (parent.Height - (double)80) / 2;
+            return parent.Height / 2 - (parent.Height - 80) / 2;
         }
         double orbitControlWidth(RelativeLayout parent) {
             if(parent.Height > parent.Width){
-                return (double)(parent.Width - 80);
+                return parent.Width - 80;
             }
-            return (double)(parent.Height - 80);
+            return parent.Height - 80;
         }
         double orbitControlHeight(RelativeLayout parent) {
             if(parent.Height > parent.Width){
@@ -410,8 +410,7 @@ namespace SceneSet
 
         void ConstructThemesMenu() {
             var jsonString = readJson();
-            ObservableCollection<BindableTheme> loadedThemes = null;
-            loadedThemes = BindableTheme.DeserializeFromJson(jsonString);
+            ObservableCollection<BindableTheme> loadedThemes = BindableTheme.DeserializeFromJson(jsonString);
             Device.BeginInvokeOnMainThread(() =>
             {
                 TheThemes = new ObservableCollection<BindableTheme>();
@@ -436,8 +435,7 @@ namespace SceneSet
 
         async void DeleteTheme (object sender, System.EventArgs e) {
             if (CurrentTheme.Editable) {
-                bool ans = await DisplayAlert("", AppResources.ConfirmDeleteThemeTxt, AppResources.YesTxt, AppResources.NoTxt);
-                if (ans) {
+                if (await DisplayAlert("", AppResources.ConfirmDeleteThemeTxt, AppResources.YesTxt, AppResources.NoTxt)) {
                     newThemeControls.IsVisible = false;
                     fileService.DeleteImg(CurrentTheme.ID + "_themeGrad.jpg");
                     TheThemes.Remove(CurrentTheme);
@@ -495,8 +493,7 @@ namespace SceneSet
                 };
                 fileService.CreateGradientImage(gradient, CurrentTheme.ID + "_themeGrad.jpg", 100f, 100f);
                 CurrentTheme.GradientImage = null;
-                string jsonString = BindableTheme.SerializeToJson(TheThemes);
-                writeJson(jsonString);
+                writeJson(BindableTheme.SerializeToJson(TheThemes));
                 isOrbitValueChanged = false;
                 ResetOrbits();
             }
