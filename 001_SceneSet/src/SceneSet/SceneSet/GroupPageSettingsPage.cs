@@ -362,8 +362,7 @@ namespace SceneSet
             {
                 if ((destId > 0) && (destId <= 65536))
                 {
-                    Color c = (Color)Application.Current.Resources["PrimaryColor"];
-                    groupNumberLabel.TextColor = c;
+                    groupNumberLabel.TextColor = (Color)Application.Current.Resources["PrimaryColor"];
 
                     return destId;
                 }
