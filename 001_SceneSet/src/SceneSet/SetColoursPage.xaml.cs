@@ -222,7 +222,7 @@ namespace SceneSet
             return parent.Height - 80;
         }
         void movePanel(string direction) {
-            double curPos = direction == "out" ? 0 + themesOuterLayout.Bounds.Width : 0;
+            double curPos = direction == "out" ? themesOuterLayout.Bounds.Width : 0;
             themesOuterLayout.TranslateTo(curPos, 0, 800, Easing.CubicInOut);
             newThemeImgHolder.TranslateTo(curPos, 0, 800, Easing.CubicInOut);
         }
@@ -318,7 +318,7 @@ namespace SceneSet
                 setColourView.DefaultPosition = ! setColourView.DefaultPosition;
                 return;
             }
-            Color newColour = Color.FromRgb(double.Parse(control.Red.ToString()) / 255, double.Parse(control.Green.ToString()) / 255, double.Parse(control.Blue.ToString()) / 255);
+            Color newColour = Color.FromRgb(control.Red / 255.0, control.Green / 255.0, control.Blue / 255.0);
             if (setColourView.currColourPosition == SetColourView.ColourPosition.StartPos){
                 setColourView.StartColour = newColour;
             }
