@@ -45,7 +45,7 @@ namespace SceneSet
                     var colours = new double[][] { StartColor, MidColor, EndColor };
                     fileHelper.CreateGradientImage(colours, ID.ToString() + "_themeGrad.jpg", 100, 100);
                 }
-                return (ImageSource)Path.Combine(fileHelper.GetDocPath(), ID.ToString() + "_themeGrad.jpg");
+                return Path.Combine(fileHelper.GetDocPath(), ID.ToString() + "_themeGrad.jpg");
             }
             set
             {

@@ -79,7 +79,7 @@ namespace SceneSet
             {
                 Orientation = StackOrientation.Vertical,
                 HorizontalOptions = LayoutOptions.Start,
-                Padding = (Thickness)10,
+                Padding = 10,
                 Spacing = 10,
                 Children =
                 {
