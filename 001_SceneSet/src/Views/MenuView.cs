@@ -44,12 +44,12 @@ namespace SceneSet {
 
         void Populate() {
 
-            StackLayout typeNamesLayout = new StackLayout {
+            StackLayout optionsLayout = new StackLayout {
                 Orientation = StackOrientation.Vertical,
                 VerticalOptions = LayoutOptions.CenterAndExpand
             };
 
-            menuOptionsLayout = typeNamesLayout;
+            menuOptionsLayout = optionsLayout;
 
             if (MenuItems != null) {
 
@@ -66,7 +66,7 @@ namespace SceneSet {
 
                         itemBtn.Clicked += itemBtn_Clicked;
 
-                        typeNamesLayout.Children.Add(itemBtn);
+                        optionsLayout.Children.Add(itemBtn);
                     }
                 }
             }
