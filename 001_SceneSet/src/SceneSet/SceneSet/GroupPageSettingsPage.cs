@@ -214,9 +214,9 @@ namespace SceneSet
             {
                 if (Settings.Connection == Settings.ConnectionType.Pelredex)
                 {
-                    TableRoot onlyGroupSection = new TableRoot();
-                    onlyGroupSection.Add(new TableSection(AppResources.GroupTxt) { groupNameViewCell });
-                    tableRoot = onlyGroupSection;
+                    TableRoot onlyGroupRoot = new TableRoot();
+                    onlyGroupRoot.Add(new TableSection(AppResources.GroupTxt) { groupNameViewCell });
+                    tableRoot = onlyGroupRoot;
                 }
                 else
                 {
