@@ -214,9 +214,9 @@ namespace SceneSet
             {
                 if (Settings.Connection == Settings.ConnectionType.Pelredex)
                 {
-                    TableRoot onlyGroupSection = new TableRoot();
-                    onlyGroupSection.Add(new TableSection(AppResources.GroupTxt) { groupNameViewCell });
-                    tableRoot = onlyGroupSection;
+                    TableRoot onlyGroupRoot = new TableRoot();
+                    onlyGroupRoot.Add(new TableSection(AppResources.GroupTxt) { groupNameViewCell });
+                    tableRoot = onlyGroupRoot;
                 }
                 else
                 {
@@ -362,8 +362,7 @@ namespace SceneSet
             {
                 if ((destId > 0) && (destId <= 65536))
                 {
-                    Color c = (Color)Application.Current.Resources["PrimaryColor"];
-                    groupNumberLabel.TextColor = c;
+                    groupNumberLabel.TextColor = (Color)Application.Current.Resources["PrimaryColor"];
 
                     return destId;
                 }

@@ -79,7 +79,7 @@ namespace SceneSet
             {
                 Orientation = StackOrientation.Vertical,
                 HorizontalOptions = LayoutOptions.Start,
-                Padding = (Thickness)10,
+                Padding = 10,
                 Spacing = 10,
                 Children =
                 {
@@ -129,7 +129,7 @@ namespace SceneSet
             {
                 if (!string.IsNullOrWhiteSpace(passwordEntry.Text))
                 {
-                    App.commsController.BLESendPassword(passwordEntry.Text, 1);
+                    App.commsController.BLESendPassword(passwordEntry.Text, (byte)AccessLevelsE.ADMIN);
                 }
 
                 await Navigation.PopAsync();
