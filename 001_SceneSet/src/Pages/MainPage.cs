@@ -1247,7 +1247,7 @@ namespace SceneSet
                                         string pass = await AppData.LoginPrompt();
                                         if (pass != null)
                                         {
-                                            App.commsController.Connect(arg.endPoint, arg.snumber, pass, false, "");
+                                            App.commsController.Connect(arg.endPoint, arg.serialNumber, pass, false, "");
                                         
                                         }
                                     }

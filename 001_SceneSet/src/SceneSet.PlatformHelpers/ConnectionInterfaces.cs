@@ -127,7 +127,7 @@ namespace SceneSet.PlatformHelpers
 
         void DisconnectAndStartScan();
         void BLESendCRC(byte[] bytes_CRC_body);
-        void CancelConection();
+        void CancelConnection();
 
         void panelDataDownload(byte[] incomming_data);
 

@@ -4,6 +4,6 @@ namespace SceneSet.PlatformHelpers
     {
         public ConnectionStatus status;
         public string endPoint;
-        public ulong snumber;
+        public ulong serialNumber;
     }
 }

@@ -165,7 +165,7 @@ namespace SceneSet
 
                 App.commsController.Disconnect(false, false);
                 App.commsController.Scan(false);
-                App.commsController.CancelConection();
+                App.commsController.CancelConnection();
 
                 if (loading_dialog != null)
                 {
@@ -275,7 +275,7 @@ namespace SceneSet
                             if (attemptedPasswordFromPrompt != null)
                             {
                                 reconnectRequested = true;
-                                App.commsController.Connect(arg.endPoint, arg.snumber, attemptedPasswordFromPrompt, false, str_friendlyName);
+                                App.commsController.Connect(arg.endPoint, arg.serialNumber, attemptedPasswordFromPrompt, false, str_friendlyName);
                             }
                             else
                             {

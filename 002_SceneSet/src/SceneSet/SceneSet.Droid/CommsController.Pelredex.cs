@@ -257,7 +257,7 @@ namespace SceneSet.Droid
             {
                 // a wrong admin passcode leaves the user logged in
                 Send(MessageCenterNotifications.notification_ConnectionStatusChanged,
-                    new ConnectionStatusAndEndPoint { status = ConnectionStatus.AdminPasswordWrong, endPoint = uuid, snumber = panel.serialNumber });
+                    new ConnectionStatusAndEndPoint { status = ConnectionStatus.AdminPasswordWrong, endPoint = uuid, serialNumber = panel.serialNumber });
             }
             else
             {
@@ -566,7 +566,7 @@ namespace SceneSet.Droid
             SendFrame(bleControl.command_sendCRC, (byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc);
         }
 
-        public void CancelConection()
+        public void CancelConnection()
         {
             bleControl.bool_cancelAllConnectionProcess = true;
         }

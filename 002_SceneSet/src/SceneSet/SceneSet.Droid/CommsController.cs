@@ -48,7 +48,7 @@ namespace SceneSet.Droid
             }
             connectionStatus = status;
             Send(MessageCenterNotifications.notification_ConnectionStatusChanged,
-                new ConnectionStatusAndEndPoint { status = status, endPoint = endPoint, snumber = sn });
+                new ConnectionStatusAndEndPoint { status = status, endPoint = endPoint, serialNumber = sn });
         }
 
         /* the pages subscribe with ICommsController as the sender type, and update themselves on the main thread */
