@@ -276,13 +276,13 @@ namespace SceneSet
                                     dest, true, xGrid, gridColSpan, yGrid, gridRowSpan));
                                 break;
                             case AppButton.ButtonType.Off:
-                                dest = (uint)(rm ? 64 + loop : 15);
+                                dest = rm ? 64 + loop : 15;
                                 groupPage.Buttons.Add(new AppButton((int)btn.Id, btn.ButtonType, groupPage.Destination,
                                     Resx.AppResources.OffTxt,
                                     dest, true, xGrid, gridColSpan, yGrid, gridRowSpan));
                                 break;
                             default:
-                                dest = (uint)(rm ? 64 + loop : 0);
+                                dest = rm ? 64 + loop : 0;
                                 groupPage.Buttons.Add(new AppButton((int)btn.Id, btn.ButtonType, groupPage.Destination,
                                     "",
                                     dest, true, xGrid, gridColSpan, yGrid, gridRowSpan));
@@ -335,13 +335,13 @@ namespace SceneSet
                         switch (btn.ButtonType)
                         {
                             case AppButton.ButtonType.Off:
-                                dest = (uint)(rm ? (64 + loop) : 15);
+                                dest = rm ? (64 + loop) : 15;
                                 groupPage.Buttons.Add(new AppButton((int)btn.Id, btn.ButtonType, groupPage.Destination,
                                     Resx.AppResources.OffTxt,
                                     dest, true, xGrid, gridColSpan, yGrid, gridRowSpan));
                                 break;
                             default:
-                                dest = (uint)(rm ? (64 + loop) : 0);
+                                dest = rm ? (64 + loop) : 0;
                                 groupPage.Buttons.Add(new AppButton((int)btn.Id, btn.ButtonType, groupPage.Destination,
                                     "",
                                     dest, true, xGrid, gridColSpan, yGrid, gridRowSpan));

@@ -23,7 +23,7 @@ namespace SceneSet.Tests
                 uint destination = index == 16 ? 127u : (uint)(0x40 + index);
 
                 // as EditControlPage reads it: index -> destination, destination -> index
-                Assert.Equal(destination, (uint)AppData.DigiDimDestinationConversion.Where(entry => entry.Key == index).FirstOrDefault().Value);
+                Assert.Equal(destination, AppData.DigiDimDestinationConversion.Where(entry => entry.Key == index).FirstOrDefault().Value);
                 Assert.Equal(index, AppData.DigiDimDestinationConversion.Where(entry => entry.Value == destination).FirstOrDefault().Key);
 
                 Assert.Equal((int)destination, converter.ConvertBack(index, typeof(int), null, null));

@@ -103,7 +103,7 @@ namespace SceneSet
             themesOuterLayout = new RelativeLayout { BackgroundColor = Color.FromRgba(0, 0, 0, 100), IsClippedToBounds = true };
 
             if (Device.Idiom == TargetIdiom.Phone){
-                if(Device.RuntimePlatform == "iOS"){
+                if(Device.RuntimePlatform == Device.iOS){
                     controlsLayout.Children.Add(orbitViewStart, xConstraint: Constraint.Constant(2), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - 4) / 2; }),
                                     widthConstraint: Constraint.RelativeToParent(parent => {return parent.Width - 4;}), heightConstraint: Constraint.RelativeToParent(parent => { return parent.Width - 4; }));
                     controlsLayout.Children.Add(orbitViewMid, xConstraint: Constraint.Constant(2), yConstraint: Constraint.RelativeToParent(parent => { return parent.Height / 2 - (parent.Width - 4) / 2; }),

@@ -33,11 +33,11 @@ namespace SceneSet {
 
             switch (Device.RuntimePlatform) {
 
-                case "iOS":
+                case Device.iOS:
                     tapImgResource = "ic_chevron_right_black_64px.png";
                     break;
 
-                case "Android":
+                case Device.Android:
                     tapImgResource = "ic_chevron_right_black_32px.png";
                     break;
             }

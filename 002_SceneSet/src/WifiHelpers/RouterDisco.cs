@@ -287,7 +287,7 @@ namespace SceneSet.Shared.RouterDiscovery
             double secondsProgress = 0;
             if (originalTimeout != 0)
             {
-                secondsProgress = (double)(originalTimeout - remainingTimeout) / (double)originalTimeout;
+                secondsProgress = (double)(originalTimeout - remainingTimeout) / originalTimeout;
             }            
 
             if (WorkgroupsDiscoveryEvent != null)

@@ -21,8 +21,8 @@ namespace SceneSet
             string imageSource = "freedom_in_lighting";
             switch (Device.RuntimePlatform)
             {
-                case "iOS": imageSource = "SceneSet-512x512x32"; break;
-                case "Android": imageSource = "elvotra_512"; break;
+                case Device.iOS: imageSource = "SceneSet-512x512x32"; break;
+                case Device.Android: imageSource = "elvotra_512"; break;
             }
             var titleImage = new Image
             {

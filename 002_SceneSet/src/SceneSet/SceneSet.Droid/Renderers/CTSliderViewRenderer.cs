@@ -132,11 +132,11 @@ namespace SceneSet.Droid
 
             if (externalUpdate == true)
             {
-                float s = ((float)cTSliderView.RangeValues[0] - MIRED_MINIMUM)/ miredMultiple;
+                float s = (cTSliderView.RangeValues[0] - MIRED_MINIMUM)/ miredMultiple;
                 s = MIRED_MINIMUM - s;
                 maxMiredPos.X = (s/ sliderMultiple) + leftStop;
 
-                s = ((float)cTSliderView.RangeValues[1] - MIRED_MINIMUM) / miredMultiple;
+                s = (cTSliderView.RangeValues[1] - MIRED_MINIMUM) / miredMultiple;
                 s = MIRED_MINIMUM - s;
                 minMiredPos.X = (s / sliderMultiple) + leftStop;
 
