@@ -45,7 +45,7 @@ namespace ObdaLio
 		AutoResetEvent replyEvent = new AutoResetEvent(false);
 		Dictionary<IPAddress, TcpClient> ip2tcp = new Dictionary<IPAddress, TcpClient>();
 		Dictionary<IPAddress, DateTime> ip2tcpDateTime = new Dictionary<IPAddress, DateTime>();
-		Mutex i2tcpMutex = new Mutex();
+		Mutex ip2tcpMutex = new Mutex();
 		List<IPAddress> ListOfIPAddresses = new List<IPAddress>();
 		Random rnd = new Random();
 
@@ -114,7 +114,7 @@ namespace ObdaLio
 				return null;
 			}
 
-			i2tcpMutex.WaitOne();
+			ip2tcpMutex.WaitOne();
 			try
 			{
 				ip2tcp.TryGetValue(IPAddress, out tcpClient);
@@ -152,7 +152,7 @@ namespace ObdaLio
 			{
 				tcpClient = null;
 			}
-			i2tcpMutex.ReleaseMutex();
+			ip2tcpMutex.ReleaseMutex();
 			return tcpClient;
 		}
 
@@ -582,7 +582,7 @@ namespace ObdaLio
 
 		public void Disconnect()
 		{
-			i2tcpMutex.WaitOne();
+			ip2tcpMutex.WaitOne();
 			foreach (var elem in ip2tcp)
 			{
 				TcpClient tcpClient = elem.Value;
@@ -601,12 +601,12 @@ namespace ObdaLio
 				}
 			}
 			ip2tcp.Clear();
-			i2tcpMutex.ReleaseMutex();
+			ip2tcpMutex.ReleaseMutex();
 		}
 
 		void Disconnect(IPAddress IPAddress)
 		{
-			i2tcpMutex.WaitOne();
+			ip2tcpMutex.WaitOne();
 
 			ip2tcp.TryGetValue(IPAddress, out TcpClient tcpClient);
 			if (tcpClient != null)
@@ -626,7 +626,7 @@ namespace ObdaLio
 
 			ip2tcp[IPAddress] = null;
 
-			i2tcpMutex.ReleaseMutex();
+			ip2tcpMutex.ReleaseMutex();
 		}
 		void EnqueueMessage(TargetedMessage message)
 		{
@@ -662,10 +662,10 @@ namespace ObdaLio
 			var mess = new TargetedMessage();
 			if (IPAddress == null)
 			{
-				i2tcpMutex.WaitOne();
+				ip2tcpMutex.WaitOne();
 				int ran = rnd.Next(ip2tcp.Count);
 				mess.ipaddress = ip2tcp.Keys.ElementAt(ran);
-				i2tcpMutex.ReleaseMutex();
+				ip2tcpMutex.ReleaseMutex();
 			}
 			else
 			{
@@ -719,7 +719,7 @@ namespace ObdaLio
 		{
 			TcpClient tcpClient;
 			bool needsReconnect = false;
-			i2tcpMutex.WaitOne();
+			ip2tcpMutex.WaitOne();
 			ip2tcp.TryGetValue(ipAddress, out tcpClient);
 			if (ip2tcpDateTime.TryGetValue(ipAddress, out DateTime lastTimeUsed))
 			{
@@ -730,7 +730,7 @@ namespace ObdaLio
 				needsReconnect = true;
 			}
 			ip2tcpDateTime[ipAddress] = DateTime.Now;
-			i2tcpMutex.ReleaseMutex();
+			ip2tcpMutex.ReleaseMutex();
 			if (tcpClient != null && (!tcpClient.Connected || needsReconnect))
 			{
 				Disconnect(ipAddress);
@@ -749,9 +749,9 @@ namespace ObdaLio
 			{
 				return;
 			}
-			i2tcpMutex.WaitOne();
+			ip2tcpMutex.WaitOne();
 			ip2tcp.Add(ipAddress, null);
-			i2tcpMutex.ReleaseMutex();
+			ip2tcpMutex.ReleaseMutex();
 			string msg = $"TCPCon now has {ip2tcp.Count} IPs:";
 		}
 	}

@@ -284,15 +284,15 @@ namespace SceneSet.Shared.RouterDiscovery
                 }
             }
 
-            double secondsProgress = 0;
+            double timeoutProgress = 0;
             if (originalTimeout != 0)
             {
-                secondsProgress = (double)(originalTimeout - remainingTimeout) / originalTimeout;
+                timeoutProgress = (double)(originalTimeout - remainingTimeout) / originalTimeout;
             }            
 
             if (WorkgroupsDiscoveryEvent != null)
             {
-                WorkgroupsDiscoveryEvent(this, secondsProgress);
+                WorkgroupsDiscoveryEvent(this, timeoutProgress);
             }           
             
             timeoutMutex.ReleaseMutex();
