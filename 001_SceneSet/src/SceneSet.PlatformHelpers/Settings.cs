@@ -176,8 +176,7 @@ namespace SceneSet.PlatformHelpers
 				string json = JsonConvert.SerializeObject(toJsonGroups);
 				if (!string.IsNullOrWhiteSpace(json))
 				{
-					fileService.SaveText("SceneSetSettings.json", json);
-					if (fileService.LoadText("SceneSetSettings.json") != json)
+					if (!SettingsFileSaved(fileService, json))
 						return; //not saved: keep the old settings and version, to try again at the next start
 				}
 			}
@@ -228,8 +227,7 @@ namespace SceneSet.PlatformHelpers
 				json = JsonConvert.SerializeObject(toJsonGroups);
 				if (!string.IsNullOrWhiteSpace(json))
 				{
-					fileService.SaveText("SceneSetSettings.json", json);
-					if (fileService.LoadText("SceneSetSettings.json") != json)
+					if (!SettingsFileSaved(fileService, json))
 						return; //not saved: keep the old settings and version, to try again at the next start
 				}
 			}
@@ -276,8 +274,7 @@ namespace SceneSet.PlatformHelpers
 				json = JsonConvert.SerializeObject(appObject);
 				if (!string.IsNullOrWhiteSpace(json))
 				{
-					fileService.SaveText("SceneSetSettings.json", json);
-					if (fileService.LoadText("SceneSetSettings.json") != json)
+					if (!SettingsFileSaved(fileService, json))
 						return; //not saved: keep the old settings and version, to try again at the next start
 				}
 			}
@@ -304,6 +301,13 @@ namespace SceneSet.PlatformHelpers
 				SettingsVersion = 7;
 			}
         }
+
+		/* SaveText keeps its write errors to itself: the file read back tells whether the settings were saved */
+		static bool SettingsFileSaved(IFileService fileService, string json)
+		{
+			fileService.SaveText("SceneSetSettings.json", json);
+			return fileService.LoadText("SceneSetSettings.json") == json;
+		}
 
 		public static bool Version5to6(IFileService fileService)
 		{
@@ -394,8 +398,7 @@ namespace SceneSet.PlatformHelpers
 					json = JsonConvert.SerializeObject(appObject);
 					if (!string.IsNullOrWhiteSpace(json))
 					{
-						fileService.SaveText("SceneSetSettings.json", json);
-						if (fileService.LoadText("SceneSetSettings.json") != json)
+						if (!SettingsFileSaved(fileService, json))
 							return false; //not saved: don't update settings version
 					}
 				}

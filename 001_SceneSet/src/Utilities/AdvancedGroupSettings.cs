@@ -196,17 +196,18 @@ namespace SceneSet
                     {
                         sceneNum = enteredScene;
 
+                        int ID;
+
+                        int.TryParse(entry.StyleId, out ID);
+                        AppButton btn = AppData.CurrentGroup.Buttons.Where(i => i.Id == ID).FirstOrDefault();
+
                         Entry theBlockEntry = butBlock.Where(p => p.StyleId == entry.StyleId).FirstOrDefault();
                         uint bNum;
                         if (theBlockEntry != null && uint.TryParse(theBlockEntry.Text, out bNum) && (0 < bNum) && (bNum < 9))
                             blockNum = bNum;
                         else /* this button's own block, not the last one edited */
-                            blockNum = MainPage.GetBlockSceneNums(AppData.CurrentGroup.Buttons.Where(i => i.Id.ToString() == entry.StyleId).FirstOrDefault()?.Action ?? 1)[0];
+                            blockNum = MainPage.GetBlockSceneNums(btn?.Action ?? 1)[0];
 
-                        int ID;
-
-                        int.TryParse(entry.StyleId, out ID);
-                        AppButton btn = AppData.CurrentGroup.Buttons.Where(i => i.Id == ID).FirstOrDefault();
                         if (btn != null)
                         {
                             btn.Action = (((blockNum - 1) * 16) + sceneNum);
@@ -232,17 +233,18 @@ namespace SceneSet
                     {
                         blockNum = enteredBlock;
 
+                        int ID;
+
+                        int.TryParse(entry.StyleId, out ID);
+                        AppButton btn = AppData.CurrentGroup.Buttons.Where(i => i.Id == ID).FirstOrDefault();
+
                         Entry theSceneEntry = butScene.Where(p => p.StyleId == entry.StyleId).FirstOrDefault();
                         uint sNum;
                         if (theSceneEntry != null && uint.TryParse(theSceneEntry.Text, out sNum) && (0 < sNum) && (sNum < 17))
                             sceneNum = sNum;
                         else /* this button's own scene, not the last one edited */
-                            sceneNum = MainPage.GetBlockSceneNums(AppData.CurrentGroup.Buttons.Where(i => i.Id.ToString() == entry.StyleId).FirstOrDefault()?.Action ?? 1)[1];
+                            sceneNum = MainPage.GetBlockSceneNums(btn?.Action ?? 1)[1];
 
-                        int ID;
-
-                        int.TryParse(entry.StyleId, out ID);
-                        AppButton btn = AppData.CurrentGroup.Buttons.Where(i => i.Id == ID).FirstOrDefault();
                         if (btn != null)
                         {
                             /* NOTE: that block numbers are 1 - 8 so need to remove 1 before computing the action number */
